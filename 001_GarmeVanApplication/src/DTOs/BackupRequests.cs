@@ -7,7 +7,7 @@ namespace GarmeVan.Application.DTOs;
 /// </summary>
 public class BackupRequest
 {
-    public BackupType BackupType { get; set; } = BackupType.ManualLocal;
+    public BackupType BackupType { get; set; } = BackupType.Manual;
     public string? TargetDirectory { get; set; }
     /// <summary>
     /// Set for the backup taken just before a restore, so the caller can enter the lock as a nested

@@ -2,14 +2,8 @@ using GarmeVan.Domain.Enums;
 
 namespace GarmeVan.Application.Services;
 
-/// <summary>Etiket listeleme DTO'su.</summary>
-public sealed record CustomerTagSummary(Guid Id, string Name, string Color, bool IsSystem, int CustomerCount);
-
-/// <summary>Müşteri listesinde etiketi göstermek için.</summary>
-public sealed record CustomerTagBadge(Guid Id, string Name, string Color);
-
 /// <summary>
-/// Tags are either system tags or manual tags, as IsSystem in CustomerTagSummary shows.
+/// Tags are either system tags or manual tags.
 /// </summary>
 public interface ICustomerTagService
 {

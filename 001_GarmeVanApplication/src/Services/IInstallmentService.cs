@@ -14,7 +14,7 @@ public interface IInstallmentService
     /// <summary>
     /// Null means no plan has that id; otherwise the plan comes with its due rows.
     /// </summary>
-    Task<(InstallmentPlanSummary Plan, List<InstallmentRow> Rows)?> GetPlanDetailAsync(Guid planId, CancellationToken cancellationToken = default);
+    Task<(InstallmentPlanSummary Plan, List<InstallmentRow> Installments)?> GetPlanDetailAsync(Guid planId, CancellationToken cancellationToken = default);
     /// <summary>
     /// Returns the id of the new plan.
     /// </summary>

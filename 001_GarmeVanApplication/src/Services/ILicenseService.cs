@@ -59,15 +59,6 @@ public enum LicensePlan : short
 }
 
 /// <summary>
-/// Freemium lisans çalışma anı durumu.
-/// </summary>
-public sealed record LicenseSnapshot(
-    LicensePlan Plan,
-    LicenseCheckState State,
-    string? DisplayStatus,
-    DateTimeOffset? ValidUntil);
-
-/// <summary>
 /// Current always holds the last resolved snapshot; subscribe to LicenseChanged to learn when it
 /// changes.
 /// </summary>

@@ -20,8 +20,8 @@ public interface IReportService
         Guid? customerId,
         TransactionType? type,
         TransactionStatus? status,
-        DateTimeOffset? startDate,
-        DateTimeOffset? endDate,
+        DateTimeOffset? startDate = null,
+        DateTimeOffset? endDate = null,
         CancellationToken ct = default);
 
     Task<List<AccountTransaction>> GetPaymentsReportAsync(

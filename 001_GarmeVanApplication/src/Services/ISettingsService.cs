@@ -11,7 +11,7 @@ public interface ISettingsService
     /// <summary>
     /// Set encrypt to true for values that must not be stored as plain text.
     /// </summary>
-    Task SetSettingAsync(string key, string value, bool encrypt = false, CancellationToken cancellationToken = default);
+    Task SetSettingAsync(string key, string? value, bool encrypt = false, CancellationToken cancellationToken = default);
     /// <summary>
     /// The typed form returns default when there is no value.
     /// </summary>

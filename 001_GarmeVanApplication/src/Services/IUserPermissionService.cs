@@ -4,14 +4,6 @@ namespace GarmeVan.Application.Services;
 public enum PermissionSource { Local, Web }
 
 /// <summary>
-/// Kullanıcının efektif ekran ve aksiyon izinleri.
-/// </summary>
-public sealed record EffectivePermissions(
-    HashSet<string> Screens,
-    HashSet<string> Actions,
-    PermissionSource Source);
-
-/// <summary>
 /// Screen and action permissions; Source tells whether they came from local data or web data.
 /// </summary>
 public interface IUserPermissionService

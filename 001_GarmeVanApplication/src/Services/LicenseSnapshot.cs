@@ -47,8 +47,8 @@ public sealed class LicenseSnapshot : EventArgs, IEquatable<LicenseSnapshot>
     /// Evaluated against UtcNow on each read, so the result can flip without the snapshot changing.
     /// </summary>
     public bool IsPro => this.Plan == LicensePlan.Pro &&
-        (this.CheckState == LicenseCheckState.Valid ||
-         this.CheckState == LicenseCheckState.GraceOffline) &&
+        (this.CheckState == LicenseCheckState.Verified ||
+         this.CheckState == LicenseCheckState.CachedWithinGrace) &&
         (this.ExpiresAt == null || this.ExpiresAt > DateTimeOffset.UtcNow);
 
     public bool Equals(LicenseSnapshot? other)

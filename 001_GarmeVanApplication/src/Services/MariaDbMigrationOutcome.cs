@@ -7,5 +7,5 @@ namespace GarmeVan.Application.Services;
 /// </summary>
 public sealed record MariaDbMigrationOutcome(
     MariaDbMigrationStatus Status,
-    string Message,
+    string? Message,
     LegacyImportResult? Result = null);

@@ -9,4 +9,4 @@ public sealed record PayInstallmentInput(
     DateTimeOffset? TransactionDate,
     Guid PaymentMethodId,
     string? Description,
-    string? ReferenceNumber);
+    string? ReferenceNumber = null);

@@ -1,6 +1,4 @@
-using GarmeVan.Application.Exceptions;
 using GarmeVan.Domain.Entities;
-using GarmeVan.Domain.Interfaces;
 
 namespace GarmeVan.Application.Services;
 

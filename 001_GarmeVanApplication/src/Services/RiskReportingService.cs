@@ -1,5 +1,4 @@
 using GarmeVan.Domain.Enums;
-using GarmeVan.Domain.Interfaces;
 
 namespace GarmeVan.Application.Services;
 

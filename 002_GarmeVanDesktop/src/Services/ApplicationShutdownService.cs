@@ -111,7 +111,7 @@ public class ApplicationShutdownService : IApplicationShutdownService
 
                 var request = new Application.DTOs.BackupRequest
                 {
-                    BackupType = Domain.Enums.BackupType.ExitBackup
+                    BackupType = Domain.Enums.BackupType.Shutdown
                 };
 
                 var result = await backupService.CreateBackupAsync(request);

@@ -107,7 +107,7 @@ public partial class BackupViewModel : ViewModelBase
         _upgradePromptService = upgradePromptService;
         _legacyImportService = legacyImportService;
 
-        HasCloudBackupFeature = _licenseService.HasFeature(ProFeature.CloudBackupExportSharing);
+        HasCloudBackupFeature = _licenseService.HasFeature(ProFeature.CloudBackup);
         // The weak event manager keeps only a weak reference to this view model, so the license
         // service cannot keep the screen alive after it is closed.
         System.Windows.WeakEventManager<ILicenseService, LicenseSnapshot>.AddHandler(_licenseService, nameof(ILicenseService.LicenseChanged), OnLicenseChanged);
@@ -124,7 +124,7 @@ public partial class BackupViewModel : ViewModelBase
         // bound property must change on the UI thread.
         System.Windows.Application.Current.Dispatcher.Invoke(() =>
         {
-            HasCloudBackupFeature = _licenseService.HasFeature(ProFeature.CloudBackupExportSharing);
+            HasCloudBackupFeature = _licenseService.HasFeature(ProFeature.CloudBackup);
         });
     }
 
@@ -400,7 +400,7 @@ public partial class BackupViewModel : ViewModelBase
                 $"'{target.FileName}' eski Veresiye Pro sürümünün (1.0.x, PostgreSQL) yedeği; geri yükleme ile açılmaz.\n\n" +
                 "Bu yedekteki veriler yeni sürüme içe aktarılsın mı? Yedek dosyası değiştirilmez."))
             {
-                await ImportLegacyAsync(LegacySourceKind.ExplicitFile, target.FilePath);
+                await ImportLegacyAsync(LegacySourceKind.BackupFile, target.FilePath);
             }
             return;
         }
@@ -480,7 +480,7 @@ public partial class BackupViewModel : ViewModelBase
                 "Eski veri silinmez.");
             if (fromInstall)
             {
-                await ImportLegacyAsync(LegacySourceKind.AutoDetect, null);
+                await ImportLegacyAsync(LegacySourceKind.RunningDatabase, null);
                 return;
             }
         }
@@ -498,7 +498,7 @@ public partial class BackupViewModel : ViewModelBase
                 "Seçilen dosya eski sürümün (PostgreSQL, .backup) yedeği değil. Yeni sürümün yedekleri (.sql.gz) yedek geçmişinden Geri Yükle ile açılır.");
             return;
         }
-        await ImportLegacyAsync(LegacySourceKind.ExplicitFile, file);
+        await ImportLegacyAsync(LegacySourceKind.BackupFile, file);
     }
 
     private async Task ImportLegacyAsync(LegacySourceKind source, string? file)

@@ -34,7 +34,7 @@ public partial class CreateExpenseViewModel : ViewModelBase
     private DateTime? _expenseDate = DateTime.Today;
 
     [ObservableProperty]
-    private ExpenseCategory _category = ExpenseCategory.Diger;
+    private ExpenseCategory _category = ExpenseCategory.Other;
 
     [ObservableProperty]
     private decimal _amount;
@@ -70,7 +70,7 @@ public partial class CreateExpenseViewModel : ViewModelBase
         IsEditMode = false;
         ExpenseId = Guid.Empty;
         ExpenseDate = DateTime.Today;
-        Category = ExpenseCategory.Diger;
+        Category = ExpenseCategory.Other;
         Amount = 0;
         PaymentMethod = null;
         Description = string.Empty;

@@ -139,7 +139,7 @@ public partial class CreateInstallmentPlanViewModel : ViewModelBase
             // Audit log kaydı
             await _auditService.LogActionAsync(
                 actionType: "CREATE_INSTALLMENT_PLAN",
-                entityType: "InstallmentPlan",
+                entityName: "InstallmentPlan",
                 entityId: planId,
                 description: $"{CustomerName} müşterisi için {TotalAmount:C2} tutarında, {InstallmentCount} taksitli plan oluşturuldu."
             );

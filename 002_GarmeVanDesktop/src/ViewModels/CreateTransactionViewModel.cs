@@ -106,7 +106,7 @@ namespace GarmeVan.Desktop.ViewModels
             CustomerName = customer.FullName;
             TransactionType = type;
 
-            IsDebtType = type == TransactionType.Borç;
+            IsDebtType = type == TransactionType.Borc;
             IsPaymentType = type == TransactionType.Tahsilat;
 
             TransactionTypeStr = IsDebtType ? "Borç Kaydı Ekle" : "Tahsilat Al";
@@ -167,7 +167,7 @@ namespace GarmeVan.Desktop.ViewModels
                 if (Customer?.CreditLimit.HasValue == true)
                 {
                     // Only block or warn if Pro license is active
-                    if (_licenseService.HasFeature(Application.Services.ProFeature.CreditLimiting))
+                    if (_licenseService.HasFeature(Application.Services.ProFeature.CreditLimitRisk))
                     {
                         // Positive balance means the customer owes. Example: balance 800, limit
                         // 1000, new debt 300 gives 1100, which is over the limit and asks for
@@ -228,7 +228,7 @@ namespace GarmeVan.Desktop.ViewModels
                     Description = Description.Trim(),
                     PaymentMethodId = IsPaymentType ? SelectedPaymentMethod?.Id : null,
                     ReferenceNumber = ReferenceNumber?.Trim(),
-                    Status = TransactionStatus.Aktif,
+                    Status = TransactionStatus.Active,
                     CreatedByUserId = currentUser.Id,
                     CreatedAt = DateTimeOffset.UtcNow
                 };

@@ -169,7 +169,7 @@ public partial class CustomerDetailViewModel : ViewModelBase
 
                 // Without the risk feature, CustomerRisk is reset to null so a previous customer's
                 // risk badge does not remain.
-                if (_licenseService.HasFeature(ProFeature.RiskManagement))
+                if (_licenseService.HasFeature(ProFeature.CreditLimitRisk))
                 {
                     CustomerRisk = await _reportService.GetCustomerRiskAsync(customerId);
                 }
@@ -229,8 +229,8 @@ public partial class CustomerDetailViewModel : ViewModelBase
     {
         // If neither notification feature is licensed, the logs are cleared and no server sync is
         // tried.
-        if (!_licenseService.HasFeature(ProFeature.WhatsAppSmsNotifications)
-            && !_licenseService.HasFeature(ProFeature.CustomerPaymentConfirmation))
+        if (!_licenseService.HasFeature(ProFeature.WhatsApp)
+            && !_licenseService.HasFeature(ProFeature.WhatsApp))
         {
             CustomerNotificationLogs.Clear();
             return;
@@ -300,8 +300,8 @@ public partial class CustomerDetailViewModel : ViewModelBase
         // Acilis bakiyesini baslangic degeri olarak al
         decimal currentBalanceBeforeDate = Customer.OpeningBalanceType switch
         {
-            OpeningBalanceType.Borc => Customer.OpeningBalance,
-            OpeningBalanceType.Alacak => -Customer.OpeningBalance,
+            OpeningBalanceType.Debt => Customer.OpeningBalance,
+            OpeningBalanceType.Credit => -Customer.OpeningBalance,
             _ => 0m
         };
 
@@ -312,9 +312,9 @@ public partial class CustomerDetailViewModel : ViewModelBase
             // the types the main list later hides, so the carried figure and the listed rows add
             // up to the same total.
             var beforeTransactions = Customer.Transactions
-                .Where(t => t.Status == TransactionStatus.Aktif &&
-                           t.TransactionType != TransactionType.Devir &&
-                           t.TransactionType != TransactionType.Iade &&
+                .Where(t => t.Status == TransactionStatus.Active &&
+                           t.TransactionType != TransactionType.OpeningDebt &&
+                           t.TransactionType != TransactionType.OpeningCredit &&
                            t.TransactionDate < startOffset.Value)
                 .OrderBy(x => x.TransactionDate)
                 .ThenBy(x => x.CreatedAt);
@@ -358,10 +358,10 @@ public partial class CustomerDetailViewModel : ViewModelBase
                 IsCancelled = false
             });
         }
-        else if (Customer.OpeningBalance > 0 && Customer.OpeningBalanceType != OpeningBalanceType.Belirsiz)
+        else if (Customer.OpeningBalance > 0 && Customer.OpeningBalanceType != OpeningBalanceType.None)
         {
             // Eğer tarih filtresi yoksa Müşteri ilk ekleme kaydı (Açılış Bakiyesi) olarak göster.
-            bool isDebit = Customer.OpeningBalanceType == OpeningBalanceType.Borc;
+            bool isDebit = Customer.OpeningBalanceType == OpeningBalanceType.Debt;
             TransactionRows.Add(new TransactionRowDto
             {
                 Id = Guid.Empty,
@@ -383,7 +383,7 @@ public partial class CustomerDetailViewModel : ViewModelBase
 
         if (!IncludeCancelled)
         {
-            transactions = transactions.Where(t => t.Status == TransactionStatus.Aktif);
+            transactions = transactions.Where(t => t.Status == TransactionStatus.Active);
         }
 
         if (startOffset.HasValue)
@@ -398,7 +398,7 @@ public partial class CustomerDetailViewModel : ViewModelBase
 
         // Devir ve iade işlemleri listelenmez
         var sortedTransactions = transactions
-            .Where(t => t.TransactionType != TransactionType.Devir && t.TransactionType != TransactionType.Iade)
+            .Where(t => t.TransactionType != TransactionType.OpeningDebt && t.TransactionType != TransactionType.OpeningCredit)
             .OrderBy(t => t.TransactionDate)
             .ThenBy(t => t.CreatedAt)
             .ToList();
@@ -412,7 +412,7 @@ public partial class CustomerDetailViewModel : ViewModelBase
 
             // A cancelled row, shown only when IncludeCancelled is on, leaves the running balance
             // unchanged but still shows its amount in the debt or credit column.
-            if (t.Status == TransactionStatus.Aktif)
+            if (t.Status == TransactionStatus.Active)
             {
                 if (t.TransactionType == TransactionType.Borc || t.TransactionType == TransactionType.BorcDuzeltme)
                 {
@@ -440,11 +440,11 @@ public partial class CustomerDetailViewModel : ViewModelBase
                     _ => t.TransactionType.ToString()
                 },
                 Description = t.Description,
-                DebtAmount = debt > 0 ? debt : (t.Status == TransactionStatus.Iptal && (t.TransactionType == TransactionType.Borc || t.TransactionType == TransactionType.BorcDuzeltme) ? t.Amount : 0),
-                CreditAmount = credit > 0 ? credit : (t.Status == TransactionStatus.Iptal && (t.TransactionType == TransactionType.Tahsilat || t.TransactionType == TransactionType.AlacakDuzeltme) ? t.Amount : 0),
+                DebtAmount = debt > 0 ? debt : (t.Status == TransactionStatus.Cancelled && (t.TransactionType == TransactionType.Borc || t.TransactionType == TransactionType.BorcDuzeltme) ? t.Amount : 0),
+                CreditAmount = credit > 0 ? credit : (t.Status == TransactionStatus.Cancelled && (t.TransactionType == TransactionType.Tahsilat || t.TransactionType == TransactionType.AlacakDuzeltme) ? t.Amount : 0),
                 RunningBalance = runningBalance,
-                StatusStr = t.Status == TransactionStatus.Aktif ? "Aktif" : "İptal",
-                IsCancelled = t.Status == TransactionStatus.Iptal
+                StatusStr = t.Status == TransactionStatus.Active ? "Aktif" : "İptal",
+                IsCancelled = t.Status == TransactionStatus.Cancelled
             });
         }
 
@@ -589,7 +589,7 @@ public partial class CustomerDetailViewModel : ViewModelBase
             return;
         }
 
-        if (SelectedInstallmentPlan.Status != InstallmentPlanStatus.Aktif)
+        if (SelectedInstallmentPlan.Status != InstallmentPlanStatus.Active)
         {
             _notificationService.ShowWarning("Yalnızca aktif taksit planlarına ödeme yapılabilir.");
             return;
@@ -726,7 +726,7 @@ public partial class CustomerDetailViewModel : ViewModelBase
         }
 
         var transaction = await _transactionService.GetByIdAsync(transactionId);
-        if (transaction == null || transaction.Status != TransactionStatus.Aktif)
+        if (transaction == null || transaction.Status != TransactionStatus.Active)
         {
             return;
         }

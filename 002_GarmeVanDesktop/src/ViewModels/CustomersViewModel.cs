@@ -78,7 +78,7 @@ public partial class CustomersViewModel : ViewModelBase
         _licenseService = licenseService;
         _upgradePromptService = upgradePromptService;
 
-        HasTagsFeature = _licenseService.HasFeature(ProFeature.AdvancedCustomerTags);
+        HasTagsFeature = _licenseService.HasFeature(ProFeature.CustomerTags);
         HasBulkImportFeature = _licenseService.HasFeature(ProFeature.BulkImport);
 
         // The handler is held weakly, so the licence service does not keep this view model alive.
@@ -97,7 +97,7 @@ public partial class CustomersViewModel : ViewModelBase
         // to the view, so the updates are marshalled onto the dispatcher.
         System.Windows.Application.Current.Dispatcher.Invoke(() =>
         {
-            HasTagsFeature = _licenseService.HasFeature(ProFeature.AdvancedCustomerTags);
+            HasTagsFeature = _licenseService.HasFeature(ProFeature.CustomerTags);
             HasBulkImportFeature = _licenseService.HasFeature(ProFeature.BulkImport);
             LoadCustomersAsync();
         });

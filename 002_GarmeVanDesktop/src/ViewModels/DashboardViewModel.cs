@@ -84,8 +84,8 @@ public partial class DashboardViewModel : ViewModelBase
         _licenseService = licenseService;
         _upgradePromptService = upgradePromptService;
 
-        HasTrendFeature = _licenseService.HasFeature(ProFeature.AdvancedDashboard);
-        HasRiskFeature = _licenseService.HasFeature(ProFeature.RiskAlerts);
+        HasTrendFeature = _licenseService.HasFeature(ProFeature.DashboardTrend);
+        HasRiskFeature = _licenseService.HasFeature(ProFeature.CreditLimitRisk);
 
         // A weak subscription lets the license service, which may outlive this view model, hold no
         // strong reference to it, so the dashboard can still be collected without unsubscribing.
@@ -102,8 +102,8 @@ public partial class DashboardViewModel : ViewModelBase
         // must be changed on the dispatcher thread.
         System.Windows.Application.Current.Dispatcher.Invoke(() =>
         {
-            HasTrendFeature = _licenseService.HasFeature(ProFeature.AdvancedDashboard);
-            HasRiskFeature = _licenseService.HasFeature(ProFeature.RiskAlerts);
+            HasTrendFeature = _licenseService.HasFeature(ProFeature.DashboardTrend);
+            HasRiskFeature = _licenseService.HasFeature(ProFeature.CreditLimitRisk);
             _ = LoadDashboardAsync();
         });
     }

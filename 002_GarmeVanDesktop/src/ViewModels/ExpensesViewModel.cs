@@ -157,10 +157,10 @@ public partial class ExpensesViewModel : ViewModelBase
     internal static string CategoryLabel(ExpenseCategory category) => category switch
     {
         ExpenseCategory.Rent       => "Kira",
-        ExpenseCategory.Bills      => "Faturalar",
+        ExpenseCategory.Utilities      => "Faturalar",
         ExpenseCategory.Salary     => "Maaş",
         ExpenseCategory.Supplies   => "Malzeme",
-        ExpenseCategory.Tax        => "Vergi",
+        ExpenseCategory.Taxes        => "Vergi",
         ExpenseCategory.Other      => "Diğer",
         _                          => category.ToString()
     };

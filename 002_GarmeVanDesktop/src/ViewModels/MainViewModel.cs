@@ -474,7 +474,7 @@ public partial class MainViewModel : ViewModelBase
     private void NavigateToExpenses()
     {
         // Defense-in-depth: without the Pro feature, show the upgrade prompt instead.
-        if (!_licenseService.HasFeature(ProFeature.CashbookExpenses))
+        if (!_licenseService.HasFeature(ProFeature.Expenses))
         {
             _upgradePromptService.Request(
                 "Kasa ve Masraf Takibi",
@@ -488,7 +488,7 @@ public partial class MainViewModel : ViewModelBase
     private void NavigateToProducts()
     {
         // Defense-in-depth: see NavigateToExpenses.
-        if (!_licenseService.HasFeature(ProFeature.InventoryBarcode))
+        if (!_licenseService.HasFeature(ProFeature.Products))
         {
             _upgradePromptService.Request(
                 "Ürün, Stok ve Barkod",

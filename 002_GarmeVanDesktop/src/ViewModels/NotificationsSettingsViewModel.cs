@@ -39,16 +39,16 @@ public partial class NotificationsSettingsViewModel : ObservableObject
     {
         _reminderService = reminderService;
         _licenseService = licenseService;
-        HasFeature = _licenseService.HasFeature(ProFeature.Reminders) ||
-                     _licenseService.HasFeature(ProFeature.ExpertReminders);
+        HasFeature = _licenseService.HasFeature(ProFeature.WhatsApp) ||
+                     _licenseService.HasFeature(ProFeature.SmsNotifications);
     }
 
     public async Task LoadAsync()
     {
         // Re-read on every load so a license change since construction is reflected; without
         // either feature nothing is fetched.
-        HasFeature = _licenseService.HasFeature(ProFeature.Reminders) ||
-                     _licenseService.HasFeature(ProFeature.ExpertReminders);
+        HasFeature = _licenseService.HasFeature(ProFeature.WhatsApp) ||
+                     _licenseService.HasFeature(ProFeature.SmsNotifications);
         if (!HasFeature)
             return;
 

@@ -119,10 +119,10 @@ public partial class ReportsViewModel : ViewModelBase
     }
 
     [ObservableProperty]
-    private TransactionType _selectedTransactionType = TransactionType.Payment;
+    private TransactionType _selectedTransactionType = TransactionType.Tahsilat;
 
     [ObservableProperty]
-    private TransactionStatus _selectedTransactionStatus = TransactionStatus.Completed;
+    private TransactionStatus _selectedTransactionStatus = TransactionStatus.Active;
 
     public ObservableCollection<PaymentMethod> PaymentMethods { get; } = new();
 
@@ -333,7 +333,7 @@ public partial class ReportsViewModel : ViewModelBase
             case 3: // Daily Transactions
                 // Daily reports take DateTime.Today, converted implicitly with the local offset,
                 // up to now, so entries stamped later today are left out.
-                var daily = await _reportService.GetTransactionsReportAsync(null, null, TransactionStatus.Completed, DateTime.Today, DateTimeOffset.Now);
+                var daily = await _reportService.GetTransactionsReportAsync(null, null, TransactionStatus.Active, DateTime.Today, DateTimeOffset.Now);
                 await _pdfService.GenerateTransactionsReportPdfAsync(daily, "Günlük Hareket Raporu", DateTime.Today.ToString("dd.MM.yyyy"), path);
                 break;
             case 4: // Date Range Transactions
@@ -404,7 +404,7 @@ public partial class ReportsViewModel : ViewModelBase
                 await _excelService.ExportOverdueExcelAsync(overdue, "Vadesi Geçmiş Borç Listesi", path);
                 break;
             case 3: // Daily Transactions
-                var daily = await _reportService.GetTransactionsReportAsync(null, null, TransactionStatus.Completed, DateTime.Today, DateTimeOffset.Now);
+                var daily = await _reportService.GetTransactionsReportAsync(null, null, TransactionStatus.Active, DateTime.Today, DateTimeOffset.Now);
                 await _excelService.ExportTransactionsExcelAsync(daily, "Günlük Cari Hareket Raporu", DateTime.Today.ToString("dd.MM.yyyy"), path);
                 break;
             case 4: // Date Range Transactions

@@ -25,7 +25,7 @@ public partial class TransactionsViewModel : ViewModelBase
     private readonly IPrintService _printService;
 
     [ObservableProperty] private string _searchTerm = string.Empty;
-    [ObservableProperty] private int _selectedTypeIndex = 0; // 0: Tümü, 1: Tahsilat, 2: Tediye, 3: Borç, 4: Hakediş
+    [ObservableProperty] private int _selectedTypeIndex = 0; // 0: Tümü, 1: Borç, 2: Tahsilat, 3: Borç Düzeltme, 4: Alacak Düzeltme
     [ObservableProperty] private int _selectedStatusIndex = 0; // 0: Tümü, 1: Aktif, 2: İptal
     [ObservableProperty] private DateTime? _startDate;
     [ObservableProperty] private DateTime? _endDate;
@@ -99,10 +99,10 @@ public partial class TransactionsViewModel : ViewModelBase
             // must change together.
             short? type = SelectedTypeIndex switch
             {
-                1 => (short)TransactionType.Collection,
-                2 => (short)TransactionType.Payment,
-                3 => (short)TransactionType.Debt,
-                4 => (short)TransactionType.Accrual,
+                1 => (short)TransactionType.Borc,
+                2 => (short)TransactionType.Tahsilat,
+                3 => (short)TransactionType.BorcDuzeltme,
+                4 => (short)TransactionType.AlacakDuzeltme,
                 _ => null
             };
 
@@ -409,10 +409,10 @@ public partial class TransactionsViewModel : ViewModelBase
     {
         short? type = SelectedTypeIndex switch
         {
-            1 => (short)TransactionType.Collection,
-            2 => (short)TransactionType.Payment,
-            3 => (short)TransactionType.Debt,
-            4 => (short)TransactionType.Accrual,
+            1 => (short)TransactionType.Borc,
+            2 => (short)TransactionType.Tahsilat,
+            3 => (short)TransactionType.BorcDuzeltme,
+            4 => (short)TransactionType.AlacakDuzeltme,
             _ => null
         };
 

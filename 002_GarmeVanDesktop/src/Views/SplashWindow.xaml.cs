@@ -237,7 +237,7 @@ namespace GarmeVan.Desktop.Views
                 UpdateStatus("Eski sürüm verisi aktarılıyor ve doğrulanıyor...");
                 // Only the live database is imported here; backup files go through the backup
                 // screen.
-                var result = await legacy.ImportAsync(new LegacyImportRequest { Source = LegacySourceKind.LiveDatabase });
+                var result = await legacy.ImportAsync(new LegacyImportRequest { Source = LegacySourceKind.RunningDatabase });
                 // Notes and unmapped items are logged line by line. The dialog shows only the
                 // summary.
                 foreach (var line in result.Notes.Concat(result.Unmapped))

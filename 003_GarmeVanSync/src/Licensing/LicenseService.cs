@@ -111,10 +111,10 @@ public class LicenseService : ILicenseService, IDisposable
         // counts as CheckFailed. Example: checked 10 days ago gives Unreachable, 15 days ago gives
         // CheckFailed.
         var checkState = !lastCheckedAt.HasValue
-            ? LicenseCheckState.CheckFailed
+            ? LicenseCheckState.GraceExpired
             : DateTimeOffset.UtcNow - lastCheckedAt.Value <= GracePeriod
-                ? LicenseCheckState.Unreachable
-                : LicenseCheckState.CheckFailed;
+                ? LicenseCheckState.CachedWithinGrace
+                : LicenseCheckState.GraceExpired;
 
         SetCurrent(new LicenseSnapshot(tenantId, plan, expiresAt, lastCheckedAt, checkState));
     }
@@ -148,7 +148,7 @@ public class LicenseService : ILicenseService, IDisposable
         {
             // Unauthorized resets the snapshot to Free with no tenant and wipes the cached license
             // keys.
-            SetCurrent(new LicenseSnapshot(null, LicensePlan.Free, null, DateTimeOffset.UtcNow, LicenseCheckState.Reachable));
+            SetCurrent(new LicenseSnapshot(null, LicensePlan.Free, null, DateTimeOffset.UtcNow, LicenseCheckState.Verified));
             using var scope = _scopeFactory.CreateScope();
             var settingsService = scope.ServiceProvider.GetRequiredService<ISettingsService>();
             await settingsService.SetSettingAsync("License.TenantId", null, false, cancellationToken);
@@ -181,7 +181,7 @@ public class LicenseService : ILicenseService, IDisposable
         // If adoption throws, the settings are already saved but the snapshot is not updated.
         await adoption.AdoptTenantAsync(status.TenantId, cancellationToken);
 
-        SetCurrent(new LicenseSnapshot(status.TenantId, plan, expiresAt, serverTimeUtc, LicenseCheckState.Reachable));
+        SetCurrent(new LicenseSnapshot(status.TenantId, plan, expiresAt, serverTimeUtc, LicenseCheckState.Verified));
     }
 
     #endregion

@@ -145,7 +145,7 @@ public sealed class LegacyImportService : ILegacyImportService
                 }
                 var backup = await _backupService.CreateBackupAsync(new BackupRequest
                 {
-                    BackupType = Domain.Enums.BackupType.RestoreSafety,
+                    BackupType = Domain.Enums.BackupType.PreRestore,
                     IsRestoreSafetyBackup = true
                 }, cancellationToken);
                 // On backup failure nothing has been written to the target yet, so returning here
@@ -165,7 +165,7 @@ public sealed class LegacyImportService : ILegacyImportService
         };
 
         LegacyImportResult result;
-        if (request.Source == LegacySourceKind.PostgreSqlService)
+        if (request.Source == LegacySourceKind.RunningDatabase)
         {
             // The config is read again rather than taken from DetectAsync, because the store may
             // have changed since detection.
@@ -184,7 +184,7 @@ public sealed class LegacyImportService : ILegacyImportService
                     "Hizmetler'den başlatın ya da kurulumu yeniden çalıştırın; eski sürümün .backup yedeğiyle de içe aktarabilirsiniz. Eski veri silinmedi.";
             }
         }
-        else if (request.Source == LegacySourceKind.MariaDbService)
+        else if (request.Source == LegacySourceKind.MariaDbDatabase)
         {
             result = await ImportFromMariaDbAsync(target, request.ReplaceExistingData, cancellationToken);
         }
@@ -216,7 +216,7 @@ public sealed class LegacyImportService : ILegacyImportService
                 new MariaDbLegacyImporter.Options
                 {
                     ReplaceExisting = options.ReplaceExisting,
-                    SourceKind = LegacySourceKind.MariaDbDump
+                    SourceKind = LegacySourceKind.MariaDbBackupFile
                 }, ct);
         }
         if (kind != BackupFileKind.PostgresDump)
@@ -269,7 +269,7 @@ public sealed class LegacyImportService : ILegacyImportService
         foreach (var cs in config.ConnectionStrings())
         {
             last = await new MariaDbLegacyImporter().ImportFromServerAsync(cs, target,
-                new MariaDbLegacyImporter.Options { ReplaceExisting = replace, SourceKind = LegacySourceKind.MariaDbService }, ct);
+                new MariaDbLegacyImporter.Options { ReplaceExisting = replace, SourceKind = LegacySourceKind.MariaDbDatabase }, ct);
             if (last.IsSuccess || last.ErrorCode != "SourceUnavailable") return last;
         }
         // This fallback is reached only when no account has a username, so nothing was tried.
@@ -398,7 +398,7 @@ public static class LegacyInstallStep
             // after it has seen an empty target.
             var result = await service.ImportAsync(new LegacyImportRequest
             {
-                Source = LegacySourceKind.PostgreSqlService
+                Source = LegacySourceKind.RunningDatabase
             }, cancellationToken);
 
             PrintResult(result, output);

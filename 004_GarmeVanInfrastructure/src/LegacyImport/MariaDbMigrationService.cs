@@ -72,7 +72,7 @@ public sealed class MariaDbMigrationService(
             result = await new MariaDbLegacyImporter().ImportFromServerAsync(
                 source,
                 cs,
-                new MariaDbLegacyImporter.Options { SourceKind = LegacySourceKind.LegacyMariaDb },
+                new MariaDbLegacyImporter.Options { SourceKind = LegacySourceKind.MariaDbDatabase },
                 cancellationToken);
 
             // Only an unreachable source moves on to the next connection string; any other failure
@@ -100,7 +100,7 @@ public sealed class MariaDbMigrationService(
             }
 
             return new MariaDbMigrationOutcome(
-                MariaDbMigrationStatus.Migrated,
+                MariaDbMigrationStatus.Imported,
                 $"Önceki sürümün verisi yeni veritabanına aktarıldı ve doğrulandı ({result.Tables.Sum(t => t.Imported)} kayıt; {result.CustomersVerified} müşterinin bakiyesi aynı).",
                 result);
         }
@@ -113,7 +113,7 @@ public sealed class MariaDbMigrationService(
 
         // Veri kaybı yok: önceki sürümün verisi bilgisayarda duruyor; aktarım daha sonra yeniden denenebilir.
         return new MariaDbMigrationOutcome(
-            MariaDbMigrationStatus.DeferredRetryable,
+            MariaDbMigrationStatus.Failed,
             detail + " Önceki sürümün verisi bu bilgisayarda duruyor ve silinmedi. Bilgisayarı yeniden başlatıp tekrar deneyin ya da kurulumu yeniden çalıştırın (kurulum servisi başlatır). Önceki sürümün .sql.gz yedeği varsa boş veritabanıyla başlayıp Yedekleme > \"Eski Sürüm Verisini İçe Aktar\" ile aktarabilirsiniz.",
             result);
     }

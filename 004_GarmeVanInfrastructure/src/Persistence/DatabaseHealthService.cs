@@ -166,7 +166,7 @@ public class DatabaseHealthService : IDatabaseHealthService
                 Id = Guid.NewGuid(),
                 CustomerId = cust1.Id,
                 TransactionNumber = "TX-DEMO-001",
-                TransactionType = TransactionType.Debt,
+                TransactionType = TransactionType.Borc,
                 TransactionDate = DateTimeOffset.UtcNow.AddDays(-5),
                 Amount = 1000.00m,
                 Description = "Ürün Alımı",
@@ -178,7 +178,7 @@ public class DatabaseHealthService : IDatabaseHealthService
                 Id = Guid.NewGuid(),
                 CustomerId = cust1.Id,
                 TransactionNumber = "TX-DEMO-002",
-                TransactionType = TransactionType.Payment,
+                TransactionType = TransactionType.Tahsilat,
                 TransactionDate = DateTimeOffset.UtcNow.AddDays(-2),
                 Amount = 400.00m,
                 Description = "Tahsilat Ödemesi",
@@ -191,7 +191,7 @@ public class DatabaseHealthService : IDatabaseHealthService
                 Id = Guid.NewGuid(),
                 CustomerId = cust2.Id,
                 TransactionNumber = "TX-DEMO-003",
-                TransactionType = TransactionType.Debt,
+                TransactionType = TransactionType.Borc,
                 TransactionDate = DateTimeOffset.UtcNow.AddDays(-45),
                 Amount = 750.00m,
                 Description = "Eski Bakiye Devri",
@@ -283,11 +283,11 @@ public class DatabaseHealthService : IDatabaseHealthService
         if (!isConnected)
         {
             snapshot.ConnectionStatus = "Veritabanı dosyası açılamadı";
-            snapshot.OverallStatus = HealthStatus.Error;
+            snapshot.OverallStatus = HealthStatus.Critical;
             snapshot.DatabaseSize = "Bilinmiyor";
             snapshot.DatabaseVersion = "Bilinmiyor";
             snapshot.MigrationStatus.Status = "Bağlantı yok";
-            snapshot.MigrationStatus.StatusLevel = HealthStatus.Error;
+            snapshot.MigrationStatus.StatusLevel = HealthStatus.Critical;
             return snapshot;
         }
 

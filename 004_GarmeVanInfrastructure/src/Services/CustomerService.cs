@@ -92,11 +92,11 @@ public class CustomerService : ICustomerService
             Code = c.CustomerCode,
             Name = c.FullName,
             Phone = c.Phone,
-            Balance = (c.OpeningBalanceType == OpeningBalanceType.Receivable ? c.OpeningBalance : (c.OpeningBalanceType == OpeningBalanceType.Payable ? -c.OpeningBalance : 0M)) +
-                      c.Transactions.Where(t => t.Status == TransactionStatus.Normal && t.TransactionType != TransactionType.OpeningReceivable && t.TransactionType != TransactionType.OpeningPayable)
+            Balance = (c.OpeningBalanceType == OpeningBalanceType.Debt ? c.OpeningBalance : (c.OpeningBalanceType == OpeningBalanceType.Credit ? -c.OpeningBalance : 0M)) +
+                      c.Transactions.Where(t => t.Status == TransactionStatus.Active && t.TransactionType != TransactionType.OpeningDebt && t.TransactionType != TransactionType.OpeningCredit)
                         .Sum(t =>
-                            ((t.TransactionType == TransactionType.Borc || t.TransactionType == TransactionType.Devir) ? t.Amount :
-                             ((t.TransactionType == TransactionType.Tahsilat || t.TransactionType == TransactionType.Iade) ? -t.Amount : 0M)))
+                            ((t.TransactionType == TransactionType.Borc || t.TransactionType == TransactionType.BorcDuzeltme) ? t.Amount :
+                             ((t.TransactionType == TransactionType.Tahsilat || t.TransactionType == TransactionType.AlacakDuzeltme) ? -t.Amount : 0M)))
         }).OrderBy(c => c.Name).ToListAsync(cancellationToken);
     }
 
@@ -148,9 +148,9 @@ public class CustomerService : ICustomerService
                     throw new InvalidOperationException("Açılış bakiyesi için geçerli uygulama kullanıcısı bulunamadı.");
                 }
 
-                var txType = customer.OpeningBalanceType == OpeningBalanceType.Receivable
-                    ? TransactionType.OpeningReceivable
-                    : TransactionType.OpeningPayable;
+                var txType = customer.OpeningBalanceType == OpeningBalanceType.Debt
+                    ? TransactionType.OpeningDebt
+                    : TransactionType.OpeningCredit;
 
                 var numberGenerator = new DocumentNumberGenerator(_context);
 
@@ -164,7 +164,7 @@ public class CustomerService : ICustomerService
                     TransactionDate = customer.CreatedAt,
                     Amount = customer.OpeningBalance,
                     Description = "Açılış Bakiyesi",
-                    Status = TransactionStatus.Normal,
+                    Status = TransactionStatus.Active,
                     CreatedByUserId = currentUserId,
                     CreatedAt = customer.CreatedAt
                 };
@@ -226,7 +226,7 @@ public class CustomerService : ICustomerService
 
         // Every normal entry is cancelled along with the customer, so its balance drops to zero.
         // Entries are kept rather than removed, which preserves their history.
-        foreach (var transaction in customer.Transactions.Where(t => t.Status == TransactionStatus.Normal))
+        foreach (var transaction in customer.Transactions.Where(t => t.Status == TransactionStatus.Active))
             CascadeRules.Cancel(transaction, "Müşteri silindi/pasifleştirildi.", now);
 
         await _context.SaveChangesAsync(cancellationToken);
@@ -244,18 +244,18 @@ public class CustomerService : ICustomerService
         // The opening balance is taken from the customer record, not from the opening entry, so an
         // edited opening amount shows up here even if the entry was never rewritten.
         // OpeningBalanceType.None gives 0.
-        if (customer.OpeningBalanceType == OpeningBalanceType.Receivable)
+        if (customer.OpeningBalanceType == OpeningBalanceType.Debt)
             openingBalance = customer.OpeningBalance; // Müşteri bize borçlu
-        else if (customer.OpeningBalanceType == OpeningBalanceType.Payable)
+        else if (customer.OpeningBalanceType == OpeningBalanceType.Credit)
             openingBalance = -customer.OpeningBalance; // Biz müşteriye borçluyuz
 
         // Hareketleri çek
         var transactions = await _context.AccountTransactions
             .AsNoTracking()
             .Where(t => t.CustomerId == customerId
-                     && t.Status == TransactionStatus.Normal
-                     && t.TransactionType != TransactionType.OpeningReceivable
-                     && t.TransactionType != TransactionType.OpeningPayable)
+                     && t.Status == TransactionStatus.Active
+                     && t.TransactionType != TransactionType.OpeningDebt
+                     && t.TransactionType != TransactionType.OpeningCredit)
             .ToListAsync(cancellationToken);
 
         decimal movementsBalance = 0;
@@ -265,11 +265,11 @@ public class CustomerService : ICustomerService
             switch (t.TransactionType)
             {
                 case TransactionType.Borc:
-                case TransactionType.Devir:
+                case TransactionType.BorcDuzeltme:
                     movementsBalance += t.Amount; // Borç
                     break;
                 case TransactionType.Tahsilat:
-                case TransactionType.Iade:
+                case TransactionType.AlacakDuzeltme:
                     movementsBalance -= t.Amount; // Alacak
                     break;
             }
@@ -281,7 +281,7 @@ public class CustomerService : ICustomerService
     public async Task<bool> HasTransactionsAsync(Guid customerId, CancellationToken cancellationToken = default)
     {
         return await _context.AccountTransactions
-            .AnyAsync(t => t.CustomerId == customerId && t.Status == TransactionStatus.Normal, cancellationToken);
+            .AnyAsync(t => t.CustomerId == customerId && t.Status == TransactionStatus.Active, cancellationToken);
     }
 
     public Task<string> GenerateNextCustomerCodeAsync(CancellationToken cancellationToken = default)
@@ -381,9 +381,9 @@ public class CustomerService : ICustomerService
                         .Select(u => u.Id)
                         .FirstOrDefaultAsync(cancellationToken);
 
-                    var txType = customer.OpeningBalanceType == OpeningBalanceType.Receivable
-                        ? TransactionType.OpeningReceivable
-                        : TransactionType.OpeningPayable;
+                    var txType = customer.OpeningBalanceType == OpeningBalanceType.Debt
+                        ? TransactionType.OpeningDebt
+                        : TransactionType.OpeningCredit;
 
                     _context.AccountTransactions.Add(new AccountTransaction
                     {
@@ -395,7 +395,7 @@ public class CustomerService : ICustomerService
                         TransactionDate = DateTimeOffset.UtcNow,
                         Amount = customer.OpeningBalance,
                         Description = "Açılış Devir Bakiyesi (Toplu İçe Aktarma)",
-                        Status = TransactionStatus.Normal,
+                        Status = TransactionStatus.Active,
                         CreatedByUserId = currentUserId == Guid.Empty ? null : currentUserId,
                         CreatedAt = DateTimeOffset.UtcNow
                     });

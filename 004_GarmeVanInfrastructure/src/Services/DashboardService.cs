@@ -36,17 +36,17 @@ public class DashboardService : IDashboardService
                 c.CustomerCode,
                 c.FullName,
                 c.Phone,
-                Opening = c.OpeningBalanceType == OpeningBalanceType.Debit ? c.OpeningBalance
+                Opening = c.OpeningBalanceType == OpeningBalanceType.Debt ? c.OpeningBalance
                         : c.OpeningBalanceType == OpeningBalanceType.Credit ? -c.OpeningBalance
                         : 0m,
                 TxSum = c.Transactions
                     .Where(t => t.Status == TransactionStatus.Active
-                             && t.TransactionType != TransactionType.Note
-                             && t.TransactionType != TransactionType.Reminder)
+                             && t.TransactionType != TransactionType.OpeningDebt
+                             && t.TransactionType != TransactionType.OpeningCredit)
                     .Sum(t =>
-                        t.TransactionType == TransactionType.Debt || t.TransactionType == TransactionType.DebitNote
+                        t.TransactionType == TransactionType.Borc || t.TransactionType == TransactionType.BorcDuzeltme
                             ? t.Amount
-                            : (t.TransactionType == TransactionType.Collection || t.TransactionType == TransactionType.Credit
+                            : (t.TransactionType == TransactionType.Tahsilat || t.TransactionType == TransactionType.AlacakDuzeltme
                                 ? -t.Amount
                                 : 0m))
             })
@@ -65,7 +65,7 @@ public class DashboardService : IDashboardService
         var todayDebt = await _context.AccountTransactions
             .AsNoTracking()
             .Where(t => t.Status == TransactionStatus.Active
-                     && (t.TransactionType == TransactionType.Debt || t.TransactionType == TransactionType.DebitNote)
+                     && (t.TransactionType == TransactionType.Borc || t.TransactionType == TransactionType.BorcDuzeltme)
                      && t.TransactionDate >= startOfToday
                      && t.TransactionDate <= endOfToday)
             .SumAsync(t => t.Amount, cancellationToken);
@@ -73,7 +73,7 @@ public class DashboardService : IDashboardService
         var todayPayment = await _context.AccountTransactions
             .AsNoTracking()
             .Where(t => t.Status == TransactionStatus.Active
-                     && t.TransactionType == TransactionType.Collection
+                     && t.TransactionType == TransactionType.Tahsilat
                      && t.TransactionDate >= startOfToday
                      && t.TransactionDate <= endOfToday)
             .SumAsync(t => t.Amount, cancellationToken);
@@ -81,7 +81,7 @@ public class DashboardService : IDashboardService
         var monthPayment = await _context.AccountTransactions
             .AsNoTracking()
             .Where(t => t.Status == TransactionStatus.Active
-                     && t.TransactionType == TransactionType.Collection
+                     && t.TransactionType == TransactionType.Tahsilat
                      && t.TransactionDate >= startOfMonth
                      && t.TransactionDate <= endOfMonth)
             .SumAsync(t => t.Amount, cancellationToken);
@@ -93,7 +93,7 @@ public class DashboardService : IDashboardService
         var overdueCustomerIds = await _context.AccountTransactions
             .AsNoTracking()
             .Where(t => t.Status == TransactionStatus.Active
-                     && t.TransactionType == TransactionType.Debt
+                     && t.TransactionType == TransactionType.Borc
                      && t.DueDate != null
                      && t.DueDate < todayDateOnly)
             .Select(t => t.CustomerId)
@@ -159,10 +159,10 @@ public class DashboardService : IDashboardService
             .AsNoTracking()
             .Where(t => t.Status == TransactionStatus.Active
                      && t.TransactionDate >= startDateTime
-                     && (t.TransactionType == TransactionType.Debt
-                      || t.TransactionType == TransactionType.DebitNote
-                      || t.TransactionType == TransactionType.Collection
-                      || t.TransactionType == TransactionType.Credit))
+                     && (t.TransactionType == TransactionType.Borc
+                      || t.TransactionType == TransactionType.BorcDuzeltme
+                      || t.TransactionType == TransactionType.Tahsilat
+                      || t.TransactionType == TransactionType.AlacakDuzeltme))
             .Select(t => new { t.TransactionType, t.TransactionDate, t.Amount })
             .ToListAsync(cancellationToken);
 
@@ -172,8 +172,8 @@ public class DashboardService : IDashboardService
                 g => g.Key,
                 g => new
                 {
-                    Debt = g.Where(x => x.TransactionType == TransactionType.Debt || x.TransactionType == TransactionType.DebitNote).Sum(x => x.Amount),
-                    Collection = g.Where(x => x.TransactionType == TransactionType.Collection || x.TransactionType == TransactionType.Credit).Sum(x => x.Amount)
+                    Debt = g.Where(x => x.TransactionType == TransactionType.Borc || x.TransactionType == TransactionType.BorcDuzeltme).Sum(x => x.Amount),
+                    Collection = g.Where(x => x.TransactionType == TransactionType.Tahsilat || x.TransactionType == TransactionType.AlacakDuzeltme).Sum(x => x.Amount)
                 });
 
         var result = new List<DashboardTrendPoint>();

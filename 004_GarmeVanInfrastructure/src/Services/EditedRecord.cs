@@ -24,10 +24,10 @@ internal static class EditedRecord
         nameof(BaseEntity.CreatedBy),
         nameof(BaseEntity.DeletedAt),
         nameof(BaseEntity.DeletedBy),
-        nameof(ITenantScoped.TenantId),
+        nameof(IAuditableEntity.TenantId),
         nameof(IDeviceScoped.AppInstallationId),
-        nameof(ISyncableEntity.ServerVersion),
-        nameof(ISyncableEntity.SyncDirty)
+        nameof(IServerVersioned.ServerVersion),
+        nameof(ISyncTracked.SyncDirty)
     ];
 
     public static async Task<EntityEntry<T>> TrackEditAsync<T>(DbContext db, T edited, CancellationToken ct)

@@ -85,7 +85,7 @@ public class ExcelService : IExcelService
         // creation order, so the running balance follows the sequence in which entries were
         // recorded.
         var orderedTxns = transactions
-            .Where(t => t.TransactionType != TransactionType.PaymentReversal && t.TransactionType != TransactionType.DebtReversal)
+            .Where(t => t.TransactionType != TransactionType.OpeningCredit && t.TransactionType != TransactionType.OpeningDebt)
             .OrderBy(t => t.TransactionDate)
             .ThenBy(t => t.CreatedAt)
             .ToList();
@@ -103,7 +103,7 @@ public class ExcelService : IExcelService
                 // Only Debt and DebtReversalCorrection raise the balance. Every other active type,
                 // including PaymentReversalCorrection, is treated as a collection and lowers it. A
                 // new transaction type must be placed on the correct side here.
-                if (txn.TransactionType == TransactionType.Debt || txn.TransactionType == TransactionType.DebtReversalCorrection)
+                if (txn.TransactionType == TransactionType.Borc || txn.TransactionType == TransactionType.BorcDuzeltme)
                 {
                     debit = txn.Amount;
                     runningBalance += txn.Amount;
@@ -261,10 +261,10 @@ public class ExcelService : IExcelService
             // without a Turkish label.
             string typeStr = txn.TransactionType switch
             {
-                TransactionType.Debt => "Borç",
-                TransactionType.Payment => "Tahsilat",
-                TransactionType.DebtReversalCorrection => "Borç Düzeltme",
-                TransactionType.PaymentReversalCorrection => "Alacak Düzeltme",
+                TransactionType.Borc => "Borç",
+                TransactionType.Tahsilat => "Tahsilat",
+                TransactionType.BorcDuzeltme => "Borç Düzeltme",
+                TransactionType.AlacakDuzeltme => "Alacak Düzeltme",
                 _ => txn.TransactionType.ToString()
             };
 

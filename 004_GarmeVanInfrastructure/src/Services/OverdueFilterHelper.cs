@@ -28,7 +28,7 @@ internal static class OverdueFilterHelper
         var candidates = await context.AccountTransactions
             .AsNoTracking()
             .Include(t => t.Customer)
-            .Where(t => t.Status == TransactionStatus.Posted
+            .Where(t => t.Status == TransactionStatus.Active
                 && t.TransactionType == TransactionType.Borc
                 && t.DueDate != null
                 && t.DueDate < today)
@@ -55,18 +55,18 @@ internal static class OverdueFilterHelper
             .Select(c => new
             {
                 c.Id,
-                Opening = c.OpeningBalanceType == OpeningBalanceType.Borc
+                Opening = c.OpeningBalanceType == OpeningBalanceType.Debt
                     ? c.OpeningBalance
-                    : c.OpeningBalanceType == OpeningBalanceType.Alacak
+                    : c.OpeningBalanceType == OpeningBalanceType.Credit
                         ? -c.OpeningBalance
                         : 0m,
                 TxSum = c.Transactions
-                    .Where(t => t.Status == TransactionStatus.Posted
-                             && t.TransactionType != TransactionType.Divsiz
-                             && t.TransactionType != TransactionType.Web)
-                    .Sum(t => t.TransactionType == TransactionType.Borc || t.TransactionType == TransactionType.Otomatik
+                    .Where(t => t.Status == TransactionStatus.Active
+                             && t.TransactionType != TransactionType.OpeningDebt
+                             && t.TransactionType != TransactionType.OpeningCredit)
+                    .Sum(t => t.TransactionType == TransactionType.Borc || t.TransactionType == TransactionType.BorcDuzeltme
                         ? t.Amount
-                        : (t.TransactionType == TransactionType.Tahsilat || t.TransactionType == TransactionType.Kredi)
+                        : (t.TransactionType == TransactionType.Tahsilat || t.TransactionType == TransactionType.AlacakDuzeltme)
                             ? -t.Amount
                             : 0m)
             })

@@ -252,7 +252,7 @@ public class ProductService : IProductService
             .GroupBy(m => m.ProductId)
             .ToDictionary(
                 g => g.Key,
-                g => g.Sum(m => m.MovementType == StockMovementType.Giris ? m.Quantity : -m.Quantity));
+                g => g.Sum(m => m.MovementType == StockMovementType.In ? m.Quantity : -m.Quantity));
     }
 
     private async Task<int> GetStockForProductAsync(Guid productId, CancellationToken cancellationToken)
@@ -265,6 +265,6 @@ public class ProductService : IProductService
 
         // Stock is the signed sum of all movements: Giris adds its quantity and every other type
         // subtracts it, so entries of 10 and 3 with an exit of 4 give 9.
-        return movements.Sum(m => m.MovementType == StockMovementType.Giris ? m.Quantity : -m.Quantity);
+        return movements.Sum(m => m.MovementType == StockMovementType.In ? m.Quantity : -m.Quantity);
     }
 }

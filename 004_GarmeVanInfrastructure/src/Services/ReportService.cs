@@ -30,10 +30,10 @@ public class ReportService : IReportService
                 Code = c.CustomerCode,
                 Name = c.FullName,
                 Phone = c.Phone,
-                Balance = (c.OpeningBalanceType == OpeningBalanceType.Debit ? c.OpeningBalance : (c.OpeningBalanceType == OpeningBalanceType.Credit ? -c.OpeningBalance : 0))
+                Balance = (c.OpeningBalanceType == OpeningBalanceType.Debt ? c.OpeningBalance : (c.OpeningBalanceType == OpeningBalanceType.Credit ? -c.OpeningBalance : 0))
                         + c.Transactions
-                            .Where(t => t.Status == TransactionStatus.Onaylandi && t.TransactionType != TransactionType.Satis && t.TransactionType != TransactionType.Iade)
-                            .Sum(t => (t.TransactionType == TransactionType.Borc || t.TransactionType == TransactionType.Faiz) ? t.Amount : ((t.TransactionType == TransactionType.Odeme || t.TransactionType == TransactionType.Tahsilat) ? -t.Amount : 0))
+                            .Where(t => t.Status == TransactionStatus.Active && t.TransactionType != TransactionType.OpeningDebt && t.TransactionType != TransactionType.OpeningCredit)
+                            .Sum(t => (t.TransactionType == TransactionType.Borc || t.TransactionType == TransactionType.BorcDuzeltme) ? t.Amount : ((t.TransactionType == TransactionType.AlacakDuzeltme || t.TransactionType == TransactionType.Tahsilat) ? -t.Amount : 0))
             })
             .Where(c => c.Balance > 0)
             .ToListAsync(ct))
@@ -75,7 +75,7 @@ public class ReportService : IReportService
         var query = _context.AccountTransactions.AsNoTracking()
             .Include(t => t.Customer)
             .Include(t => t.PaymentMethod)
-            .Where(t => t.TransactionType == TransactionType.Tahsilat || t.TransactionType == TransactionType.Odeme);
+            .Where(t => t.TransactionType == TransactionType.Tahsilat || t.TransactionType == TransactionType.AlacakDuzeltme);
 
         if (customerId.HasValue)
             query = query.Where(t => t.CustomerId == customerId.Value);
@@ -99,7 +99,7 @@ public class ReportService : IReportService
         // With includeCancelled set, every status is returned, not just approved and cancelled
         // ones.
         if (!includeCancelled)
-            query = query.Where(t => t.Status == TransactionStatus.Onaylandi);
+            query = query.Where(t => t.Status == TransactionStatus.Active);
 
         if (startDate.HasValue)
             query = query.Where(t => t.TransactionDate >= startDate.Value);
@@ -125,7 +125,7 @@ public class ReportService : IReportService
 
         decimal balance = customer.OpeningBalanceType switch
         {
-            OpeningBalanceType.Debit => customer.OpeningBalance,
+            OpeningBalanceType.Debt => customer.OpeningBalance,
             OpeningBalanceType.Credit => -customer.OpeningBalance,
             _ => 0m
         };
@@ -135,18 +135,18 @@ public class ReportService : IReportService
         var previousTransactions = await _context.AccountTransactions
             .AsNoTracking()
             .Where(t => t.CustomerId == customerId
-                     && t.Status == TransactionStatus.Onaylandi
+                     && t.Status == TransactionStatus.Active
                      && t.TransactionDate < startDate
-                     && t.TransactionType != TransactionType.Satis
-                     && t.TransactionType != TransactionType.Iade)
+                     && t.TransactionType != TransactionType.OpeningDebt
+                     && t.TransactionType != TransactionType.OpeningCredit)
             .ToListAsync(ct);
 
         // Any type not named in these branches leaves the balance unchanged.
         foreach (var t in previousTransactions)
         {
-            if (t.TransactionType == TransactionType.Borc || t.TransactionType == TransactionType.Faiz)
+            if (t.TransactionType == TransactionType.Borc || t.TransactionType == TransactionType.BorcDuzeltme)
                 balance += t.Amount;
-            else if (t.TransactionType == TransactionType.Odeme || t.TransactionType == TransactionType.Tahsilat)
+            else if (t.TransactionType == TransactionType.AlacakDuzeltme || t.TransactionType == TransactionType.Tahsilat)
                 balance -= t.Amount;
         }
 
@@ -169,12 +169,12 @@ public class ReportService : IReportService
 
         var balances = await _context.AccountTransactions
             .AsNoTracking()
-            .Where(t => t.CustomerId == customerId && t.Status == TransactionStatus.Onaylandi)
+            .Where(t => t.CustomerId == customerId && t.Status == TransactionStatus.Active)
             .GroupBy(t => t.CustomerId)
             .Select(g => new
             {
-                Debit = g.Where(x => x.TransactionType == TransactionType.Borc || x.TransactionType == TransactionType.Satis || x.TransactionType == TransactionType.Faiz).Sum(x => x.Amount),
-                Credit = g.Where(x => x.TransactionType == TransactionType.Odeme || x.TransactionType == TransactionType.Iade || x.TransactionType == TransactionType.Tahsilat).Sum(x => x.Amount)
+                Debit = g.Where(x => x.TransactionType == TransactionType.Borc || x.TransactionType == TransactionType.OpeningDebt || x.TransactionType == TransactionType.BorcDuzeltme).Sum(x => x.Amount),
+                Credit = g.Where(x => x.TransactionType == TransactionType.AlacakDuzeltme || x.TransactionType == TransactionType.OpeningCredit || x.TransactionType == TransactionType.Tahsilat).Sum(x => x.Amount)
             })
             .FirstOrDefaultAsync(ct);
 
@@ -194,13 +194,13 @@ public class ReportService : IReportService
 
         var balances = await _context.AccountTransactions
             .AsNoTracking()
-            .Where(t => t.Status == TransactionStatus.Onaylandi)
+            .Where(t => t.Status == TransactionStatus.Active)
             .GroupBy(t => t.CustomerId)
             .Select(g => new
             {
                 CustomerId = g.Key,
-                Debit = g.Where(x => x.TransactionType == TransactionType.Borc || x.TransactionType == TransactionType.Satis || x.TransactionType == TransactionType.Faiz).Sum(x => x.Amount),
-                Credit = g.Where(x => x.TransactionType == TransactionType.Odeme || x.TransactionType == TransactionType.Iade || x.TransactionType == TransactionType.Tahsilat).Sum(x => x.Amount)
+                Debit = g.Where(x => x.TransactionType == TransactionType.Borc || x.TransactionType == TransactionType.OpeningDebt || x.TransactionType == TransactionType.BorcDuzeltme).Sum(x => x.Amount),
+                Credit = g.Where(x => x.TransactionType == TransactionType.AlacakDuzeltme || x.TransactionType == TransactionType.OpeningCredit || x.TransactionType == TransactionType.Tahsilat).Sum(x => x.Amount)
             })
             .ToDictionaryAsync(x => x.CustomerId, ct);
 

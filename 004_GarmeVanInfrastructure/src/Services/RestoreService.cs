@@ -129,7 +129,7 @@ namespace GarmeVan.Infrastructure.Services
                 Log.Information("Geri yükleme öncesi otomatik güvenlik yedeği alınıyor...");
                 var safetyRequest = new BackupRequest
                 {
-                    BackupType = BackupType.BeforeRestore,
+                    BackupType = BackupType.PreRestore,
                     IsRestoreSafetyBackup = true
                 };
                 var safetyResult = await _backupService.CreateBackupAsync(safetyRequest, cancellationToken);

@@ -31,7 +31,7 @@ public class TransactionService : ITransactionService
 
         // Yeni işlem her zaman geçerli ve iptal edilmemiş başlar; iptal alanları
         // yalnızca CancelTransactionAsync ile anlamlı hale gelir.
-        transaction.Status = TransactionStatus.Valid;
+        transaction.Status = TransactionStatus.Active;
         transaction.CancelledAt = null;
 
         SyncFieldRules.EnsureValid(transaction,
@@ -82,14 +82,14 @@ public class TransactionService : ITransactionService
             ?? throw new InvalidOperationException("İşlem bulunamadı.");
 
         // Yalnızca geçerli bir hareket düzenlenebilir.
-        if (transaction.Status != TransactionStatus.Valid)
+        if (transaction.Status != TransactionStatus.Active)
         {
             throw new InvalidOperationException("İptal edilmiş bir işlem düzenlenemez.");
         }
 
         // Açılış bakiyesi hareketi buradan düzenlenemez; müşteri bilgileri
         // ekranından değiştirilmelidir.
-        if (transaction.TransactionType is TransactionType.OpeningBalanceDebit or TransactionType.OpeningBalanceCredit)
+        if (transaction.TransactionType is TransactionType.OpeningDebt or TransactionType.OpeningCredit)
         {
             throw new InvalidOperationException("Açılış bakiyesi müşteri bilgileri ekranından değiştirilmelidir.");
         }
@@ -142,9 +142,9 @@ public class TransactionService : ITransactionService
                 {
                     var others = await _context.AccountTransactions
                         .Where(t => t.CustomerId == customer.Id && t.Id != tx.Id
-                                    && t.Status == TransactionStatus.Valid
-                                    && (t.TransactionType == TransactionType.OpeningBalanceDebit
-                                        || t.TransactionType == TransactionType.OpeningBalanceCredit))
+                                    && t.Status == TransactionStatus.Active
+                                    && (t.TransactionType == TransactionType.OpeningDebt
+                                        || t.TransactionType == TransactionType.OpeningCredit))
                         .ToListAsync(cancellationToken);
                     CascadeRules.AlignOpeningFieldToMovements(customer, others);
                 }

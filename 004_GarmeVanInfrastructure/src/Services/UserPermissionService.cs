@@ -90,7 +90,7 @@ public class UserPermissionService : IUserPermissionService
         }
 
         return new EffectivePermissions(
-            PermissionSource.Remote,
+            PermissionSource.Web,
             webUserId,
             roles.ToHashSet(StringComparer.Ordinal),
             permissions.ToHashSet(StringComparer.Ordinal));

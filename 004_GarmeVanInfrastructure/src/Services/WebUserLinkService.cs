@@ -192,5 +192,5 @@ public class WebUserLinkService : IWebUserLinkService
     }
 
     private Task SaveOptOutAsync(HashSet<Guid> ids, CancellationToken cancellationToken)
-        => _settingsService.SetSettingAsync(OptOutSettingKey, ids.Count == 0 ? null : string.Join(',', ids), isEncrypted: false, cancellationToken);
+        => _settingsService.SetSettingAsync(OptOutSettingKey, ids.Count == 0 ? null : string.Join(',', ids), encrypt: false, cancellationToken);
 }

@@ -106,7 +106,7 @@ internal sealed class CustomerTagLinkHandler : SyncEntityHandler<CustomerTagLink
         // Only links with pending changes and RowStatus None are candidates; other rows are left
         // out of the set.
         var links = await All(db).AsNoTracking()
-            .Where(l => l.SyncDirty && l.RowStatus == RowStatus.None)
+            .Where(l => l.SyncDirty && l.RowStatus == RowStatus.Deleted)
             .ToListAsync(ct);
         if (links.Count == 0)
         {
@@ -120,7 +120,7 @@ internal sealed class CustomerTagLinkHandler : SyncEntityHandler<CustomerTagLink
         {
             // Query filters are ignored so that parent tags hidden by a filter are still found.
             pendingDeletedTags.UnionWith(await db.CustomerTags.IgnoreQueryFilters().AsNoTracking()
-                .Where(t => chunk.Contains(t.Id) && t.SyncDirty && t.RowStatus == RowStatus.None)
+                .Where(t => chunk.Contains(t.Id) && t.SyncDirty && t.RowStatus == RowStatus.Deleted)
                 .Select(t => t.Id)
                 .ToListAsync(ct));
         }

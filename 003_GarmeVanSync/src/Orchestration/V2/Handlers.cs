@@ -102,7 +102,7 @@ internal sealed class InstallmentHandler : GuidSyncEntityHandler<Installment, In
             // A cancelled or passive plan keeps the installment cancellation, so the row is left
             // untouched and not held.
             if (plan.Status == InstallmentPlanStatus.Cancelled
-                || plan.RowStatus == RowStatus.Passive)
+                || plan.RowStatus == RowStatus.Deleted)
                 continue;
 
             // The status is recomputed from the payment state rather than set to a fixed value, so

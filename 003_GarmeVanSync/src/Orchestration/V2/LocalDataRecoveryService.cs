@@ -222,7 +222,7 @@ public sealed partial class LocalDataRecoveryService
         {
             // The backup is taken before the transaction opens, and a failed backup returns before
             // any write is made.
-            var backed = await _backup.CreateBackupAsync(new BackupRequest { BackupType = BackupType.ConfiguredSchedulerFull }, ct);
+            var backed = await _backup.CreateBackupAsync(new BackupRequest { BackupType = BackupType.PreRestore }, ct);
             if (!backed.IsSuccess)
                 return new RecoveryPrepareResult(false, "Yerel yedek alınamadı, hiçbir veri değişmedi: " + backed.ErrorMessage, null, local);
             backupPath = backed.FilePath;

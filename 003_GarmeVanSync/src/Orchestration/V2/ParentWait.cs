@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using GarmeVan.Domain.Entities;
+using GarmeVan.Domain.Enums;
 using GarmeVan.Infrastructure.Persistence;
 
 namespace GarmeVan.Sync.Orchestration.V2;
@@ -30,7 +31,7 @@ internal static class ParentWait
     {
         var result = new List<ParentWaitRow>();
         var open = await db.SyncQuarantine.AsNoTracking()
-            .Where(q => q.Direction == SyncQuarantineDirection.Server && q.ResolvedAt == null)
+            .Where(q => q.Direction == SyncDirection.Push && q.ResolvedAt == null)
             .ToListAsync(ct);
         // When several open items exist for one parent, only the first is kept. The query has no
         // ordering, so which one is kept is not fixed.

@@ -126,7 +126,7 @@ internal static class RecoveryQueries
         // Query filters are off, so the RowStatus check here is what leaves out non-Available
         // rows. Customers are not filtered this way, so every customer row gets an entry.
         var transactions = await db.AccountTransactions.IgnoreQueryFilters().AsNoTracking()
-            .Where(t => t.RowStatus == RowStatus.Available)
+            .Where(t => t.RowStatus == RowStatus.Active)
             .Select(t => new { t.CustomerId, t.TransactionType, t.Status, t.Amount })
             .ToListAsync(ct);
         // The lookup returns an empty sequence for a customer with no transactions, so that
@@ -150,12 +150,12 @@ internal static class RecoveryQueries
         OpeningBalanceType openingType,
         IEnumerable<(TransactionType Type, TransactionStatus Status, decimal Amount)> transactions)
     {
-        // A Receivable opening keeps its sign and a Debt opening is negated. Any other opening
+        // A Debt opening keeps its sign and a Credit opening is negated. Any other opening
         // type starts at 0, whatever OpeningBalance holds.
         var balance = openingType switch
         {
-            OpeningBalanceType.Receivable => openingBalance,
-            OpeningBalanceType.Debt => -openingBalance,
+            OpeningBalanceType.Debt => openingBalance,
+            OpeningBalanceType.Credit => -openingBalance,
             _ => 0m
         };
 
@@ -163,15 +163,15 @@ internal static class RecoveryQueries
         {
             // Only completed transactions move the balance. A non-completed row of any type adds
             // nothing.
-            if (status != TransactionStatus.Completed)
+            if (status != TransactionStatus.Active)
                 continue;
-            // Sale and Payment both add the amount, while Return and WriteOff subtract it. Any
-            // other transaction type adds 0. For example, opening Receivable 100, then a completed
-            // Sale of 50 and a completed Return of 20, gives 130.
+            // Debts and debt corrections add the amount, while payments and credit corrections
+            // subtract it. Any other transaction type adds 0. For example, opening Debt 100, then
+            // an active debt of 50 and an active payment of 20, gives 130.
             balance += type switch
             {
-                TransactionType.Sale or TransactionType.Payment => amount,
-                TransactionType.Return or TransactionType.WriteOff => -amount,
+                TransactionType.Borc or TransactionType.BorcDuzeltme => amount,
+                TransactionType.Tahsilat or TransactionType.AlacakDuzeltme => -amount,
                 _ => 0m
             };
         }

@@ -391,7 +391,7 @@ public sealed partial class SyncIssuesService
             // customer.
             var txs = await db.AccountTransactions.IgnoreQueryFilters().AsNoTracking()
                 .Where(t => pending.Contains(t.CustomerId) && t.SyncDirty
-                    && (t.TransactionType == TransactionType.Opening
+                    && (t.TransactionType == TransactionType.OpeningDebt
                         || t.TransactionType == TransactionType.OpeningCredit
                         || (t.Status == TransactionStatus.Cancelled
                             && t.CancellationReason == "Müşteri silindi/pasifleştirildi."

@@ -100,7 +100,7 @@ public sealed class TenantResetService
             _db.ChangeTracker.Clear();
             // The tenant id is set before the backup and the wipe, so the context is cleared first
             // to drop entities loaded under the old tenant.
-            _tenantProvider.SetTenantId(newTenantId);
+            _tenantProvider.SetTenant(newTenantId);
         }
 
         // Bakım yedeği alınamazsa silme başlamaz.

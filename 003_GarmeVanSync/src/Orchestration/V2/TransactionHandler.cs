@@ -106,7 +106,7 @@ internal sealed class TransactionHandler :
         // Picks only dirty rows a customer change can have touched: opening or manual-account
         // movements, and movements cancelled by the customer-deletion cascade, recognised by that
         // exact reason text and a null CancelledByUserId.
-        var rows = await All(db).Where(t => t.SyncDirty && (t.TransactionType == TransactionType.CustomerOpeningBalance || t.TransactionType == TransactionType.CustomerManualAccount
+        var rows = await All(db).Where(t => t.SyncDirty && (t.TransactionType == TransactionType.OpeningDebt || t.TransactionType == TransactionType.OpeningCredit
             || (t.Status == TransactionStatus.Cancelled && t.CancellationReason == "Müşteri silindi/pasifleştirildi." && t.CancelledByUserId == null)))
             .ToListAsync(ct);
         if (rows.Count == 0) return held;
@@ -175,7 +175,7 @@ internal sealed class TransactionHandler :
     /// cascade; every other movement only changes its cancellation fields.
     /// </summary>
     internal override IReadOnlySet<string> CascadeFields(TransactionV2Dto local) =>
-        local.TransactionType is TransactionType.CustomerOpeningBalance or TransactionType.CustomerManualAccount
+        local.TransactionType is TransactionType.OpeningDebt or TransactionType.OpeningCredit
             ? OpeningFields
             : CancelFields;
 
@@ -185,7 +185,7 @@ internal sealed class TransactionHandler :
     {
         IsDeleted: false,
         Status: TransactionStatus.Active,
-        TransactionType: TransactionType.CustomerOpeningBalance or TransactionType.CustomerManualAccount,
+        TransactionType: TransactionType.OpeningDebt or TransactionType.OpeningCredit,
     };
 
     internal override async Task AfterRowsAppliedAsync(SyncV2Orchestrator orchestrator, IReadOnlyList<(TransactionV2Dto Local, TransactionV2Dto Remote)> changes, CancellationToken ct)
@@ -209,7 +209,7 @@ internal sealed class TransactionHandler :
             // opening field, and only customers are saved.
             var movements = await All(db)
                 .Where(t => chunk.Contains(t.CustomerId) && t.RowStatus == RowStatus.Active && t.Status == TransactionStatus.Active
-                    && (t.TransactionType == TransactionType.CustomerOpeningBalance || t.TransactionType == TransactionType.CustomerManualAccount))
+                    && (t.TransactionType == TransactionType.OpeningDebt || t.TransactionType == TransactionType.OpeningCredit))
                 .AsNoTracking().ToListAsync(ct);
             foreach (var customer in customers)
             {

@@ -1,0 +1,8 @@
+using GarmeVan.Domain.Entities.Base;
+
+namespace GarmeVan.Domain.Entities;
+
+public class SyncOutboxItem : BaseEntity<Guid>
+{
+
+}
