@@ -122,8 +122,9 @@ namespace GarmeVan.Desktop.Views
                     return;
                 }
 
-                // Initialize application lock policy
-                await App.Services.GetRequiredService<IApplicationLockService>().InitializeAsync();
+                // Initialize application lock policy; the service is made on the UI thread so its
+                // DispatcherTimer ticks there.
+                await Dispatcher.Invoke(() => App.Services.GetRequiredService<IApplicationLockService>().InitializeAsync());
 
                 // Load the cached license.
                 await App.Services.GetRequiredService<ILicenseService>().LoadCachedAsync();
