@@ -9,19 +9,6 @@ public interface ISyncOrchestrator
     /// With waitIfRunning set to false, a call made while a sync is already running does not wait
     /// for it.
     /// </summary>
-    Task<SyncResult> RunSyncAsync(CancellationToken cancellationToken = default, bool waitIfRunning = false);
+    Task<SyncResult?> RunSyncAsync(CancellationToken cancellationToken = default, bool waitIfRunning = false);
     Task<SyncOutcome> RunAsync(CancellationToken cancellationToken = default, bool waitIfRunning = false);
-}
-
-public interface ISyncStatusTracker
-{
-    SyncOutcome LastOutcome { get; }
-    DateTimeOffset? LastSuccessAt { get; }
-    /// <summary>
-    /// The failure count belongs to the tracker and changes only through Report.
-    /// </summary>
-    int ConsecutiveFailures { get; }
-
-    event Action<SyncOutcome>? Changed;
-    void Report(SyncOutcome outcome);
 }

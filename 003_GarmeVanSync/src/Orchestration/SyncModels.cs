@@ -1,6 +1,11 @@
 namespace GarmeVan.Sync.Orchestration
 {
     /// <summary>
+    /// Tamamlanan bir turda indirilen ve gönderilen kayıt sayısı; null sonuç turun başarısız olduğunu gösterir.
+    /// </summary>
+    public sealed record SyncResult(int Pulled, int Pushed);
+
+    /// <summary>
     /// Bir senkronizasyon turunun sayaçları.
     /// </summary>
     /// <param name="Pulled">Sunucudan indirilen değişiklik sayısı.</param>

@@ -4,6 +4,7 @@ using GarmeVan.Application.DTOs;
 using GarmeVan.Application.Validation;
 using GarmeVan.Domain.Entities;
 using GarmeVan.Domain.Entities.Base;
+using GarmeVan.Domain.Enums;
 using GarmeVan.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 using Serilog;

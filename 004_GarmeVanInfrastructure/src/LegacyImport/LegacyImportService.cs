@@ -247,7 +247,7 @@ public sealed class LegacyImportService : ILegacyImportService
             }
             return result;
         }
-        catch (Exception ex) when (ex is InvalidOperationException or TimeoutException or IOException or System.ComponentModel.Win32Exception or NpgsqlException)
+        catch (Exception ex) when (ex is InvalidOperationException or System.TimeoutException or IOException or System.ComponentModel.Win32Exception or NpgsqlException)
         {
             Log.Error(ex, "Eski sürüm yedeği açılamadı.");
             return Failed("Failed", "Eski sürüm yedeği açılamadı: " + ex.Message + " Yedek dosyası ve yeni veritabanı değiştirilmedi.");

@@ -1,6 +1,9 @@
+using System.Data;
 using System.Globalization;
+using System.Net.Sockets;
 using System.Text.Json;
 using Npgsql;
+using Serilog;
 using GarmeVan.Application.DTOs;
 using GarmeVan.Application.Validation;
 
@@ -21,6 +24,95 @@ public sealed class LegacyPgImporter
         internal Func<SqliteImportTarget, CancellationToken, Task>? BeforeVerify { get; init; }
     }
 
+    /// <summary>
+    /// Eski veritabanını tek bir anlık görüntü (salt okunur) içinde okur, tek hedef işleminde yazar, kaynakla
+    /// doğrular; bir sorun ya da fark olursa hiçbir şey yazılmaz.
+    /// </summary>
+    public async Task<LegacyImportResult> ImportAsync(string sourceConnectionString, string targetConnectionString,
+        Options o, CancellationToken ct)
+    {
+        var result = new LegacyImportResult();
+        await using var src = new NpgsqlConnection(sourceConnectionString);
+        NpgsqlTransaction srcTx;
+        try
+        {
+            await src.OpenAsync(ct);
+            srcTx = await src.BeginTransactionAsync(IsolationLevel.RepeatableRead, ct);
+            await using (var ro = new NpgsqlCommand("SET TRANSACTION READ ONLY", src, srcTx))
+                await ro.ExecuteNonQueryAsync(ct);
+        }
+        catch (Exception ex) when (ex is NpgsqlException or SocketException or TimeoutException)
+        {
+            Log.Warning(ex, "Eski sürümün veritabanına bağlanılamadı.");
+            return Fail(result, "SourceUnavailable", "Eski sürümün veritabanına bağlanılamadı.");
+        }
+
+        var srcSchema = await ReadSourceSchemaAsync(src, srcTx, ct);
+        await using var dst = await SqliteImportTarget.OpenAsync(targetConnectionString, ct);
+        await dst.BeginAsync(ct);
+        var nonEmpty = await dst.NonEmptyTablesAsync(ct);
+        if (nonEmpty.Count > 0)
+        {
+            if (!o.ReplaceExisting)
+                return Fail(result, "TargetNotEmpty", "Yeni veritabanında kayıt var (" + string.Join(", ", nonEmpty) + "); eski sürüm verisi üzerine yazılmadı.");
+            await dst.ClearAsync(includeSeedPaymentMethods: false, ct);
+        }
+
+        var problems = new List<string>();
+        var settingsKeys = new List<string>();
+        var paymentMethodIds = new List<string>();
+        var read = new Dictionary<string, long>(StringComparer.Ordinal);
+        int emptyNormalized = 0, unknownPaymentMethods = 0, duplicates = 0;
+        foreach (var table in Order)
+        {
+            if (!srcSchema.TryGetValue(table, out var scols)) continue;
+            if (!dst.Schema.TryGetValue(table, out var dcols))
+            {
+                result.Unmapped.Add($"tablo {table}: yeni sürümde karşılığı yok, aktarılmadı");
+                continue;
+            }
+            var map = BuildMap(table, scols, dcols, result);
+            var fills = BuildFills(table, scols, dcols, map, result, problems);
+            var writer = new TableWriter(table, map, fills, dcols, IsSyncTable(dcols));
+            var (r, w, d) = await CopyTableAsync(src, srcTx, dst, writer, scols, result, problems, settingsKeys, paymentMethodIds, ct);
+            read[table] = r;
+            result.Tables.Add(new LegacyTableCount(table, r, w));
+            emptyNormalized += writer.EmptyNormalized;
+            unknownPaymentMethods += writer.UnknownPaymentMethods;
+            duplicates += d;
+        }
+        foreach (var table in srcSchema.Keys.Where(t => !Order.Contains(t) && !NeverImport.Contains(t)))
+            result.Unmapped.Add($"tablo {table}: yeni sürümde karşılığı yok, aktarılmadı");
+
+        if (problems.Count > 0)
+        {
+            await dst.RollbackAsync();
+            return Fail(result, "Failed", "Eski sürüm verisi yeni yapıya uymuyor; hiçbir şey aktarılmadı: " + string.Join("; ", problems.Take(10))
+                + (problems.Count > 10 ? $" (+{problems.Count - 10} sorun)" : ""));
+        }
+
+        await WriteClampAuditAsync(dst, result.Clamped, ct);
+        await WriteMarkerAsync(dst, o.SourceKind, ct);
+        if (o.BeforeVerify is not null) await o.BeforeVerify(dst, ct);
+        var mismatches = await VerifyAsync(src, srcTx, dst, srcSchema, read, settingsKeys, paymentMethodIds, result, ct);
+        if (mismatches.Count > 0)
+        {
+            await dst.RollbackAsync();
+            return Fail(result, "Failed", "Aktarılan veri kaynakla doğrulanamadı; hiçbir şey aktarılmadı: " + string.Join("; ", mismatches));
+        }
+        await dst.CommitAsync(ct);
+
+        result.EmptyTextNormalized = emptyNormalized;
+        if (unknownPaymentMethods > 0)
+            result.Notes.Add($"{unknownPaymentMethods} hareketin ödeme yöntemi kodu tanınmadı; ödeme yöntemi boş bırakıldı.");
+        if (duplicates > 0)
+            result.Notes.Add($"PaymentMethods: {duplicates} ödeme yöntemi yeni veritabanında zaten vardı; mevcut kayıt korundu.");
+        result.IsSuccess = true;
+        Log.Information("Eski sürüm verisi aktarıldı ({Source}): {Tables}", o.SourceKind,
+            string.Join(", ", result.Tables.Select(t => $"{t.Table} {t.Imported}/{t.Source}")));
+        return result;
+    }
+
     /// <summary>Hedef veritabanında veri bulunan tablolar.</summary>
     public static async Task<List<string>> NonEmptyTablesAsync(string targetConnectionString, CancellationToken ct)
     {
@@ -36,13 +128,13 @@ public sealed class LegacyPgImporter
     /// Tables are copied in this order so that referenced rows, such as customers, exist before
     /// rows that refer to them.
     /// </summary>
-    private static readonly string[] Order =
+    internal static readonly string[] Order =
         ["AppUsers", "BusinessProfiles", "ApplicationSettings", "PaymentMethods", "Customers", "CustomerTags", "Products",
          "AccountTransactions", "CustomerTagLinks", "StockMovements", "InstallmentPlans", "Installments", "Expenses",
          "NotificationLogs", "AuditLogs", "BackupHistories"];
 
     /// <summary>Aktarılmayan dahili tablolar.</summary>
-    private static readonly HashSet<string> NeverImport = new(StringComparer.OrdinalIgnoreCase)
+    internal static readonly HashSet<string> NeverImport = new(StringComparer.OrdinalIgnoreCase)
     {
         "__EFMigrationsHistory", "SyncQuarantine", "SyncConflictLog", "WebUserSnapshots"
     };

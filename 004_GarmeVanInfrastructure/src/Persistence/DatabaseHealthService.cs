@@ -5,6 +5,7 @@ using GarmeVan.Application.DTOs;
 using GarmeVan.Application.Services;
 using GarmeVan.Domain.Entities;
 using GarmeVan.Domain.Enums;
+using GarmeVan.Infrastructure.Services;
 
 namespace GarmeVan.Infrastructure.Persistence;
 
@@ -136,7 +137,7 @@ public class DatabaseHealthService : IDatabaseHealthService
         var user = new AppUser
         {
             Id = Guid.NewGuid(),
-            Username = "admin",
+            Username = AuthenticationService.LocalUsername,
             DisplayName = "Yönetici",
             LockMode = "None",
             IsActive = true,

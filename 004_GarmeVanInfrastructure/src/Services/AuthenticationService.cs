@@ -17,6 +17,8 @@ namespace GarmeVan.Infrastructure.Services
     /// </summary>
     public class AuthenticationService : IAuthenticationService
     {
+        /// <summary>Username of the local AppUser row (the single-user lock works on it).</summary>
+        public const string LocalUsername = "admin";
         private readonly GarmeVanDbContext _context;
         private const int SaltSize = 16;
         /// <summary>
@@ -165,7 +167,7 @@ namespace GarmeVan.Infrastructure.Services
                 user = new AppUser
                 {
                     Id = Guid.NewGuid(),
-                    Username = "admin",
+                    Username = LocalUsername,
                     DisplayName = "Yönetici",
                     LockMode = "None",
                     IsActive = true,

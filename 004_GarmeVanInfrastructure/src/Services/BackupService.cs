@@ -88,7 +88,7 @@ public class BackupService : IBackupService
             var systemRoot = Path.GetPathRoot(Environment.SystemDirectory);
             // Any target under the system drive's Windows folder is refused. The check is a prefix
             // match on the full path, so it compares only the start of the path string.
-            if (fullPathDir.StartsWith(Path.Combine(systemRoot!, "Windows"), StringComparison.OrdinalIgnoreCase))
+            if (fullPathDir.StartsWith(Path.Combine(systemRoot ?? "", "Windows"), StringComparison.OrdinalIgnoreCase))
             {
                 throw new ArgumentException("Sistem klasörlerine yedek yazılması güvenlik nedeniyle engellenmiştir.");
             }

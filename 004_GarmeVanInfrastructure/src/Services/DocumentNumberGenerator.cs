@@ -143,9 +143,9 @@ public class DocumentNumberGenerator
 
     public async Task<string> NextTransactionNumberAsync(
         DateTimeOffset? at = null,
-        CancellationToken cancellationToken = default)
+        CancellationToken ct = default)
     {
-        var prefix = await GetPrefixAsync(cancellationToken);
+        var prefix = await GetPrefixAsync(ct);
         // The date part uses the Istanbul calendar day, so numbering restarts per local day rather
         // than per UTC day.
         var date = IstanbulTime.DayOf(at ?? DateTimeOffset.UtcNow);
@@ -155,7 +155,7 @@ public class DocumentNumberGenerator
             .AsNoTracking()
             .Where(t => t.TransactionNumber.StartsWith(head))
             .Select(t => t.TransactionNumber)
-            .ToListAsync(cancellationToken);
+            .ToListAsync(ct);
         var pending = _context.ChangeTracker.Entries<AccountTransaction>()
             .Select(e => e.Entity.TransactionNumber);
         return $"{head}{NextSequence(head, database.Concat(pending)):D6}";

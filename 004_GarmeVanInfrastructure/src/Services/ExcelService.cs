@@ -162,10 +162,10 @@ public class ExcelService : IExcelService
         worksheet.Range($"A4:G{row}").Style.Border.InsideBorder = XLBorderStyleValues.Thin;
         worksheet.Range($"A4:G{row}").Style.Border.OutsideBorder = XLBorderStyleValues.Medium;
 
-        worksheet.Range($"A4:G{lastRow}").SetAutoFilter();
-        // Rows 1 to 4 (name, subtitle, blank line and headers) stay visible while scrolling. The
-        // other sheets rely on this same layout.
-        worksheet.SheetView.FreezeRows(4);
+        if (await _settingsService.GetSettingAsync<bool>("ReportExcelEnableFilters")) worksheet.Range($"A4:G{lastRow}").SetAutoFilter();
+        // The filter and the frozen rows 1 to 4 (name, subtitle, blank line and headers) follow the
+        // report settings ReportExcelEnableFilters / ReportExcelFreezeHeader; the other sheets do the same.
+        if (await _settingsService.GetSettingAsync<bool>("ReportExcelFreezeHeader")) worksheet.SheetView.FreezeRows(4);
         worksheet.Columns().AdjustToContents();
 
         workbook.SaveAs(outputPath);
@@ -219,8 +219,8 @@ public class ExcelService : IExcelService
 
         worksheet.Range($"A4:D{row}").Style.Border.InsideBorder = XLBorderStyleValues.Thin;
         worksheet.Range($"A4:D{row}").Style.Border.OutsideBorder = XLBorderStyleValues.Medium;
-        worksheet.Range($"A4:D{lastRow}").SetAutoFilter();
-        worksheet.SheetView.FreezeRows(4);
+        if (await _settingsService.GetSettingAsync<bool>("ReportExcelEnableFilters")) worksheet.Range($"A4:D{lastRow}").SetAutoFilter();
+        if (await _settingsService.GetSettingAsync<bool>("ReportExcelFreezeHeader")) worksheet.SheetView.FreezeRows(4);
         worksheet.Columns().AdjustToContents();
 
         workbook.SaveAs(outputPath);
@@ -301,8 +301,8 @@ public class ExcelService : IExcelService
 
         worksheet.Range($"A4:I{row}").Style.Border.InsideBorder = XLBorderStyleValues.Thin;
         worksheet.Range($"A4:I{row}").Style.Border.OutsideBorder = XLBorderStyleValues.Medium;
-        worksheet.Range($"A4:I{lastRow}").SetAutoFilter();
-        worksheet.SheetView.FreezeRows(4);
+        if (await _settingsService.GetSettingAsync<bool>("ReportExcelEnableFilters")) worksheet.Range($"A4:I{lastRow}").SetAutoFilter();
+        if (await _settingsService.GetSettingAsync<bool>("ReportExcelFreezeHeader")) worksheet.SheetView.FreezeRows(4);
         worksheet.Columns().AdjustToContents();
 
         workbook.SaveAs(outputPath);
@@ -365,8 +365,8 @@ public class ExcelService : IExcelService
 
         worksheet.Range($"A4:G{row}").Style.Border.InsideBorder = XLBorderStyleValues.Thin;
         worksheet.Range($"A4:G{row}").Style.Border.OutsideBorder = XLBorderStyleValues.Medium;
-        worksheet.Range($"A4:G{lastRow}").SetAutoFilter();
-        worksheet.SheetView.FreezeRows(4);
+        if (await _settingsService.GetSettingAsync<bool>("ReportExcelEnableFilters")) worksheet.Range($"A4:G{lastRow}").SetAutoFilter();
+        if (await _settingsService.GetSettingAsync<bool>("ReportExcelFreezeHeader")) worksheet.SheetView.FreezeRows(4);
         worksheet.Columns().AdjustToContents();
 
         workbook.SaveAs(outputPath);
@@ -431,8 +431,8 @@ public class ExcelService : IExcelService
 
         worksheet.Range($"A4:E{row}").Style.Border.InsideBorder = XLBorderStyleValues.Thin;
         worksheet.Range($"A4:E{row}").Style.Border.OutsideBorder = XLBorderStyleValues.Medium;
-        worksheet.Range($"A4:E{lastRow}").SetAutoFilter();
-        worksheet.SheetView.FreezeRows(4);
+        if (await _settingsService.GetSettingAsync<bool>("ReportExcelEnableFilters")) worksheet.Range($"A4:E{lastRow}").SetAutoFilter();
+        if (await _settingsService.GetSettingAsync<bool>("ReportExcelFreezeHeader")) worksheet.SheetView.FreezeRows(4);
         worksheet.Columns().AdjustToContents();
 
         workbook.SaveAs(outputPath);

@@ -27,7 +27,7 @@ public class InstallmentService : IInstallmentService
         return (await query.OrderByDescending(p => p.CreatedAt).ToListAsync(cancellationToken)).Select(MapSummary).ToList();
     }
 
-    public async Task<(InstallmentPlanSummary Summary, List<InstallmentRow> Rows)?> GetPlanDetailAsync(Guid planId, CancellationToken cancellationToken = default)
+    public async Task<(InstallmentPlanSummary Plan, List<InstallmentRow> Installments)?> GetPlanDetailAsync(Guid planId, CancellationToken cancellationToken = default)
     {
         var plan = await _context.InstallmentPlans.AsNoTracking().Include(p => p.Customer).Include(p => p.Installments).FirstOrDefaultAsync(p => p.Id == planId, cancellationToken);
         if (plan is null) return null;
@@ -211,7 +211,7 @@ public class InstallmentService : IInstallmentService
     }
 
     private Task<string> GenerateInstallmentTransactionNumberAsync(CancellationToken cancellationToken)
-        => new DocumentNumberGenerator(_context).NextTransactionNumberAsync(cancellationToken: cancellationToken);
+        => new DocumentNumberGenerator(_context).NextTransactionNumberAsync(ct: cancellationToken);
 
     /// <summary>
     /// Ödeme tutarını, ödenmemiş taksitlere sırayla tuttukça kapanır şekilde dağıtır.

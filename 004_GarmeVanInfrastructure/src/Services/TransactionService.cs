@@ -199,7 +199,7 @@ public class TransactionService : ITransactionService
 
     public Task<string> GenerateNextTransactionNumberAsync(CancellationToken cancellationToken = default)
     {
-        return new DocumentNumberGenerator(_context).NextTransactionNumberAsync(cancellationToken: cancellationToken);
+        return new DocumentNumberGenerator(_context).NextTransactionNumberAsync(ct: cancellationToken);
     }
 
     public Task<List<AccountTransaction>> GetOverdueTransactionsAsync(CancellationToken cancellationToken = default)

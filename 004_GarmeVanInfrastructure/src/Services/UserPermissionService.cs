@@ -30,7 +30,7 @@ public class UserPermissionService : IUserPermissionService
     {
         var current = await _context.AppUsers
             .AsNoTracking()
-            .Where(u => u.IsActive && !u.IsDeleted && u.Username == SupabaseSyncEngine.LocalUsername)
+            .Where(u => u.IsActive && !u.IsDeleted && u.Username == AuthenticationService.LocalUsername)
             .Select(u => new { u.Id, u.WebUserId })
             .FirstOrDefaultAsync(cancellationToken);
 

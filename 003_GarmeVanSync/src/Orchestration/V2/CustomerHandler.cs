@@ -124,7 +124,7 @@ internal sealed class CustomerHandler
         // saved together below.
         var row = await All(db).FirstAsync(c => c.Id == dto.Id, ct);
         await CascadeRules.DeriveOpeningAsync(
-            db, row, created: false, registerForReconcile: true, ct);
+            db, row, reusePendingCancelled: true, allowCreate: true, ct);
         await db.SaveChangesAsync(ct);
 
         return true;

@@ -10,7 +10,8 @@ namespace GarmeVan.Sync.Orchestration.V2;
 public sealed record SyncFieldDifference(string Field, string Label, string LocalValue, string ServerValue);
 
 /// <summary>
-/// Differences is empty for conflict kinds whose JSON is not a copy of the record.
+/// Differences is empty for conflict kinds whose JSON is not a copy of the record. CanReapply: a
+/// RemoteWins entry with a local copy whose reapply is not blocked.
 /// </summary>
 public sealed record SyncConflictRow(
     Guid Id,
@@ -23,4 +24,5 @@ public sealed record SyncConflictRow(
     string Summary,
     IReadOnlyList<SyncFieldDifference> Differences,
     DateTimeOffset OccurredAt,
-    bool Seen);
+    bool Seen,
+    bool CanReapply = false);

@@ -43,7 +43,9 @@ public sealed partial class SyncIssuesService
                 Summarize(c, local, server, differences),
                 differences.Count > 0 ? differences : Array.Empty<SyncFieldDifference>(),
                 c.OccurredAt,
-                c.SeenAt is not null);
+                c.SeenAt is not null,
+                c.Kind == SyncConflictKind.RemoteWins && !string.IsNullOrEmpty(c.LocalJson)
+                    && ReapplyBlockedReason(c.EntityName, local, server) is null);
         }).ToList();
     }
 

@@ -141,7 +141,7 @@ internal sealed class TransactionHandler :
                 {
                     // marksDirty is false so this realignment is not itself queued as a new local
                     // change.
-                    await CascadeRules.DeriveOpeningAsync(db, customer, alignOpeningField: true, marksDirty: false, ct);
+                    await CascadeRules.DeriveOpeningAsync(db, customer, reusePendingCancelled: true, allowCreate: false, ct);
                 }
             }
         }

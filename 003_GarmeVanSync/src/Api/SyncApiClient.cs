@@ -1,0 +1,409 @@
+using System.Diagnostics;
+using System.Globalization;
+using System.Net;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Text.Json;
+using Serilog;
+using GarmeVan.Domain.Enums;
+using GarmeVan.Sync.Api.V2;
+using GarmeVan.Sync.Dtos;
+using GarmeVan.Sync.Security;
+
+namespace GarmeVan.Sync.Api;
+
+/// <summary>
+/// Lisans, WhatsApp/SMS hatırlatma, bulut yedek ve eski (v1) varlık uçlarının istemcisi.
+/// Kimlik doğrulama, yanıt sarmalı ve JSON ayarları <see cref="SyncV2ApiClient"/> ile aynıdır:
+/// entegrasyon anahtarıyla <c>/api/Integration/Token</c>'dan alınan bearer token,
+/// <c>{"data": ...}</c> sarmalı ve <see cref="SyncJson.Options"/>.
+/// </summary>
+public sealed class SyncApiClient : ISyncApiClient, IDisposable
+{
+    private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(60);
+
+    private readonly SyncConfigProvider _configProvider;
+    private readonly HttpClient _http;
+    private readonly SemaphoreSlim _tokenGate = new(1, 1);
+
+    private string? _accessToken;
+    private DateTimeOffset _tokenExpiresAt = DateTimeOffset.MinValue;
+    private Guid? _installationId;
+    // Sunucu saati token anında okunur; sonrası yerel monoton saatle ilerletilir.
+    private DateTimeOffset? _serverTimeAtToken;
+    private long _serverTimeStamp;
+
+    public SyncApiClient(SyncConfigProvider configProvider)
+        : this(configProvider, new HttpClientHandler())
+    {
+    }
+
+    /// <summary>Testte sahte işleyici; üretimde <see cref="HttpClientHandler"/>.</summary>
+    internal SyncApiClient(SyncConfigProvider configProvider, HttpMessageHandler handler)
+    {
+        _configProvider = configProvider;
+        _http = new HttpClient(handler) { Timeout = RequestTimeout };
+        // Yeni anahtar ya da adres: önbellekteki token geçersizdir.
+        _configProvider.ConfigChanged += InvalidateToken;
+    }
+
+    public Guid? InstallationId => _installationId;
+
+    public DateTimeOffset? GetServerNowUtc()
+        => _serverTimeAtToken is { } at ? at + Stopwatch.GetElapsedTime(_serverTimeStamp) : null;
+
+    private void InvalidateToken()
+    {
+        _accessToken = null;
+        _tokenExpiresAt = DateTimeOffset.MinValue;
+    }
+
+    #region Kimlik doğrulama
+
+    private enum TokenState { Ok, Rejected, Unreachable }
+
+    public async Task<SyncAuthOutcome> ValidateCredentialsAsync(CancellationToken cancellationToken = default)
+    {
+        // Az önce kaydedilen yapılandırma denensin diye önbellekteki token kullanılmaz.
+        InvalidateToken();
+        return await EnsureTokenAsync(cancellationToken) switch
+        {
+            TokenState.Ok => SyncAuthOutcome.Success,
+            TokenState.Rejected => SyncAuthOutcome.InvalidCredentials,
+            _ => SyncAuthOutcome.ServerUnreachable,
+        };
+    }
+
+    public async Task<bool> AuthenticateAsync(CancellationToken cancellationToken = default)
+        => await EnsureTokenAsync(cancellationToken) == TokenState.Ok;
+
+    private async Task<TokenState> EnsureTokenAsync(CancellationToken cancellationToken)
+    {
+        await _tokenGate.WaitAsync(cancellationToken);
+        try
+        {
+            if (_accessToken is not null && _tokenExpiresAt > DateTimeOffset.UtcNow.AddMinutes(1))
+                return TokenState.Ok;
+
+            var config = _configProvider.GetSyncConfig();
+            if (config is null || string.IsNullOrWhiteSpace(config.ServerBaseUrl))
+                return TokenState.Rejected;
+
+            try
+            {
+                var body = JsonSerializer.Serialize(new { keyId = config.KeyId, secret = config.Secret }, SyncJson.Options);
+                using var response = await _http.PostAsync(
+                    BuildUri(config, "/api/Integration/Token"),
+                    new StringContent(body, Encoding.UTF8, "application/json"),
+                    cancellationToken);
+
+                // 4xx anahtarın reddidir; 5xx ve diğerleri sunucunun o an yanıt veremediğidir.
+                if ((int)response.StatusCode is >= 400 and < 500)
+                {
+                    Log.Warning("Entegrasyon anahtarı reddedildi ({Status}).", (int)response.StatusCode);
+                    return TokenState.Rejected;
+                }
+                if (!response.IsSuccessStatusCode)
+                    return TokenState.Unreachable;
+
+                var payload = await ReadDataAsync<TokenPayload>(response, cancellationToken);
+                if (payload is null || string.IsNullOrEmpty(payload.AccessToken))
+                    return TokenState.Unreachable;
+
+                _accessToken = payload.AccessToken;
+                _tokenExpiresAt = payload.ExpiresAt;
+                _installationId = payload.InstallationId is { } i && i != Guid.Empty ? i : null;
+                _serverTimeAtToken = payload.ServerTimeUtc;
+                _serverTimeStamp = Stopwatch.GetTimestamp();
+                return TokenState.Ok;
+            }
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or UriFormatException
+                                       && !cancellationToken.IsCancellationRequested)
+            {
+                Log.Warning(ex, "Senkron sunucusuna ulaşılamadı (kimlik doğrulama).");
+                return TokenState.Unreachable;
+            }
+        }
+        finally
+        {
+            _tokenGate.Release();
+        }
+    }
+
+    #endregion
+
+    #region Lisans, bildirim ve bulut yedek
+
+    public async Task<LicenseStatusResult> GetLicenseStatusAsync(CancellationToken cancellationToken = default)
+    {
+        // Hiçbir hata fırlatılmaz: ret Unauthorized, ulaşılamama ya da bozuk yanıt Unreachable olur.
+        try
+        {
+            using var response = await SendAsync(HttpMethod.Get, "/api/Integration/License", null, cancellationToken);
+            if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
+            {
+                Log.Information("Lisans sunucu tarafından reddedildi ({Status}).", (int)response.StatusCode);
+                return LicenseStatusResult.Unauthorized;
+            }
+            if (!response.IsSuccessStatusCode)
+                return LicenseStatusResult.Unreachable;
+
+            var dto = await ReadDataAsync<LicenseStatusSyncDto>(response, cancellationToken);
+            return dto is null ? LicenseStatusResult.Unreachable : LicenseStatusResult.Ok(dto);
+        }
+        catch (HttpRequestException ex) when (ex.StatusCode is HttpStatusCode.Unauthorized)
+        {
+            // Token alınamadı: anahtar reddedildi.
+            return LicenseStatusResult.Unauthorized;
+        }
+        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
+        {
+            Log.Warning(ex, "Lisans durumu alınamadı.");
+            return LicenseStatusResult.Unreachable;
+        }
+    }
+
+    public Task<Guid?> SendWhatsAppAsync(Guid customerId, NotificationMessageType messageType,
+        decimal? amount, DateOnly? dueDate, CancellationToken cancellationToken = default)
+        => SendNotificationAsync("WhatsApp", customerId, messageType, amount, dueDate, cancellationToken);
+
+    public Task<Guid?> SendSmsAsync(Guid customerId, NotificationMessageType messageType,
+        decimal? amount, DateOnly? dueDate, CancellationToken cancellationToken = default)
+        => SendNotificationAsync("Sms", customerId, messageType, amount, dueDate, cancellationToken);
+
+    /// <summary>Null: sunucu reddetti ya da ulaşılamadı; mesaj gönderilmedi.</summary>
+    private async Task<Guid?> SendNotificationAsync(string channel, Guid customerId,
+        NotificationMessageType messageType, decimal? amount, DateOnly? dueDate, CancellationToken cancellationToken)
+    {
+        try
+        {
+            var sent = await GetDataAsync<IdPayload>(HttpMethod.Post, "/api/Integration/Notifications/" + channel,
+                JsonBody(new { customerId, messageType, amount, dueDate }), cancellationToken);
+            return sent.Id;
+        }
+        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
+        {
+            Log.Warning(ex, "{Channel} hatırlatması gönderilemedi.", channel);
+            return null;
+        }
+    }
+
+    public async Task<List<NotificationLogSyncDto>> PullNotificationLogsAsync(
+        DateTimeOffset? since, CancellationToken cancellationToken = default)
+    {
+        var path = "/api/Integration/Notifications/Logs";
+        if (since is { } s)
+            path += "?since=" + Uri.EscapeDataString(s.ToString("O", CultureInfo.InvariantCulture));
+        return (await GetDataAsync<ItemsPayload<NotificationLogSyncDto>>(HttpMethod.Get, path, null, cancellationToken)).Items;
+    }
+
+    /// <summary>Ulaşılamıyorsa ya da istek reddedildiyse null.</summary>
+    public async Task<NotificationCapabilities> GetNotificationCapabilitiesAsync(CancellationToken cancellationToken = default)
+    {
+        try
+        {
+            return await GetDataAsync<NotificationCapabilities>(HttpMethod.Get,
+                "/api/Integration/Notifications/Capabilities", null, cancellationToken);
+        }
+        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
+        {
+            Log.Warning(ex, "Bildirim yetenekleri alınamadı.");
+            return null!;
+        }
+    }
+
+    public async Task<Guid?> UploadBackupAsync(byte[] content, string fileName, string sha256, string appVersion,
+        CancellationToken cancellationToken = default)
+    {
+        var uploaded = await GetDataAsync<IdPayload>(HttpMethod.Post, "/api/Integration/Backups", () =>
+        {
+            var form = new MultipartFormDataContent();
+            var file = new ByteArrayContent(content);
+            file.Headers.ContentType = new MediaTypeHeaderValue("application/json");
+            form.Add(file, "file", fileName);
+            form.Add(new StringContent(sha256), "sha256");
+            form.Add(new StringContent(appVersion), "appVersion");
+            return form;
+        }, cancellationToken);
+        return uploaded.Id;
+    }
+
+    public async Task<List<CloudBackupInfo>> GetCloudBackupsAsync(CancellationToken cancellationToken = default)
+        => (await GetDataAsync<ItemsPayload<CloudBackupInfo>>(HttpMethod.Get, "/api/Integration/Backups", null, cancellationToken)).Items;
+
+    #endregion
+
+    #region Eski (v1) varlık uçları
+
+    // Desteklenmeyen varlık 404 ile HttpRequestException (StatusCode = NotFound) fırlatır.
+    private async Task<List<T>> PullListAsync<T>(string entity, DateTimeOffset? since, CancellationToken cancellationToken)
+    {
+        var path = "/api/Integration/Sync/" + entity;
+        if (since is { } s)
+            path += "?since=" + Uri.EscapeDataString(s.ToString("O", CultureInfo.InvariantCulture));
+        return (await GetDataAsync<ItemsPayload<T>>(HttpMethod.Get, path, null, cancellationToken)).Items;
+    }
+
+    private async Task<PushResult> PushListAsync<T>(string entity, IEnumerable<T> items, CancellationToken cancellationToken)
+    {
+        var list = items.ToList();
+        if (list.Count == 0) return PushResult.Empty;
+        return await GetDataAsync<PushResult>(HttpMethod.Post, "/api/Integration/Sync/" + entity,
+            JsonBody(new { items = list }), cancellationToken);
+    }
+
+    public Task<List<PaymentMethodSyncDto>> PullPaymentMethodsAsync(CancellationToken cancellationToken = default)
+        => PullListAsync<PaymentMethodSyncDto>("paymentMethods", null, cancellationToken);
+
+    public Task<List<UserSyncDto>> PullUsersAsync(DateTimeOffset? since, CancellationToken cancellationToken = default)
+        => PullListAsync<UserSyncDto>("users", since, cancellationToken);
+
+    public Task<List<CustomerSyncDto>> PullCustomersAsync(DateTimeOffset? since, CancellationToken cancellationToken = default)
+        => PullListAsync<CustomerSyncDto>("customers", since, cancellationToken);
+
+    public Task<PushResult> PushCustomersAsync(IEnumerable<CustomerSyncDto> customers, CancellationToken cancellationToken = default)
+        => PushListAsync("customers", customers, cancellationToken);
+
+    public Task<List<AccountTransactionSyncDto>> PullTransactionsAsync(DateTimeOffset? since, CancellationToken cancellationToken = default)
+        => PullListAsync<AccountTransactionSyncDto>("transactions", since, cancellationToken);
+
+    public Task<PushResult> PushTransactionsAsync(IEnumerable<AccountTransactionSyncDto> transactions, CancellationToken cancellationToken = default)
+        => PushListAsync("transactions", transactions, cancellationToken);
+
+    public Task<List<ExpenseSyncDto>> PullExpensesAsync(DateTimeOffset? since, CancellationToken cancellationToken = default)
+        => PullListAsync<ExpenseSyncDto>("expenses", since, cancellationToken);
+
+    public Task<PushResult> PushExpensesAsync(IEnumerable<ExpenseSyncDto> expenses, CancellationToken cancellationToken = default)
+        => PushListAsync("expenses", expenses, cancellationToken);
+
+    public Task<List<ProductSyncDto>> PullProductsAsync(DateTimeOffset? since, CancellationToken cancellationToken = default)
+        => PullListAsync<ProductSyncDto>("products", since, cancellationToken);
+
+    public Task<PushResult> PushProductsAsync(IEnumerable<ProductSyncDto> products, CancellationToken cancellationToken = default)
+        => PushListAsync("products", products, cancellationToken);
+
+    public Task<List<StockMovementSyncDto>> PullStockMovementsAsync(DateTimeOffset? since, CancellationToken cancellationToken = default)
+        => PullListAsync<StockMovementSyncDto>("stockMovements", since, cancellationToken);
+
+    public Task<PushResult> PushStockMovementsAsync(IEnumerable<StockMovementSyncDto> movements, CancellationToken cancellationToken = default)
+        => PushListAsync("stockMovements", movements, cancellationToken);
+
+    public Task<List<InstallmentPlanSyncDto>> PullInstallmentPlansAsync(DateTimeOffset? since, CancellationToken cancellationToken = default)
+        => PullListAsync<InstallmentPlanSyncDto>("installmentPlans", since, cancellationToken);
+
+    public Task<PushResult> PushInstallmentPlansAsync(IEnumerable<InstallmentPlanSyncDto> plans, CancellationToken cancellationToken = default)
+        => PushListAsync("installmentPlans", plans, cancellationToken);
+
+    public Task<List<InstallmentSyncDto>> PullInstallmentsAsync(DateTimeOffset? since, CancellationToken cancellationToken = default)
+        => PullListAsync<InstallmentSyncDto>("installments", since, cancellationToken);
+
+    public Task<PushResult> PushInstallmentsAsync(IEnumerable<InstallmentSyncDto> installments, CancellationToken cancellationToken = default)
+        => PushListAsync("installments", installments, cancellationToken);
+
+    public Task<List<CustomerTagSyncDto>> PullCustomerTagsAsync(DateTimeOffset? since, CancellationToken cancellationToken = default)
+        => PullListAsync<CustomerTagSyncDto>("customerTags", since, cancellationToken);
+
+    public Task<PushResult> PushCustomerTagsAsync(IEnumerable<CustomerTagSyncDto> tags, CancellationToken cancellationToken = default)
+        => PushListAsync("customerTags", tags, cancellationToken);
+
+    public Task<List<CustomerTagLinkSyncDto>> PullCustomerTagLinksAsync(DateTimeOffset? since, CancellationToken cancellationToken = default)
+        => PullListAsync<CustomerTagLinkSyncDto>("customerTagLinks", since, cancellationToken);
+
+    public Task<PushResult> PushCustomerTagLinksAsync(IEnumerable<CustomerTagLinkSyncDto> links, CancellationToken cancellationToken = default)
+        => PushListAsync("customerTagLinks", links, cancellationToken);
+
+    #endregion
+
+    #region HTTP yardımcıları
+
+    private static Func<HttpContent> JsonBody(object body)
+    {
+        var json = JsonSerializer.Serialize(body, SyncJson.Options);
+        return () => new StringContent(json, Encoding.UTF8, "application/json");
+    }
+
+    /// <summary>
+    /// Bearer token ile gönderir; 401'de token bir kez yenilenip yeniden denenir. Token
+    /// alınamazsa <see cref="HttpRequestException"/> fırlatır (ret: StatusCode 401).
+    /// </summary>
+    private async Task<HttpResponseMessage> SendAsync(
+        HttpMethod method, string path, Func<HttpContent>? content, CancellationToken cancellationToken)
+    {
+        for (var attempt = 0; ; attempt++)
+        {
+            var state = await EnsureTokenAsync(cancellationToken);
+            if (state != TokenState.Ok)
+            {
+                throw new HttpRequestException(
+                    state == TokenState.Rejected ? "Entegrasyon anahtarı reddedildi." : "Sunucuya ulaşılamadı.",
+                    null, state == TokenState.Rejected ? HttpStatusCode.Unauthorized : null);
+            }
+
+            var config = _configProvider.GetSyncConfig()
+                         ?? throw new HttpRequestException("Senkronizasyon anahtarı yapılandırılmamış.", null, HttpStatusCode.Unauthorized);
+            using var request = new HttpRequestMessage(method, BuildUri(config, path));
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _accessToken);
+            request.Content = content?.Invoke();
+
+            var response = await _http.SendAsync(request, cancellationToken);
+            if (response.StatusCode == HttpStatusCode.Unauthorized && attempt == 0)
+            {
+                response.Dispose();
+                InvalidateToken();
+                continue;
+            }
+            if (!response.IsSuccessStatusCode)
+            {
+                Log.Warning("Senkron isteği başarısız: {Method} {Path} → {Status}",
+                    method.Method, path.Split('?')[0], (int)response.StatusCode);
+            }
+            return response;
+        }
+    }
+
+    /// <summary>Başarısız durum kodunda <see cref="HttpRequestException"/> (StatusCode dolu) fırlatır.</summary>
+    private async Task<T> GetDataAsync<T>(
+        HttpMethod method, string path, Func<HttpContent>? content, CancellationToken cancellationToken)
+    {
+        using var response = await SendAsync(method, path, content, cancellationToken);
+        response.EnsureSuccessStatusCode();
+        return await ReadDataAsync<T>(response, cancellationToken)
+               ?? throw new HttpRequestException($"{path.Split('?')[0]}: yanıtta veri yok.", null, response.StatusCode);
+    }
+
+    private static async Task<T?> ReadDataAsync<T>(HttpResponseMessage response, CancellationToken cancellationToken)
+    {
+        await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
+        var envelope = await JsonSerializer.DeserializeAsync<ApiEnvelope<T>>(stream, SyncJson.Options, cancellationToken);
+        return envelope is null ? default : envelope.Data;
+    }
+
+    private static Uri BuildUri(SyncConfig config, string path) => new(new Uri(config.ServerBaseUrl), path);
+
+    private sealed class TokenPayload
+    {
+        public string AccessToken { get; set; } = string.Empty;
+        public DateTimeOffset ExpiresAt { get; set; }
+        public DateTimeOffset? ServerTimeUtc { get; set; }
+        public Guid? InstallationId { get; set; }
+    }
+
+    private sealed class IdPayload
+    {
+        public Guid? Id { get; set; }
+    }
+
+    private sealed class ItemsPayload<TItem>
+    {
+        public List<TItem> Items { get; set; } = [];
+    }
+
+    #endregion
+
+    public void Dispose()
+    {
+        _configProvider.ConfigChanged -= InvalidateToken;
+        _http.Dispose();
+        _tokenGate.Dispose();
+    }
+}

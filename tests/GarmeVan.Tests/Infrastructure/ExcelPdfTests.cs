@@ -1,0 +1,137 @@
+using System.Diagnostics;
+using ClosedXML.Excel;
+using Microsoft.EntityFrameworkCore;
+using GarmeVan.Application.DTOs;
+using GarmeVan.Application.Services;
+using GarmeVan.Domain.Entities;
+using GarmeVan.Domain.Enums;
+
+namespace GarmeVan.Tests.Infrastructure;
+
+public class ExcelPdfTests
+{
+    private const string Footer = "Deneme alt yazısı — İğdır Şubesi";
+
+    private static readonly Customer Customer = new()
+    {
+        Id = Guid.NewGuid(), CustomerCode = "K-0001", FullName = "Şükrü Çağlar",
+        OpeningBalance = 100m, OpeningBalanceType = OpeningBalanceType.Debt, CreatedAt = DateTimeOffset.UtcNow.AddDays(-10),
+    };
+
+    private static List<AccountTransaction> Entries() =>
+    [
+        Entry("N-1", TransactionType.Borc, 1234.50m, TransactionStatus.Active, -3),
+        Entry("N-2", TransactionType.Tahsilat, 200m, TransactionStatus.Active, -2),
+        Entry("N-3", TransactionType.Borc, 999m, TransactionStatus.Cancelled, -1),
+    ];
+
+    private static AccountTransaction Entry(string number, TransactionType type, decimal amount, TransactionStatus status, int days) => new()
+    {
+        Id = Guid.NewGuid(), CustomerId = Customer.Id, Customer = Customer, TransactionNumber = number, TransactionType = type,
+        Amount = amount, Status = status, Description = "Kumaş alımı", TransactionDate = DateTimeOffset.UtcNow.AddDays(days),
+        DueDate = DateOnly.FromDateTime(DateTime.Today.AddDays(days)), CreatedAt = DateTimeOffset.UtcNow,
+    };
+
+    [Fact]
+    public async Task ImportTemplate_FilledAndImported_CreatesTheCustomers_AndReportsTheBadRow()
+    {
+        using var db = await TestDb.CreateAsync();
+        var path = Path.Combine(db.Folder, "sablon.xlsx");
+        await db.Get<IExcelService>().ExportCustomerImportTemplateAsync(path);
+
+        using (var book = new XLWorkbook(path))
+        {
+            var sheet = book.Worksheets.First();
+            XLCellValue[][] rows =
+            [
+                ["", "Zeynep Çelik", "5321112233", "", "Kadıköy", "", "", "", ""],
+                ["K-77", "Ömer Şahin", "", "", "", "Toptancı", 2000, "150", "Alacak"],
+                ["", "Hatalı Satır", "", "", "", "", "", "", "Yanlış"],
+            ];
+            for (int r = 0; r < rows.Length; r++)
+                for (int c = 0; c < 9; c++)
+                    sheet.Cell(r + 2, c + 1).Value = rows[r][c];
+            book.Save();
+        }
+
+        var result = await db.Get<ICustomerService>().ImportFromExcelAsync(path);
+
+        Assert.Equal((3, 2, 1), (result.TotalRows, result.SuccessCount, result.FailureCount));
+        Assert.Equal(new ImportRowError(4, "Açılış Bakiyesi Türü 'Borç', 'Alacak' veya boş olmalıdır."), Assert.Single(result.Errors));
+        await using var ctx = db.Context();
+        var omer = await ctx.Customers.SingleAsync(c => c.CustomerCode == "K-77");
+        Assert.Equal(("Ömer Şahin", 2000m, 150m, OpeningBalanceType.Credit), (omer.FullName, omer.CreditLimit, omer.OpeningBalance, omer.OpeningBalanceType));
+        Assert.Equal(150m, (await ctx.AccountTransactions.SingleAsync(t => t.CustomerId == omer.Id)).Amount);
+        Assert.True(await ctx.Customers.AnyAsync(c => c.FullName == "Zeynep Çelik" && c.Phone == "5321112233"));
+    }
+
+    [Fact]
+    public async Task StatementExcel_HoldsTheEntriesAndTheBalance()
+    {
+        using var db = await TestDb.CreateAsync();
+        var path = Path.Combine(db.Folder, "ekstre.xlsx");
+        await db.Get<IExcelService>().ExportCustomerStatementExcelAsync(Customer, Entries(), path);
+
+        using var book = new XLWorkbook(path);
+        var sheet = book.Worksheet(1);
+        Assert.Contains(Customer.FullName, sheet.Cell("A2").GetString());
+        var rows = Enumerable.Range(5, 5).Select(r => sheet.Row(r)).ToList();
+        Assert.Equal(["DEVİR", "N-1", "N-2", "N-3", ""], rows.Select(r => r.Cell(2).GetString()));
+        Assert.Equal([100m, 1334.50m, 1134.50m, 1134.50m, 1134.50m], rows.Select(r => r.Cell(6).GetValue<decimal>()));
+        Assert.Equal((0m, "İptal Edildi"), (rows[3].Cell(4).GetValue<decimal>(), rows[3].Cell(7).GetString()));
+        Assert.Equal("Toplamlar:", rows[4].Cell(3).GetString());
+        Assert.Equal(4, sheet.SheetView.SplitRow);
+
+        // Raporlama ayarı kapalıysa başlık satırları dondurulmaz.
+        await db.Get<ISettingsService>().SetSettingAsync("ReportExcelFreezeHeader", "False");
+        await db.Get<IExcelService>().ExportCustomerStatementExcelAsync(Customer, Entries(), path);
+        using var unfrozen = new XLWorkbook(path);
+        Assert.Equal(0, unfrozen.Worksheet(1).SheetView.SplitRow);
+    }
+
+    [Fact]
+    public async Task EachPdfDocument_HoldsTheNameTheAmountsAndTheFooter_AndHonoursTheContactSetting()
+    {
+        using var db = await TestDb.CreateAsync();
+        var settings = db.Get<ISettingsService>();
+        await settings.SaveBusinessProfileAsync(new BusinessProfile { BusinessName = "Öz Çarşı Tekstil", Phone = "0212 555 00 11", CurrencyCode = "TRY" });
+        await settings.SetSettingAsync("ReportFooterText", Footer);
+        var pdf = db.Get<IPdfService>();
+        var debts = new List<CustomerDebtDto> { new() { Code = Customer.CustomerCode, Name = Customer.FullName, Balance = 1234.50m } };
+        var entries = Entries();
+
+        var documents = new Dictionary<string, (Func<string, Task> Write, string Amount)>
+        {
+            ["ekstre"] = (p => pdf.GenerateCustomerStatementPdfAsync(Customer, entries, p), "1.134,50 ₺"),
+            ["makbuz"] = (p => pdf.GenerateReceiptPdfAsync(entries[1], p), "200,00 ₺"),
+            ["alacaklar"] = (p => pdf.GenerateReceivablesReportPdfAsync(debts, p), "1.234,50 ₺"),
+            ["vadesi"] = (p => pdf.GenerateOverdueReportPdfAsync(entries, p), "1.234,50 ₺"),
+            ["hareketler"] = (p => pdf.GenerateTransactionsReportPdfAsync(entries, "Günlük Hareket Raporu", "01.01.2026", p), "1.234,50 ₺"),
+            ["bakiyeler"] = (p => pdf.GenerateCustomerBalancesReportPdfAsync(debts, "Müşteri Cari Bakiye Özet Raporu", p), "1.234,50 ₺"),
+        };
+        foreach (var (name, (write, amount)) in documents)
+        {
+            var path = Path.Combine(db.Folder, name + ".pdf");
+            await write(path);
+            var text = PdfText(path);
+            foreach (var expected in new[] { Customer.FullName, amount, Footer, "Öz Çarşı Tekstil", "0212 555 00 11" })
+                Assert.True(text.Contains(expected), $"{name}: '{expected}' yok.\n{text}");
+        }
+        Assert.Contains("TAHSİLAT MAKBUZU", PdfText(Path.Combine(db.Folder, "makbuz.pdf")));
+
+        await settings.SetSettingAsync("ReportShowContactInfo", "False");
+        var receipt = Path.Combine(db.Folder, "makbuz2.pdf");
+        await pdf.GenerateReceiptPdfAsync(entries[0], receipt);
+        Assert.DoesNotContain("0212 555 00 11", PdfText(receipt));
+        Assert.Contains("BORÇ BELGESİ", PdfText(receipt));
+    }
+
+    private static string PdfText(string path)
+    {
+        using var process = Process.Start(new ProcessStartInfo("pdftotext", ["-layout", path, "-"]) { RedirectStandardOutput = true })!;
+        var text = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        Assert.Equal(0, process.ExitCode);
+        return text;
+    }
+}
