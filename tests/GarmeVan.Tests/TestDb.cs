@@ -64,6 +64,7 @@ public sealed class TestDb : IDisposable
         var root = Path.Combine(Path.GetTempPath(), "garmevan-tests-" + Guid.NewGuid().ToString("N")[..8]);
         Directory.CreateDirectory(root);
         Environment.SetEnvironmentVariable(AppPaths.RootOverrideVariable, root);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(root, true); } catch (IOException) { } };
         return root;
     }
 

@@ -9,6 +9,7 @@ using GarmeVan.Application.DTOs;
 using GarmeVan.Application.Services;
 using GarmeVan.Domain.Entities;
 using GarmeVan.Infrastructure.Persistence;
+using GarmeVan.Infrastructure.Services;
 using GarmeVan.Sync.Orchestration;
 using GarmeVan.Sync.Connectivity;
 using GarmeVan.Sync.Security;
@@ -69,6 +70,9 @@ namespace GarmeVan.Desktop.Views
                     ShowStartupError("Veritabanı dosyası açılamadı. Ayrıntı için hata günlüğüne bakın.");
                     return;
                 }
+
+                // Seeds this installation's id into the tenant provider, so new rows carry it.
+                await App.Services.GetRequiredService<TenantAdoptionService>().InitializeAsync();
 
                 // Import data of the previous (MariaDB-based) version before the onboarding check.
                 UpdateStatus("Önceki sürümün verisi denetleniyor...");

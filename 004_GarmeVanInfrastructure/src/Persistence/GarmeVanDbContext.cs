@@ -220,9 +220,11 @@ public class GarmeVanDbContext : DbContext
                      .Where(t => typeof(IAuditableEntity).IsAssignableFrom(t.ClrType)))
         {
             var row = Expression.Parameter(entityType.ClrType, "e");
+            // Built as C# builds `e.RowStatus == RowStatus.Active` (compared as int), so EF can
+            // merge it with the same test written in a query instead of folding the pair to false.
             var live = Expression.Equal(
-                Expression.Property(row, nameof(IAuditableEntity.RowStatus)),
-                Expression.Constant(RowStatus.Active));
+                Expression.Convert(Expression.Property(row, nameof(IAuditableEntity.RowStatus)), typeof(int)),
+                Expression.Constant((int)RowStatus.Active));
             modelBuilder.Entity(entityType.ClrType).HasQueryFilter(Expression.Lambda(live, row));
         }
     }

@@ -73,10 +73,10 @@ public class CatalogTests
     public async Task Products_AddSearchBarcodeEdit_StockInAndOut_Deactivate()
     {
         using var db = await TestDb.CreateAsync();
-        var sku = await new ProductService(db.Context()).GenerateNextSkuAsync();
         var tea = await new ProductService(db.Context()).CreateAsync(new Product
             { Name = "Çay 1 kg", Unit = "Adet", SalePrice = 250m, Barcode = "8690000000011" });
-        Assert.Equal(sku, tea.Sku);
+        Assert.EndsWith("-P000001", tea.Sku);
+        Assert.Equal(tea.Sku[..^1] + "2", await new ProductService(db.Context()).GenerateNextSkuAsync());
         await Assert.ThrowsAsync<InvalidOperationException>(() => new ProductService(db.Context()).CreateAsync(new Product
             { Name = "Başka", Unit = "Adet", SalePrice = 1m, Barcode = "8690000000011" }));
 

@@ -47,11 +47,11 @@ internal sealed class CustomerHandler
         e.IsActive = d.IsActive;
     }
 
-    public override (string Field, string Reason)? Validate(CustomerV2Dto d) => First(
+    public override (string Field, string Message)? Validate(CustomerV2Dto d) => First(
         Ref("id", d.Id),
         FieldRules(d));
 
-    public override async Task<(Customer LocalRow, string Field, UniqueResolution How)?>
+    public override async Task<(Customer Holder, string Field, UniqueResolution Resolution)?>
         FindUniqueConflictAsync(GarmeVanDbContext db, CustomerV2Dto dto,
             CancellationToken ct)
     {
@@ -65,8 +65,8 @@ internal sealed class CustomerHandler
             : (local, "customerCode", UniqueResolution.Renumber);
     }
 
-    public override async Task<List<(CustomerV2Dto Dto, Customer LocalRow, string Field,
-            UniqueResolution How)>> FindUniqueConflictsAsync(
+    public override async Task<List<(CustomerV2Dto Local, Customer Holder, string Field,
+            UniqueResolution Resolution)>> FindUniqueConflictsAsync(
         GarmeVanDbContext db, IReadOnlyList<CustomerV2Dto> dtos, CancellationToken ct)
     {
         // Distinct keeps the IN list small when several incoming customers share a code; an empty

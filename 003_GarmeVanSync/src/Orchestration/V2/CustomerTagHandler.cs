@@ -35,11 +35,11 @@ internal sealed class CustomerTagHandler
         e.Color = d.Color;
     }
 
-    public override (string Field, string Reason)? Validate(CustomerTagV2Dto d) => First(
+    public override (string Field, string Message)? Validate(CustomerTagV2Dto d) => First(
         Ref("id", d.Id),
         FieldRules(d));
 
-    public override async Task<(CustomerTag LocalRow, string Field, UniqueResolution How)?>
+    public override async Task<(CustomerTag Holder, string Field, UniqueResolution Resolution)?>
         FindUniqueConflictAsync(GarmeVanDbContext db, CustomerTagV2Dto dto,
             CancellationToken ct)
     {

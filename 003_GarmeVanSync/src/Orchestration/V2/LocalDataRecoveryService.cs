@@ -113,11 +113,11 @@ public sealed partial class LocalDataRecoveryService
     /// <summary>Kanıtlı ölçüm: boş değil / sınırlı deniyor / denemesi tükendi.</summary>
     private async Task<(ServerDataState, long, string?)> ProbeServerAsync(CancellationToken ct)
     {
-        var cap = await _api.CapabilitiesAsync(ct);
+        var cap = await _api.GetCapabilitiesAsync(ct);
         var epoch = cap.DataEpoch;
-        // The usage counters allow a quick answer; when they are missing or all zero, the pages
-        // are still walked, because zero usage alone does not prove the server is empty.
-        if (cap.Usage is { } u && u.Customers + u.Transactions + u.Payments > 0) return (ServerDataState.HasData, 0, epoch);
+        // The server's live-data flag allows a quick answer; when it is missing or false, the
+        // pages are still walked, because the flag alone does not prove the server is empty.
+        if (cap.HasData == true) return (ServerDataState.HasData, 0, epoch);
 
         long? upTo = null;
         foreach (var wire in SyncEntityNames.Order)

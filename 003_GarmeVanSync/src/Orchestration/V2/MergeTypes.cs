@@ -131,7 +131,7 @@ public sealed record RecoveryAnalysis(
                 ServerDataState.Empty => RecoverySituation.UploadToEmptyServer,
                 ServerDataState.OnlyDeleted => RecoverySituation.UploadToServerWithoutLiveData,
                 ServerDataState.Unknown => (TenantChanged || EpochChanged)
-                    ? RecoverySituation.ConfirmedServerReset
+                    ? RecoverySituation.UploadServerUnknown
                     : RecoverySituation.None,
                 _ => TenantChanged
                     ? RecoverySituation.MergeOrReplace

@@ -48,11 +48,11 @@ internal sealed class ProductHandler
         e.IsActive = d.IsActive;
     }
 
-    public override (string Field, string Reason)? Validate(ProductV2Dto d) => First(
+    public override (string Field, string Message)? Validate(ProductV2Dto d) => First(
         Ref("id", d.Id),
         FieldRules(d));
 
-    public override async Task<(Product LocalRow, string Field, UniqueResolution How)?>
+    public override async Task<(Product Holder, string Field, UniqueResolution Resolution)?>
         FindUniqueConflictAsync(GarmeVanDbContext db, ProductV2Dto dto,
             CancellationToken ct)
     {

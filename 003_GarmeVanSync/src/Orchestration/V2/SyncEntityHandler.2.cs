@@ -75,7 +75,7 @@ internal abstract partial class SyncEntityHandler<TEntity, TDto> : SyncEntityHan
 
     internal virtual bool TracksAppliedChanges => false;
 
-    internal virtual Task AfterRowsAppliedAsync(SyncV2Orchestrator orchestrator, IReadOnlyList<(TDto Original, TDto Applied)> changes, CancellationToken ct) => Task.CompletedTask;
+    internal virtual Task AfterRowsAppliedAsync(SyncV2Orchestrator orchestrator, IReadOnlyList<(TDto Local, TDto Remote)> changes, CancellationToken ct) => Task.CompletedTask;
 
     /// <summary>Silinmiş satır mı?</summary>
     protected virtual bool IsTombstone(TDto dto) => dto.IsDeleted;
@@ -125,12 +125,17 @@ internal abstract partial class SyncEntityHandler<TEntity, TDto> : SyncEntityHan
         Task.FromResult<string?>(null);
 
     /// <summary>Varlık → DTO.</summary>
-    public TDto ToDto(TEntity entity) => WriteDto(entity, new TDto
+    public TDto ToDto(TEntity entity)
     {
-        Id = WireIdOf(entity),
-        IsDeleted = entity.RowStatus == RowStatus.Deleted,
-        BaseVersion = entity.ServerVersion,
-    });
+        var dto = new TDto
+        {
+            Id = WireIdOf(entity),
+            IsDeleted = entity.RowStatus == RowStatus.Deleted,
+            BaseVersion = entity.ServerVersion,
+        };
+        WriteDto(entity, dto);
+        return dto;
+    }
 
     /// <summary>
     /// Sunucu kopyasını varlığa uygular: alanlar, tombstone işareti + DeletedAt (restore'da temizlenir),

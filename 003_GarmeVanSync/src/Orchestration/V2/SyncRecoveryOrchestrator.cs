@@ -51,7 +51,7 @@ public sealed record RecoveryPanel(
 
     /// <summary>Kurtarma durumunu arayüzün gösterdiği panele çevirir. Durum kurtarma gerektirmiyorsa hiçbir şey gösterilmez.
     /// İşletme değiştiyse ve önceki anahtar duruyorsa "önceki işletmeye dön" da sunulur.</summary>
-    public static RecoveryPanel From(RecoveryAnalysis analysis, bool hasPreviousKey)
+    public static RecoveryPanel From(RecoveryAnalysis analysis, bool hasPreviousKey = false)
     {
         // A null analysis is treated like a situation that needs no recovery, so nothing is shown.
         if (analysis is null)

@@ -34,7 +34,7 @@ internal sealed class SyncSettingsStore
             .FirstOrDefaultAsync(ct);
     }
 
-    public async Task SetAsync(string key, string value, CancellationToken ct)
+    public async Task SetAsync(string key, string? value, CancellationToken ct)
     {
         // A tracked entry is matched even when marked Deleted, so setting a key removed earlier in
         // this unit of work revives that instance instead of adding a duplicate.
@@ -69,7 +69,7 @@ internal sealed class SyncSettingsStore
     /// <summary>
     /// Sets a single key and persists it right away.
     /// </summary>
-    public async Task SaveAsync(string key, string value, CancellationToken ct)
+    public async Task SaveAsync(string key, string? value, CancellationToken ct)
     {
         await SetAsync(key, value, ct);
         await _db.SaveChangesAsync(ct);

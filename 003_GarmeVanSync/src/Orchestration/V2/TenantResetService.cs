@@ -1,9 +1,11 @@
 using Microsoft.EntityFrameworkCore;
 using Serilog;
 using GarmeVan.Application.Common;
+using GarmeVan.Application.DTOs;
 using GarmeVan.Application.Services;
 using GarmeVan.Domain.Constants;
 using GarmeVan.Domain.Entities;
+using GarmeVan.Domain.Enums;
 using GarmeVan.Infrastructure.Persistence;
 
 namespace GarmeVan.Sync.Orchestration.V2;
@@ -104,15 +106,17 @@ public sealed class TenantResetService
         }
 
         // Bakım yedeği alınamazsa silme başlamaz.
+        string? backupPath = null;
         if (_backup is not null)
         {
             try
             {
                 // The backup runs outside the wipe transaction; a failed result is turned into an
                 // exception so the wipe does not start.
-                var backupRes = await _backup.CreateSaveAsBackupAsync(BackupReason.MaintenanceFullVacuum);
-                if (!backupRes.Success)
-                    throw new InvalidOperationException(backupRes.Message);
+                var backupRes = await _backup.CreateBackupAsync(new BackupRequest { BackupType = BackupType.PreRestore }, ct);
+                if (!backupRes.IsSuccess)
+                    throw new InvalidOperationException(backupRes.ErrorMessage);
+                backupPath = backupRes.FilePath;
             }
             catch (Exception ex)
             {
@@ -177,12 +181,23 @@ public sealed class TenantResetService
         // Cursor resets are staged on the same context, so they are committed or rolled back with
         // the deletions.
         await ResetCursorsCoreAsync(store, ct);
+        // The device is bound to the new tenant and the pending recovery decision is settled, so
+        // the next sync downloads the new tenant's data.
+        await store.SetAsync("Sync.BoundTenantId", newTenantId.ToString(), ct);
+        await store.SetAsync("Sync.RecoveryPending", null, ct);
+        await store.SetAsync("Sync.DataEpoch", null, ct);
+        _db.SyncConflictLog.Add(new SyncConflictLogEntry
+        {
+            Id = Guid.NewGuid(), EntityName = "tenant", EntityId = newTenantId, Kind = SyncConflictKind.TenantMismatchPurged,
+            LocalJson = System.Text.Json.JsonSerializer.Serialize(new { BackupPath = backupPath }, GarmeVan.Sync.Api.V2.SyncJson.Options),
+            OccurredAt = DateTimeOffset.UtcNow,
+        });
 
         // Silmeler ve seed yazımları tek transaction içinde kaydedilir.
         await _db.SaveChangesAsync(ct);
         await tx.CommitAsync(ct);
 
-        return new TenantResetResult(true, "Yerel veriler silindi; uygulama yeni işletmeye bağlandı.", null);
+        return new TenantResetResult(true, "Yerel veriler silindi; uygulama yeni işletmeye bağlandı.", backupPath);
     }
 
     private Task DeleteAllAsync<TEntity>(CancellationToken ct) where TEntity : class

@@ -230,7 +230,7 @@ internal sealed class TransactionHandler :
         return conflict is null ? null : (conflict, "transactionNumber", UniqueResolution.Renumber);
     }
 
-    public override async Task<List<(TransactionV2Dto Dto, AccountTransaction Holder, string Field, UniqueResolution Resolution)>> FindUniqueConflictsAsync(GarmeVanDbContext db, IReadOnlyList<TransactionV2Dto> dtos, CancellationToken ct)
+    public override async Task<List<(TransactionV2Dto Local, AccountTransaction Holder, string Field, UniqueResolution Resolution)>> FindUniqueConflictsAsync(GarmeVanDbContext db, IReadOnlyList<TransactionV2Dto> dtos, CancellationToken ct)
     {
         // Numbers are deduplicated and queried in chunks of 500; Match then pairs each DTO with a
         // holder of its number.
