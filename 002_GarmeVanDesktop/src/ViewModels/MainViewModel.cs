@@ -73,7 +73,7 @@ public partial class MainViewModel : ViewModelBase
     private string _syncBadgeDetail = string.Empty;
 
     [ObservableProperty]
-    private SyncBadgeSeverity _syncBadgeSeverity = SyncBadgeSeverity.Neutral;
+    private SyncBadgeSeverity _syncBadgeSeverity = SyncBadgeSeverity.Info;
 
     [ObservableProperty]
     private string _businessName = "Veresiye Pro";
@@ -338,13 +338,13 @@ public partial class MainViewModel : ViewModelBase
     {
         switch (notice.Severity)
         {
-            case SyncBadgeSeverity.Success:
+            case SyncBadgeSeverity.Ok:
                 _notificationService.ShowSuccess(notice.Text);
                 break;
-            case SyncBadgeSeverity.Neutral:
+            case SyncBadgeSeverity.Info:
                 _notificationService.ShowInfo(notice.Text);
                 break;
-            // Every severity other than Success and Neutral is shown as a warning.
+            // Every severity other than Ok and Info is shown as a warning.
             default:
                 _notificationService.ShowWarning(notice.Text);
                 break;

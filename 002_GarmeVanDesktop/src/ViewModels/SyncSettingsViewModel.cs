@@ -67,7 +67,7 @@ public partial class SyncSettingsViewModel : ObservableObject
     private string _outcomeDetail = string.Empty;
 
     [ObservableProperty]
-    private SyncBadgeSeverity _outcomeSeverity = SyncBadgeSeverity.Pending;
+    private SyncBadgeSeverity _outcomeSeverity = SyncBadgeSeverity.Info;
 
     [ObservableProperty]
     private bool _isTenantMismatch;
@@ -381,7 +381,7 @@ public partial class SyncSettingsViewModel : ObservableObject
         OutcomeText = badge.Text;
         OutcomeDetail = badge.Detail;
         OutcomeSeverity = badge.Severity;
-        IsTenantMismatch = outcome.Kind == SyncOutcomeKind.AnotherTenant;
+        IsTenantMismatch = outcome.Kind == SyncOutcomeKind.TenantMismatch;
         _needsDecision = outcome.NeedsRecoveryDecision;
     }
 
@@ -585,7 +585,7 @@ public partial class SyncSettingsViewModel : ObservableObject
     {
         // Wipe is allowed only when the captured analysis says the server already has data, so
         // there is always something to download after the wipe.
-        if (IsBusy || !_recoveryPanel.OfferWipe || _recoveryAnalysis is not { ServerState: ServerDataState.ServerHasData } analysis)
+        if (IsBusy || !_recoveryPanel.OfferWipe || _recoveryAnalysis is not { ServerState: ServerDataState.HasData } analysis)
         {
             return;
         }
@@ -652,8 +652,8 @@ public partial class SyncSettingsViewModel : ObservableObject
                     SyncOutcome first = await RunOnceAndShowAsync();
                     // Kurtarma çözüldüyse ve yeni analiz işlem gerektirmiyorsa
                     // bekleyenlerin gönderilmesi için bir kez daha çalıştırılır.
-                    if (first.Kind == SyncOutcomeKind.RecoveryResolved
-                        && _recoveryAnalysis is { Situation: RecoverySituation.NoActionNeeded })
+                    if (first.Kind == SyncOutcomeKind.Success
+                        && _recoveryAnalysis is { Situation: RecoverySituation.None })
                     {
                         await RunOnceAndShowAsync();
                     }
@@ -668,9 +668,9 @@ public partial class SyncSettingsViewModel : ObservableObject
 
     private async Task<SyncOutcome> RunOnceAndShowAsync()
     {
-        // forceContinue is always true from this screen so a manual request is not skipped by the
-        // orchestrator's own pacing.
-        SyncOutcome outcome = await _syncOrchestrator.RunAsync(forceContinue: true);
+        // waitIfRunning is always true from this screen so a manual request is not skipped while
+        // another sync runs.
+        SyncOutcome outcome = await _syncOrchestrator.RunAsync(waitIfRunning: true);
         ApplyOutcome(outcome);
         // With no tracker the failure count falls back to 1 here, while the badge in ApplyOutcome
         // falls back to 0.
@@ -684,7 +684,7 @@ public partial class SyncSettingsViewModel : ObservableObject
         {
             await AnalyzeRecoveryAsync();
         }
-        else if (outcome.Kind != SyncOutcomeKind.TransientError)
+        else if (outcome.Kind != SyncOutcomeKind.Retryable)
         {
             // Eski uyarı kutusu asılı kalmasın; geçici hatada analiz korunur.
             ClearRecovery();
@@ -720,9 +720,9 @@ public partial class SyncSettingsViewModel : ObservableObject
             return;
         }
 
-        // restorePrevious keeps the current key recoverable, which is why CanRestorePreviousKey is
+        // keepAsPrevious keeps the current key recoverable, which is why CanRestorePreviousKey is
         // recomputed afterwards.
-        _syncConfigProvider.ClearSyncConfig(restorePrevious: true);
+        _syncConfigProvider.ClearSyncConfig(keepAsPrevious: true);
         IsConfigured = false;
         ServerBaseUrl = "-";
         NewServerBaseUrl = SyncServerDefaults.ServerBaseUrl;
@@ -792,7 +792,7 @@ public partial class SyncSettingsViewModel : ObservableObject
             // The credentials are checked only after SetSyncConfig, so the client validates the
             // newly saved key.
             SyncAuthOutcome authOutcome = await _syncApiClient.ValidateCredentialsAsync();
-            if (authOutcome == SyncAuthOutcome.Unreachable)
+            if (authOutcome == SyncAuthOutcome.ServerUnreachable)
             {
                 Log.Warning("Entegrasyon sunucusuna ulaşılamadı ({ServerUrl}).", serverUrl);
                 StatusMessage = $"Sunucuya bağlanılamadı ({serverUrl}). Web API servisinin çalıştığından emin olun.";
@@ -800,14 +800,14 @@ public partial class SyncSettingsViewModel : ObservableObject
                 return false;
             }
 
-            if (authOutcome == SyncAuthOutcome.Rejected)
+            if (authOutcome == SyncAuthOutcome.InvalidCredentials)
             {
                 Log.Warning("Entegrasyon anahtarı doğrulanamadı (KeyId: {KeyId}).", keyId);
                 StatusMessage = "Kimlik doğrulama başarısız oldu. Anahtar bilgilerini kontrol edin.";
                 IsStatusError = true;
 
                 // Hatalı bilgi kaydedilmez.
-                _syncConfigProvider.ClearSyncConfig(restorePrevious: false);
+                _syncConfigProvider.ClearSyncConfig(keepAsPrevious: false);
                 await ClearUnmeasuredAsync();
                 return false;
             }
@@ -834,7 +834,7 @@ public partial class SyncSettingsViewModel : ObservableObject
             }
 
             // Any situation needing action stops here and shows the choices instead of syncing.
-            if (analysis.Situation != RecoverySituation.NoActionNeeded)
+            if (analysis.Situation != RecoverySituation.None)
             {
                 await LoadSettingsAsync();
                 IsTenantMismatch = analysis.TenantChanged;
@@ -846,7 +846,7 @@ public partial class SyncSettingsViewModel : ObservableObject
             }
 
             StatusMessage = "Senkronize ediliyor, bu birkaç dakika sürebilir...";
-            SyncOutcome outcome = await _syncOrchestrator.RunAsync(forceContinue: true);
+            SyncOutcome outcome = await _syncOrchestrator.RunAsync(waitIfRunning: true);
             ApplyOutcome(outcome);
             await LoadSettingsAsync();
             if (!outcome.IsSuccess)

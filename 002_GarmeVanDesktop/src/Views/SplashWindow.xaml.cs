@@ -147,8 +147,7 @@ namespace GarmeVan.Desktop.Views
                         UpdateStatus("Sunucuyla senkronize ediliyor...");
                         // Scoped services: resolve from a transient scope, not the root provider.
                         using var scope = App.Services.CreateScope();
-                        // force: false lets the orchestrator decide whether a sync is due at all.
-                        var outcome = await scope.ServiceProvider.GetRequiredService<ISyncOrchestrator>().RunAsync(force: false);
+                        var outcome = await scope.ServiceProvider.GetRequiredService<ISyncOrchestrator>().RunAsync();
                         Log.Information("Başlangıç senkronizasyonu: {Kind} ({Pulled} indirildi, {Pushed} gönderildi, {Quarantine} eşitlenemeyen).",
                             outcome.Kind, outcome.Counters.Pulled, outcome.Counters.Pushed, outcome.OpenQuarantine);
                         // GetService may return null when the tracker is not registered. The held

@@ -107,7 +107,7 @@ public partial class SyncSetupWindow : Window
             var authOutcome = await _syncApiClient.ValidateCredentialsAsync();
             // Credentials stay saved on a network error so the user can correct the address or
             // start the service and retry without retyping the key.
-            if (authOutcome == SyncAuthOutcome.NetworkError)
+            if (authOutcome == SyncAuthOutcome.ServerUnreachable)
             {
                 Serilog.Log.Warning("Entegrasyon sunucusuna ulaşılamadı ({ServerUrl}).", serverUrl);
                 ShowStatus($"Sunucuya bağlanılamadı ({serverUrl}). Web API servisinin çalıştığından ve sunucu adresinin doğru olduğundan emin olun.", isError: true);
@@ -115,11 +115,11 @@ public partial class SyncSetupWindow : Window
             }
             // Unlike a network error, a rejected key is wiped together with any pending recovery
             // decision, so a bad key never survives to the next launch.
-            if (authOutcome == SyncAuthOutcome.Unauthorized)
+            if (authOutcome == SyncAuthOutcome.InvalidCredentials)
             {
                 Serilog.Log.Warning("Entegrasyon anahtarı geçersiz (KeyId: {KeyId}).", keyId);
                 ShowStatus("Kimlik doğrulama başarısız. Anahtar kimliği veya gizli anahtar geçersiz.", isError: true);
-                _syncConfigProvider.ClearSyncConfig(clearAuxiliaryState: false);
+                _syncConfigProvider.ClearSyncConfig();
                 await ClearPendingAsync();
                 return;
             }
@@ -138,11 +138,10 @@ public partial class SyncSetupWindow : Window
             ShowStatus("İlk senkronizasyon yapılıyor, bu birkaç dakika sürebilir...", isError: false);
 
             // First entry: full pull + push cycle.
-            var outcome = await _syncOrchestrator.RunAsync(CancellationToken.None, isFirstEntry: true);
+            var outcome = await _syncOrchestrator.RunAsync(CancellationToken.None);
 
-            // A timed-out cycle is treated like a block: the error is shown and the main window is
-            // not opened.
-            bool syncBlocked = outcome.Kind is SyncOutcomeKind.Blocked or SyncOutcomeKind.CycleTimedOut;
+            // A blocked cycle shows the error and does not open the main window.
+            bool syncBlocked = outcome.IsBlocked;
             if (syncBlocked)
             {
                 Serilog.Log.Warning("İlk senkronizasyon engellendi: {Kind} (KeyId: {KeyId}).", outcome.Kind, keyId);
@@ -224,7 +223,7 @@ public partial class SyncSetupWindow : Window
         }
 
         // A fresh reset is left to the normal first sync.
-        if (analysis.Situation == RecoverySituation.FreshReset)
+        if (analysis.Situation == RecoverySituation.MergeAfterServerReset)
         {
             return true;
         }
@@ -241,7 +240,7 @@ public partial class SyncSetupWindow : Window
         {
             // Declined. Do NOT save the key: the next launch should be exactly this situation
             // again - operator at the setup screen, its own data untouched.
-            _syncConfigProvider.ClearSyncConfig(clearAuxiliaryState: false);
+            _syncConfigProvider.ClearSyncConfig();
             await ClearPendingAsync();
             ShowStatus("Yükleme yapılmadı; anahtar kaydedilmedi. Bu bilgisayardaki veriler değişmedi.", isError: true);
             return false;

@@ -47,6 +47,12 @@ internal abstract partial class SyncEntityHandler<TEntity, TDto>
         (await ByWireIdAsync(All(db).AsNoTracking().Where(e => e.ServerVersion == null), ids, ct))
             .Select(WireIdOf).ToHashSet();
 
+    /// <summary>Stored change time (Modified, else CreatedAt) of the given rows, read past the change tracker.</summary>
+    internal async Task<Dictionary<Guid, DateTimeOffset>> StoredSnapshotsAsync(
+        GarmeVanDbContext db, IReadOnlyCollection<Guid> ids, CancellationToken ct) =>
+        (await ByWireIdAsync(All(db).AsNoTracking(), ids, ct))
+            .GroupBy(WireIdOf).ToDictionary(g => g.Key, g => g.First().Modified ?? g.First().CreatedAt);
+
     private async Task<List<TEntity>> ByWireIdAsync(IQueryable<TEntity> query, IReadOnlyCollection<Guid> ids, CancellationToken ct)
     {
         if (ids.Count == 0) return [];
