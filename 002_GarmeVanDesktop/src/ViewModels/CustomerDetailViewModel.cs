@@ -230,7 +230,7 @@ public partial class CustomerDetailViewModel : ViewModelBase
         // If neither notification feature is licensed, the logs are cleared and no server sync is
         // tried.
         if (!_licenseService.HasFeature(ProFeature.WhatsApp)
-            && !_licenseService.HasFeature(ProFeature.WhatsApp))
+            && !_licenseService.HasFeature(ProFeature.SmsNotifications))
         {
             CustomerNotificationLogs.Clear();
             return;
