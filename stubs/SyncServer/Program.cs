@@ -24,7 +24,7 @@
 //   GET  /health                           -> {status, serverTimeUtc} (no auth)
 //   GET  /api/v2/sync/capabilities         -> {protocol, pullEntities[], pushEntities[], maxPushBatch, maxPullLimit,
 //                                          defaultPullLimit, maxLookupIds, maxBodyBytes, serverTimeUtc, hasData,
-//                                          hasAnyRow, dataEpoch, usage: {customers, transactions, payments}}
+//                                          hasAnyRow, dataEpoch}
 //   GET  /api/v2/sync/pull/{entity}?limit=N[&cursor=C][&upTo=U] -> {nextCursor, hasMore, upTo, items[row]}
 //                                          rows with cursor < version <= upTo in version order; 400 CursorInvalid /
 //                                          UpToInvalid; unknown entity 404.
@@ -193,19 +193,12 @@ app.MapGet("/api/v2/sync/capabilities", (HttpContext ctx) =>
     lock (gate)
     {
         var all = rows.Values.SelectMany(r => r.Values).ToList();
-        var tx = rows["transactions"].Values.Where(o => !IsDeleted(o)).ToList();
-        bool IsPayment(JsonObject o) => LongOf(o, "transactionType") == (long)TransactionType.Tahsilat;
         return Data(new
         {
             protocol = 2, pullEntities = entities, pushEntities = entities.Where(e => e != "notificationLogs"),
             maxPushBatch = MaxPushBatch, maxPullLimit = MaxPullLimit, defaultPullLimit = DefaultPullLimit,
             maxLookupIds = MaxLookupIds, maxBodyBytes = MaxBodyBytes, serverTimeUtc = DateTimeOffset.UtcNow,
             hasData = all.Any(o => !IsDeleted(o)), hasAnyRow = all.Count > 0, dataEpoch,
-            usage = new
-            {
-                customers = rows["customers"].Values.Count(o => !IsDeleted(o)),
-                transactions = tx.Count(o => !IsPayment(o)), payments = tx.Count(IsPayment),
-            },
         });
     }
 });

@@ -16,5 +16,5 @@ public interface IDialogService
     /// The return type is string, not string?, so a cancelled prompt does not come back as null in
     /// the signature.
     /// </summary>
-    string? ShowInputPrompt(string title, string message, string defaultValue = "");
+    string ShowInputPrompt(string title, string message, string defaultValue = "");
 }

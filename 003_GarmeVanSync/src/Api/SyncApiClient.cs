@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Globalization;
 using System.Net;
 using System.Net.Http.Headers;
@@ -14,119 +13,58 @@ namespace GarmeVan.Sync.Api;
 
 /// <summary>
 /// Lisans, WhatsApp/SMS hatırlatma, bulut yedek ve eski (v1) varlık uçlarının istemcisi.
-/// Kimlik doğrulama, yanıt sarmalı ve JSON ayarları <see cref="SyncV2ApiClient"/> ile aynıdır:
-/// entegrasyon anahtarıyla <c>/api/Integration/Token</c>'dan alınan bearer token,
-/// <c>{"data": ...}</c> sarmalı ve <see cref="SyncJson.Options"/>.
+/// Yanıt sarmalı ve JSON ayarları <see cref="SyncV2ApiClient"/> ile aynıdır (<c>{"data": ...}</c>,
+/// <see cref="SyncJson.Options"/>); bearer token'ı da onun önbelleğinden alır.
 /// </summary>
 public sealed class SyncApiClient : ISyncApiClient, IDisposable
 {
     private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(60);
 
     private readonly SyncConfigProvider _configProvider;
-    private readonly HttpClient _http;
-    private readonly SemaphoreSlim _tokenGate = new(1, 1);
+    private readonly ISyncV2ApiClient _auth;
+    private readonly HttpClient _http = new() { Timeout = RequestTimeout };
 
-    private string? _accessToken;
-    private DateTimeOffset _tokenExpiresAt = DateTimeOffset.MinValue;
-    private Guid? _installationId;
-    // Sunucu saati token anında okunur; sonrası yerel monoton saatle ilerletilir.
-    private DateTimeOffset? _serverTimeAtToken;
-    private long _serverTimeStamp;
+    // Son alınan token: kurulum kimliği ve sunucu saati ondan okunur.
+    private SyncV2Token? _token;
 
-    public SyncApiClient(SyncConfigProvider configProvider)
-        : this(configProvider, new HttpClientHandler())
-    {
-    }
-
-    /// <summary>Testte sahte işleyici; üretimde <see cref="HttpClientHandler"/>.</summary>
-    internal SyncApiClient(SyncConfigProvider configProvider, HttpMessageHandler handler)
+    public SyncApiClient(SyncConfigProvider configProvider, ISyncV2ApiClient auth)
     {
         _configProvider = configProvider;
-        _http = new HttpClient(handler) { Timeout = RequestTimeout };
-        // Yeni anahtar ya da adres: önbellekteki token geçersizdir.
-        _configProvider.ConfigChanged += InvalidateToken;
+        _auth = auth;
     }
 
-    public Guid? InstallationId => _installationId;
+    public Guid? InstallationId => _token?.InstallationId;
 
-    public DateTimeOffset? GetServerNowUtc()
-        => _serverTimeAtToken is { } at ? at + Stopwatch.GetElapsedTime(_serverTimeStamp) : null;
-
-    private void InvalidateToken()
-    {
-        _accessToken = null;
-        _tokenExpiresAt = DateTimeOffset.MinValue;
-    }
+    public DateTimeOffset? GetServerNowUtc() => _token?.ServerNowUtc();
 
     #region Kimlik doğrulama
-
-    private enum TokenState { Ok, Rejected, Unreachable }
 
     public async Task<SyncAuthOutcome> ValidateCredentialsAsync(CancellationToken cancellationToken = default)
     {
         // Az önce kaydedilen yapılandırma denensin diye önbellekteki token kullanılmaz.
-        InvalidateToken();
-        return await EnsureTokenAsync(cancellationToken) switch
-        {
-            TokenState.Ok => SyncAuthOutcome.Success,
-            TokenState.Rejected => SyncAuthOutcome.InvalidCredentials,
-            _ => SyncAuthOutcome.ServerUnreachable,
-        };
+        _auth.InvalidateToken();
+        return await TryAuthenticateAsync(cancellationToken);
     }
 
     public async Task<bool> AuthenticateAsync(CancellationToken cancellationToken = default)
-        => await EnsureTokenAsync(cancellationToken) == TokenState.Ok;
+        => await TryAuthenticateAsync(cancellationToken) == SyncAuthOutcome.Success;
 
-    private async Task<TokenState> EnsureTokenAsync(CancellationToken cancellationToken)
+    private async Task<SyncAuthOutcome> TryAuthenticateAsync(CancellationToken cancellationToken)
     {
-        await _tokenGate.WaitAsync(cancellationToken);
         try
         {
-            if (_accessToken is not null && _tokenExpiresAt > DateTimeOffset.UtcNow.AddMinutes(1))
-                return TokenState.Ok;
-
-            var config = _configProvider.GetSyncConfig();
-            if (config is null || string.IsNullOrWhiteSpace(config.ServerBaseUrl))
-                return TokenState.Rejected;
-
-            try
-            {
-                var body = JsonSerializer.Serialize(new { keyId = config.KeyId, secret = config.Secret }, SyncJson.Options);
-                using var response = await _http.PostAsync(
-                    BuildUri(config, "/api/Integration/Token"),
-                    new StringContent(body, Encoding.UTF8, "application/json"),
-                    cancellationToken);
-
-                // 4xx anahtarın reddidir; 5xx ve diğerleri sunucunun o an yanıt veremediğidir.
-                if ((int)response.StatusCode is >= 400 and < 500)
-                {
-                    Log.Warning("Entegrasyon anahtarı reddedildi ({Status}).", (int)response.StatusCode);
-                    return TokenState.Rejected;
-                }
-                if (!response.IsSuccessStatusCode)
-                    return TokenState.Unreachable;
-
-                var payload = await ReadDataAsync<TokenPayload>(response, cancellationToken);
-                if (payload is null || string.IsNullOrEmpty(payload.AccessToken))
-                    return TokenState.Unreachable;
-
-                _accessToken = payload.AccessToken;
-                _tokenExpiresAt = payload.ExpiresAt;
-                _installationId = payload.InstallationId is { } i && i != Guid.Empty ? i : null;
-                _serverTimeAtToken = payload.ServerTimeUtc;
-                _serverTimeStamp = Stopwatch.GetTimestamp();
-                return TokenState.Ok;
-            }
-            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or UriFormatException
-                                       && !cancellationToken.IsCancellationRequested)
-            {
-                Log.Warning(ex, "Senkron sunucusuna ulaşılamadı (kimlik doğrulama).");
-                return TokenState.Unreachable;
-            }
+            _token = await _auth.AuthenticateAsync(cancellationToken);
+            return SyncAuthOutcome.Success;
         }
-        finally
+        catch (SyncV2Exception ex) when (ex.Kind == SyncFailureKind.AuthRejected)
         {
-            _tokenGate.Release();
+            Log.Warning("Entegrasyon anahtarı reddedildi ({Status}).", (int?)ex.StatusCode);
+            return SyncAuthOutcome.InvalidCredentials;
+        }
+        catch (Exception ex) when (ex is SyncV2Exception or JsonException or UriFormatException)
+        {
+            Log.Warning(ex, "Senkron sunucusuna ulaşılamadı (kimlik doğrulama).");
+            return SyncAuthOutcome.ServerUnreachable;
         }
     }
 
@@ -151,7 +89,7 @@ public sealed class SyncApiClient : ISyncApiClient, IDisposable
             var dto = await ReadDataAsync<LicenseStatusSyncDto>(response, cancellationToken);
             return dto is null ? LicenseStatusResult.Unreachable : LicenseStatusResult.Ok(dto);
         }
-        catch (HttpRequestException ex) when (ex.StatusCode is HttpStatusCode.Unauthorized)
+        catch (SyncV2Exception ex) when (ex.Kind == SyncFailureKind.AuthRejected)
         {
             // Token alınamadı: anahtar reddedildi.
             return LicenseStatusResult.Unauthorized;
@@ -188,14 +126,9 @@ public sealed class SyncApiClient : ISyncApiClient, IDisposable
         }
     }
 
-    public async Task<List<NotificationLogSyncDto>> PullNotificationLogsAsync(
+    public Task<List<NotificationLogSyncDto>> PullNotificationLogsAsync(
         DateTimeOffset? since, CancellationToken cancellationToken = default)
-    {
-        var path = "/api/Integration/Notifications/Logs";
-        if (since is { } s)
-            path += "?since=" + Uri.EscapeDataString(s.ToString("O", CultureInfo.InvariantCulture));
-        return (await GetDataAsync<ItemsPayload<NotificationLogSyncDto>>(HttpMethod.Get, path, null, cancellationToken)).Items;
-    }
+        => GetItemsAsync<NotificationLogSyncDto>("/api/Integration/Notifications/Logs", since, cancellationToken);
 
     /// <summary>Ulaşılamıyorsa ya da istek reddedildiyse null.</summary>
     public async Task<NotificationCapabilities> GetNotificationCapabilitiesAsync(CancellationToken cancellationToken = default)
@@ -228,21 +161,16 @@ public sealed class SyncApiClient : ISyncApiClient, IDisposable
         return uploaded.Id;
     }
 
-    public async Task<List<CloudBackupInfo>> GetCloudBackupsAsync(CancellationToken cancellationToken = default)
-        => (await GetDataAsync<ItemsPayload<CloudBackupInfo>>(HttpMethod.Get, "/api/Integration/Backups", null, cancellationToken)).Items;
+    public Task<List<CloudBackupInfo>> GetCloudBackupsAsync(CancellationToken cancellationToken = default)
+        => GetItemsAsync<CloudBackupInfo>("/api/Integration/Backups", null, cancellationToken);
 
     #endregion
 
     #region Eski (v1) varlık uçları
 
     // Desteklenmeyen varlık 404 ile HttpRequestException (StatusCode = NotFound) fırlatır.
-    private async Task<List<T>> PullListAsync<T>(string entity, DateTimeOffset? since, CancellationToken cancellationToken)
-    {
-        var path = "/api/Integration/Sync/" + entity;
-        if (since is { } s)
-            path += "?since=" + Uri.EscapeDataString(s.ToString("O", CultureInfo.InvariantCulture));
-        return (await GetDataAsync<ItemsPayload<T>>(HttpMethod.Get, path, null, cancellationToken)).Items;
-    }
+    private Task<List<T>> PullListAsync<T>(string entity, DateTimeOffset? since, CancellationToken cancellationToken)
+        => GetItemsAsync<T>("/api/Integration/Sync/" + entity, since, cancellationToken);
 
     private async Task<PushResult> PushListAsync<T>(string entity, IEnumerable<T> items, CancellationToken cancellationToken)
     {
@@ -324,32 +252,26 @@ public sealed class SyncApiClient : ISyncApiClient, IDisposable
 
     /// <summary>
     /// Bearer token ile gönderir; 401'de token bir kez yenilenip yeniden denenir. Token
-    /// alınamazsa <see cref="HttpRequestException"/> fırlatır (ret: StatusCode 401).
+    /// alınamazsa <see cref="SyncV2Exception"/> fırlatır (ret: <see cref="SyncFailureKind.AuthRejected"/>).
     /// </summary>
     private async Task<HttpResponseMessage> SendAsync(
         HttpMethod method, string path, Func<HttpContent>? content, CancellationToken cancellationToken)
     {
         for (var attempt = 0; ; attempt++)
         {
-            var state = await EnsureTokenAsync(cancellationToken);
-            if (state != TokenState.Ok)
-            {
-                throw new HttpRequestException(
-                    state == TokenState.Rejected ? "Entegrasyon anahtarı reddedildi." : "Sunucuya ulaşılamadı.",
-                    null, state == TokenState.Rejected ? HttpStatusCode.Unauthorized : null);
-            }
+            _token = await _auth.AuthenticateAsync(cancellationToken);
 
             var config = _configProvider.GetSyncConfig()
                          ?? throw new HttpRequestException("Senkronizasyon anahtarı yapılandırılmamış.", null, HttpStatusCode.Unauthorized);
             using var request = new HttpRequestMessage(method, BuildUri(config, path));
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _accessToken);
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _token.AccessToken);
             request.Content = content?.Invoke();
 
             var response = await _http.SendAsync(request, cancellationToken);
             if (response.StatusCode == HttpStatusCode.Unauthorized && attempt == 0)
             {
                 response.Dispose();
-                InvalidateToken();
+                _auth.InvalidateToken();
                 continue;
             }
             if (!response.IsSuccessStatusCode)
@@ -371,6 +293,14 @@ public sealed class SyncApiClient : ISyncApiClient, IDisposable
                ?? throw new HttpRequestException($"{path.Split('?')[0]}: yanıtta veri yok.", null, response.StatusCode);
     }
 
+    /// <summary><c>{items: [...]}</c> yanıtının öğeleri; <paramref name="since"/> doluysa yalnız o andan sonrakiler.</summary>
+    private async Task<List<T>> GetItemsAsync<T>(string path, DateTimeOffset? since, CancellationToken cancellationToken)
+    {
+        if (since is { } s)
+            path += "?since=" + Uri.EscapeDataString(s.ToString("O", CultureInfo.InvariantCulture));
+        return (await GetDataAsync<ItemsPayload<T>>(HttpMethod.Get, path, null, cancellationToken)).Items;
+    }
+
     private static async Task<T?> ReadDataAsync<T>(HttpResponseMessage response, CancellationToken cancellationToken)
     {
         await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
@@ -379,14 +309,6 @@ public sealed class SyncApiClient : ISyncApiClient, IDisposable
     }
 
     private static Uri BuildUri(SyncConfig config, string path) => new(new Uri(config.ServerBaseUrl), path);
-
-    private sealed class TokenPayload
-    {
-        public string AccessToken { get; set; } = string.Empty;
-        public DateTimeOffset ExpiresAt { get; set; }
-        public DateTimeOffset? ServerTimeUtc { get; set; }
-        public Guid? InstallationId { get; set; }
-    }
 
     private sealed class IdPayload
     {
@@ -400,10 +322,5 @@ public sealed class SyncApiClient : ISyncApiClient, IDisposable
 
     #endregion
 
-    public void Dispose()
-    {
-        _configProvider.ConfigChanged -= InvalidateToken;
-        _http.Dispose();
-        _tokenGate.Dispose();
-    }
+    public void Dispose() => _http.Dispose();
 }

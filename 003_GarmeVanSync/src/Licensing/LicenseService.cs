@@ -107,9 +107,9 @@ public class LicenseService : ILicenseService, IDisposable
             ? lc
             : (DateTimeOffset?)null;
 
-        // A cached check at most 14 days old counts as Unreachable; an older check, or none,
-        // counts as CheckFailed. Example: checked 10 days ago gives Unreachable, 15 days ago gives
-        // CheckFailed.
+        // A cached check at most 14 days old counts as CachedWithinGrace; an older check, or none,
+        // counts as GraceExpired. Example: checked 10 days ago gives CachedWithinGrace, 15 days ago
+        // gives GraceExpired.
         var checkState = !lastCheckedAt.HasValue
             ? LicenseCheckState.GraceExpired
             : DateTimeOffset.UtcNow - lastCheckedAt.Value <= GracePeriod

@@ -521,9 +521,20 @@ public sealed class LegacyPgImporter
                 mismatches.Add($"{t.Table}: kaynak {sourceNow}, aktarılan {target}");
         }
 
+        await VerifyTargetAsync(dst, await SourceBalancesAsync(src, srcTx, srcSchema, ct), mismatches, result, ct);
+        return mismatches;
+    }
+
+    /// <summary>
+    /// The checks every legacy import (PostgreSQL or MariaDB) ends with: no dangling reference in
+    /// the target, and every customer's balance the same as in the source. Sets CustomersVerified
+    /// and TotalBalance.
+    /// </summary>
+    internal static async Task VerifyTargetAsync(SqliteImportTarget dst, Dictionary<Guid, decimal> sourceBalances,
+        List<string> mismatches, LegacyImportResult result, CancellationToken ct)
+    {
         mismatches.AddRange(await dst.OrphansAsync(ct));
 
-        var sourceBalances = await SourceBalancesAsync(src, srcTx, srcSchema, ct);
         var targetBalances = await dst.BalancesAsync(ct);
         // The difference counts customers that are missing or have a different balance in the
         // target, plus customers that exist only in the target.
@@ -534,7 +545,6 @@ public sealed class LegacyPgImporter
         // the number of source customers.
         result.CustomersVerified = sourceBalances.Count - Math.Min(diff, sourceBalances.Count);
         result.TotalBalance = targetBalances.Values.Sum();
-        return mismatches;
     }
 
     private static async Task<Dictionary<Guid, decimal>> SourceBalancesAsync(NpgsqlConnection src, NpgsqlTransaction srcTx,
@@ -588,7 +598,7 @@ ORDER BY c.table_name, c.ordinal_position
         return Convert.ToInt64(v, CultureInfo.InvariantCulture);
     }
 
-    private static LegacyImportResult Fail(LegacyImportResult result, string code, string message)
+    internal static LegacyImportResult Fail(LegacyImportResult result, string code, string message)
     {
         result.IsSuccess = false;
         result.ErrorCode = code;

@@ -36,7 +36,7 @@ public sealed class MariaDbLegacyImporter
         catch (Exception ex) when (ex is MySqlException or TimeoutException or System.Net.Sockets.SocketException)
         {
             Log.Warning(ex, "Önceki sürümün (MariaDB) veritabanına bağlanılamadı.");
-            return Fail(new LegacyImportResult(), "SourceUnavailable", "Önceki sürümün (MariaDB) veritabanına bağlanılamadı.");
+            return LegacyPgImporter.Fail(new LegacyImportResult(), "SourceUnavailable", "Önceki sürümün (MariaDB) veritabanına bağlanılamadı.");
         }
 
         List<LegacyTable> tables;
@@ -47,7 +47,7 @@ public sealed class MariaDbLegacyImporter
         catch (MySqlException ex)
         {
             Log.Error(ex, "Önceki sürümün (MariaDB) verisi okunamadı.");
-            return Fail(new LegacyImportResult(), "Failed", "Önceki sürümün (MariaDB) verisi okunamadı: " + ex.Message);
+            return LegacyPgImporter.Fail(new LegacyImportResult(), "Failed", "Önceki sürümün (MariaDB) verisi okunamadı: " + ex.Message);
         }
         return await ImportTablesAsync(tables, targetSqliteCs, o, ct);
     }
@@ -67,7 +67,7 @@ public sealed class MariaDbLegacyImporter
         catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or FormatException)
         {
             Log.Error(ex, "MariaDB yedeği okunamadı: {Path}", dumpPath);
-            return Fail(new LegacyImportResult(), "Failed", "Önceki sürümün yedeği okunamadı: " + ex.Message + " Yedek dosyası değiştirilmedi.");
+            return LegacyPgImporter.Fail(new LegacyImportResult(), "Failed", "Önceki sürümün yedeği okunamadı: " + ex.Message + " Yedek dosyası değiştirilmedi.");
         }
         return await ImportTablesAsync(tables, targetSqliteCs, o, ct);
     }
@@ -112,7 +112,7 @@ public sealed class MariaDbLegacyImporter
         if (nonEmpty.Count > 0)
         {
             if (!o.ReplaceExisting)
-                return Fail(result, "TargetNotEmpty", "Yeni veritabanında kayıt var (" + string.Join(", ", nonEmpty) + "); önceki sürümün verisi üzerine yazılmadı.");
+                return LegacyPgImporter.Fail(result, "TargetNotEmpty", "Yeni veritabanında kayıt var (" + string.Join(", ", nonEmpty) + "); önceki sürümün verisi üzerine yazılmadı.");
             await dst.ClearAsync(includeSeedPaymentMethods: false, ct);
         }
 
@@ -121,7 +121,7 @@ public sealed class MariaDbLegacyImporter
             result.Unmapped.Add($"tablo {t.Name}: yeni sürümde karşılığı yok, aktarılmadı");
 
         var problems = new List<string>();
-        var copied = new List<(LegacyTable Source, string Table, List<string> Columns, List<object?[]> Rows, HashSet<string> Ids, HashSet<string> Skipped)>();
+        var copied = new List<CopiedTable>();
         try
         {
             foreach (var table in LegacyPgImporter.Order)
@@ -132,17 +132,17 @@ public sealed class MariaDbLegacyImporter
                     result.Unmapped.Add($"tablo {table}: yeni sürümde karşılığı yok, aktarılmadı");
                     continue;
                 }
-                var (columns, rows, ids, skipped) = await ConvertTableAsync(dst, src, table, dcols, result, problems, ct);
-                var written = problems.Count == 0 ? await dst.InsertAsync(table, columns, rows, ct) : 0;
-                if (skipped.Count > 0) result.Notes.Add($"{table}: {skipped.Count} kayıt yeni veritabanında zaten vardı; mevcut kayıt korundu.");
+                var copy = await ConvertTableAsync(dst, src, table, dcols, result, problems, ct);
+                var written = problems.Count == 0 ? await dst.InsertAsync(table, copy.Columns, copy.Rows, ct) : 0;
+                if (copy.Skipped.Count > 0) result.Notes.Add($"{table}: {copy.Skipped.Count} kayıt yeni veritabanında zaten vardı; mevcut kayıt korundu.");
                 result.Tables.Add(new LegacyTableCount(table, src.SourceCount, written));
-                copied.Add((src, table, columns, rows, ids, skipped));
+                copied.Add(copy);
             }
 
             if (problems.Count > 0)
             {
                 await dst.RollbackAsync();
-                return Fail(result, "Failed", "Önceki sürümün verisi yeni yapıya uymuyor; hiçbir şey aktarılmadı: " + string.Join("; ", problems.Take(10))
+                return LegacyPgImporter.Fail(result, "Failed", "Önceki sürümün verisi yeni yapıya uymuyor; hiçbir şey aktarılmadı: " + string.Join("; ", problems.Take(10))
                     + (problems.Count > 10 ? $" (+{problems.Count - 10} sorun)" : ""));
             }
 
@@ -156,7 +156,7 @@ public sealed class MariaDbLegacyImporter
             if (mismatches.Count > 0)
             {
                 await dst.RollbackAsync();
-                return Fail(result, "Failed", "Aktarılan veri kaynakla doğrulanamadı; hiçbir şey aktarılmadı: " + string.Join("; ", mismatches));
+                return LegacyPgImporter.Fail(result, "Failed", "Aktarılan veri kaynakla doğrulanamadı; hiçbir şey aktarılmadı: " + string.Join("; ", mismatches));
             }
             await dst.CommitAsync(ct);
         }
@@ -164,7 +164,7 @@ public sealed class MariaDbLegacyImporter
         {
             Log.Error(ex, "Önceki sürümün verisi yeni veritabanına yazılamadı.");
             await dst.RollbackAsync();
-            return Fail(result, "Failed", "Önceki sürümün verisi yeni veritabanına yazılamadı; hiçbir şey aktarılmadı: " + ex.Message);
+            return LegacyPgImporter.Fail(result, "Failed", "Önceki sürümün verisi yeni veritabanına yazılamadı; hiçbir şey aktarılmadı: " + ex.Message);
         }
 
         result.IsSuccess = true;
@@ -174,10 +174,17 @@ public sealed class MariaDbLegacyImporter
     }
 
     /// <summary>
+    /// One table as converted for the target: its columns, the rows to write, the ids of those rows
+    /// and the ids skipped because the target already held them.
+    /// </summary>
+    private sealed record CopiedTable(LegacyTable Source, string Table, List<string> Columns, List<object?[]> Rows,
+        HashSet<string> Ids, HashSet<string> Skipped);
+
+    /// <summary>
     /// Sütunları adla eşler, eksik RowStatus/SyncDirty'yi doldurur, değerleri hedef tiplere çevirir. Hedefte aynı
     /// kimlikle bulunan ödeme yöntemleri (tohum kayıtlar) atlanır; hedefteki aynı anahtarlı genel ayarlar silinir.
     /// </summary>
-    private static async Task<(List<string> Columns, List<object?[]> Rows, HashSet<string> Ids, HashSet<string> Skipped)> ConvertTableAsync(
+    private static async Task<CopiedTable> ConvertTableAsync(
         SqliteImportTarget dst, LegacyTable src, string table, Dictionary<string, DstCol> dcols,
         LegacyImportResult result, List<string> problems, CancellationToken ct)
     {
@@ -237,15 +244,14 @@ public sealed class MariaDbLegacyImporter
                 await dst.ExecAsync("DELETE FROM \"ApplicationSettings\" WHERE \"TenantId\" IS NULL AND \"Key\" = @k", ct, ("@k", key));
             rows.Add(row);
         }
-        return (columns, rows, ids, skipped);
+        return new CopiedTable(src, table, columns, rows, ids, skipped);
     }
 
     /// <summary>
     /// Her tablo için: kaynak okunurken sayı değişmemiş olmalı, kaynaktaki her kimlik hedefte bulunmalı ve yazılan
     /// satırlar geri okunduğunda aynı parmak izini vermeli; ardından yetim bağlar ve müşteri bakiyeleri denetlenir.
     /// </summary>
-    private static async Task<List<string>> VerifyAsync(SqliteImportTarget dst,
-        List<(LegacyTable Source, string Table, List<string> Columns, List<object?[]> Rows, HashSet<string> Ids, HashSet<string> Skipped)> copied,
+    private static async Task<List<string>> VerifyAsync(SqliteImportTarget dst, List<CopiedTable> copied,
         Dictionary<string, LegacyTable> byName, LegacyImportResult result, CancellationToken ct)
     {
         var mismatches = new List<string>();
@@ -266,15 +272,7 @@ public sealed class MariaDbLegacyImporter
                 mismatches.Add($"{table}: yazılan satırlar kaynaktan farklı okundu");
         }
 
-        mismatches.AddRange(await dst.OrphansAsync(ct));
-
-        var sourceBalances = SourceBalances(byName);
-        var targetBalances = await dst.BalancesAsync(ct);
-        var diff = sourceBalances.Count(kv => !targetBalances.TryGetValue(kv.Key, out var v) || v != kv.Value)
-                 + targetBalances.Keys.Count(key => !sourceBalances.ContainsKey(key));
-        if (diff > 0) mismatches.Add($"müşteri bakiyesi {diff} müşteride kaynaktan farklı");
-        result.CustomersVerified = sourceBalances.Count - Math.Min(diff, sourceBalances.Count);
-        result.TotalBalance = targetBalances.Values.Sum();
+        await LegacyPgImporter.VerifyTargetAsync(dst, SourceBalances(byName), mismatches, result, ct);
         return mismatches;
     }
 
@@ -498,13 +496,5 @@ public sealed class MariaDbLegacyImporter
             }
             throw new FormatException("Yedekte kapanmayan metin.");
         }
-    }
-
-    private static LegacyImportResult Fail(LegacyImportResult result, string code, string message)
-    {
-        result.IsSuccess = false;
-        result.ErrorCode = code;
-        result.ErrorMessage = message;
-        return result;
     }
 }

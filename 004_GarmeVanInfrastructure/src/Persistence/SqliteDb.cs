@@ -18,23 +18,19 @@ public static class SqliteDb
     /// </summary>
     public static string ConnectionString(string databasePath, bool readOnly = false, bool createDirectory = false)
     {
-        var fullPath = Path.GetFullPath(databasePath);
-        if (createDirectory)
+        var connectionString = new SqliteConnectionStringBuilder
         {
-            var folder = Path.GetDirectoryName(fullPath);
-            if (!string.IsNullOrEmpty(folder))
-            {
-                Directory.CreateDirectory(folder);
-            }
-        }
-
-        return new SqliteConnectionStringBuilder
-        {
-            DataSource = fullPath,
+            DataSource = Path.GetFullPath(databasePath),
             Mode = readOnly ? SqliteOpenMode.ReadOnly : SqliteOpenMode.ReadWriteCreate,
             ForeignKeys = true,
             Pooling = true,
         }.ToString();
+        if (createDirectory)
+        {
+            EnsureDirectory(connectionString);
+        }
+
+        return connectionString;
     }
 
     /// <summary>Creates the folder that holds the connection string's database file.</summary>

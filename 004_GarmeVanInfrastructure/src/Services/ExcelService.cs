@@ -22,6 +22,16 @@ public class ExcelService : IExcelService
         return business?.BusinessName ?? "Veresiye Pro";
     }
 
+    /// <summary>
+    /// The filter over the data rows and the frozen rows 1 to 4 (name, subtitle, blank line and
+    /// headers) follow the report settings ReportExcelEnableFilters / ReportExcelFreezeHeader.
+    /// </summary>
+    private async Task ApplySheetViewAsync(IXLWorksheet worksheet, string filterRange)
+    {
+        if (await _settingsService.GetSettingAsync<bool>("ReportExcelEnableFilters")) worksheet.Range(filterRange).SetAutoFilter();
+        if (await _settingsService.GetSettingAsync<bool>("ReportExcelFreezeHeader")) worksheet.SheetView.FreezeRows(4);
+    }
+
     public async Task ExportCustomerStatementExcelAsync(Customer customer, List<AccountTransaction> transactions, string outputPath, CancellationToken cancellationToken = default)
     {
         string businessName = await GetBusinessNameAsync();
@@ -56,21 +66,17 @@ public class ExcelService : IExcelService
         int row = 5;
         decimal runningBalance = 0;
 
-        // Only a positive opening balance with a type of Debt or Credit gets a row and seeds the
-        // running balance; a zero amount or type None starts at 0. Debt adds to the balance, any
-        // other type subtracts, so a 1200 credit opening gives -1200.
-        if (customer.OpeningBalance > 0 && customer.OpeningBalanceType != OpeningBalanceType.None)
+        foreach (var line in StatementLines(customer, transactions))
         {
-            bool isDebt = customer.OpeningBalanceType == OpeningBalanceType.Debt;
-            runningBalance = isDebt ? customer.OpeningBalance : -customer.OpeningBalance;
+            runningBalance = line.Balance;
 
-            worksheet.Cell(row, 1).Value = customer.CreatedAt.Date;
-            worksheet.Cell(row, 2).Value = "DEVİR";
-            worksheet.Cell(row, 3).Value = "Açılış Devir Bakiyesi";
-            worksheet.Cell(row, 4).Value = isDebt ? customer.OpeningBalance : 0;
-            worksheet.Cell(row, 5).Value = isDebt ? 0 : customer.OpeningBalance;
-            worksheet.Cell(row, 6).Value = runningBalance;
-            worksheet.Cell(row, 7).Value = "Aktif";
+            worksheet.Cell(row, 1).Value = line.Date;
+            worksheet.Cell(row, 2).Value = line.Number;
+            worksheet.Cell(row, 3).Value = line.Description;
+            worksheet.Cell(row, 4).Value = line.Debit;
+            worksheet.Cell(row, 5).Value = line.Credit;
+            worksheet.Cell(row, 6).Value = line.Balance;
+            worksheet.Cell(row, 7).Value = line.Status == TransactionStatus.Active ? "Aktif" : "İptal Edildi";
 
             worksheet.Cell(row, 1).Style.NumberFormat.Format = "dd.MM.yyyy";
             // A text format with the currency symbol; the cell still holds a number, so SUM and
@@ -78,57 +84,10 @@ public class ExcelService : IExcelService
             worksheet.Cell(row, 4).Style.NumberFormat.Format = "#,##0.00 \"₺\"";
             worksheet.Cell(row, 5).Style.NumberFormat.Format = "#,##0.00 \"₺\"";
             worksheet.Cell(row, 6).Style.NumberFormat.Format = "#,##0.00 \"₺\"";
-            row++;
-        }
-        // Reversal entries are dropped here; the statement shows only originals and correction
-        // entries. Rows are ordered by transaction date, and entries on the same date keep their
-        // creation order, so the running balance follows the sequence in which entries were
-        // recorded.
-        var orderedTxns = transactions
-            .Where(t => t.TransactionType != TransactionType.OpeningCredit && t.TransactionType != TransactionType.OpeningDebt)
-            .OrderBy(t => t.TransactionDate)
-            .ThenBy(t => t.CreatedAt)
-            .ToList();
 
-        foreach (var txn in orderedTxns)
-        {
-            decimal debit = 0;
-            decimal credit = 0;
-
-            // Cancelled transactions still get a row, but with zero debit and credit and an
-            // unchanged balance. They are struck through below, so the sheet and the SUM totals
-            // ignore them.
-            if (txn.Status == TransactionStatus.Active)
-            {
-                // Only Debt and DebtReversalCorrection raise the balance. Every other active type,
-                // including PaymentReversalCorrection, is treated as a collection and lowers it. A
-                // new transaction type must be placed on the correct side here.
-                if (txn.TransactionType == TransactionType.Borc || txn.TransactionType == TransactionType.BorcDuzeltme)
-                {
-                    debit = txn.Amount;
-                    runningBalance += txn.Amount;
-                }
-                else
-                {
-                    credit = txn.Amount;
-                    runningBalance -= txn.Amount;
-                }
-            }
-
-            worksheet.Cell(row, 1).Value = txn.TransactionDate.Date;
-            worksheet.Cell(row, 2).Value = txn.TransactionNumber;
-            worksheet.Cell(row, 3).Value = txn.Description;
-            worksheet.Cell(row, 4).Value = debit;
-            worksheet.Cell(row, 5).Value = credit;
-            worksheet.Cell(row, 6).Value = runningBalance;
-            worksheet.Cell(row, 7).Value = txn.Status == TransactionStatus.Active ? "Aktif" : "İptal Edildi";
-
-            worksheet.Cell(row, 1).Style.NumberFormat.Format = "dd.MM.yyyy";
-            worksheet.Cell(row, 4).Style.NumberFormat.Format = "#,##0.00 \"₺\"";
-            worksheet.Cell(row, 5).Style.NumberFormat.Format = "#,##0.00 \"₺\"";
-            worksheet.Cell(row, 6).Style.NumberFormat.Format = "#,##0.00 \"₺\"";
-
-            if (txn.Status == TransactionStatus.Cancelled)
+            // A cancelled entry is struck through; its debit and credit are zero, so the SUM
+            // totals ignore it.
+            if (line.Status == TransactionStatus.Cancelled)
             {
                 worksheet.Row(row).Style.Font.Strikethrough = true;
                 worksheet.Row(row).Style.Font.FontColor = XLColor.Gray;
@@ -162,14 +121,95 @@ public class ExcelService : IExcelService
         worksheet.Range($"A4:G{row}").Style.Border.InsideBorder = XLBorderStyleValues.Thin;
         worksheet.Range($"A4:G{row}").Style.Border.OutsideBorder = XLBorderStyleValues.Medium;
 
-        if (await _settingsService.GetSettingAsync<bool>("ReportExcelEnableFilters")) worksheet.Range($"A4:G{lastRow}").SetAutoFilter();
-        // The filter and the frozen rows 1 to 4 (name, subtitle, blank line and headers) follow the
-        // report settings ReportExcelEnableFilters / ReportExcelFreezeHeader; the other sheets do the same.
-        if (await _settingsService.GetSettingAsync<bool>("ReportExcelFreezeHeader")) worksheet.SheetView.FreezeRows(4);
+        await ApplySheetViewAsync(worksheet, $"A4:G{lastRow}");
         worksheet.Columns().AdjustToContents();
 
         workbook.SaveAs(outputPath);
     }
+
+    /// <summary>One statement row: the opening carry-over or an entry, with the balance after it.</summary>
+    internal sealed record StatementLine(DateTime Date, string Number, string Description, decimal Debit, decimal Credit,
+        decimal Balance, TransactionStatus Status);
+
+    /// <summary>The rows of a customer statement and their running balance; PdfService prints the same rows.</summary>
+    internal static List<StatementLine> StatementLines(Customer customer, List<AccountTransaction> transactions)
+    {
+        var lines = new List<StatementLine>();
+        decimal runningBalance = 0;
+
+        // Only a positive opening balance with a type of Debt or Credit gets a row and seeds the
+        // running balance; a zero amount or type None starts at 0. Debt adds to the balance, any
+        // other type subtracts, so a 1200 credit opening gives -1200.
+        if (customer.OpeningBalance > 0 && customer.OpeningBalanceType != OpeningBalanceType.None)
+        {
+            bool isDebt = customer.OpeningBalanceType == OpeningBalanceType.Debt;
+            runningBalance = isDebt ? customer.OpeningBalance : -customer.OpeningBalance;
+            lines.Add(new StatementLine(customer.CreatedAt.Date, "DEVİR", "Açılış Devir Bakiyesi",
+                isDebt ? customer.OpeningBalance : 0, isDebt ? 0 : customer.OpeningBalance, runningBalance, TransactionStatus.Active));
+        }
+        // Opening-balance entries are dropped here; the opening amount is the row above, taken from
+        // the customer. Rows are ordered by transaction date, and entries on the same date keep their
+        // creation order, so the running balance follows the sequence in which entries were
+        // recorded.
+        var orderedTxns = transactions
+            .Where(t => t.TransactionType != TransactionType.OpeningCredit && t.TransactionType != TransactionType.OpeningDebt)
+            .OrderBy(t => t.TransactionDate)
+            .ThenBy(t => t.CreatedAt)
+            .ToList();
+
+        foreach (var txn in orderedTxns)
+        {
+            decimal debit = 0;
+            decimal credit = 0;
+
+            // Cancelled transactions still get a row, but with zero debit and credit and an
+            // unchanged balance.
+            if (txn.Status == TransactionStatus.Active)
+            {
+                // Only Borc and BorcDuzeltme raise the balance. Every other active type, including
+                // AlacakDuzeltme, is treated as a collection and lowers it. A new transaction type
+                // must be placed on the correct side here.
+                if (txn.TransactionType == TransactionType.Borc || txn.TransactionType == TransactionType.BorcDuzeltme)
+                {
+                    debit = txn.Amount;
+                    runningBalance += txn.Amount;
+                }
+                else
+                {
+                    credit = txn.Amount;
+                    runningBalance -= txn.Amount;
+                }
+            }
+
+            lines.Add(new StatementLine(txn.TransactionDate.Date, txn.TransactionNumber, txn.Description, debit, credit,
+                runningBalance, txn.Status));
+        }
+
+        return lines;
+    }
+
+    /// <summary>
+    /// Turkish label of an entry type (shared with PdfService). Types not mapped here fall back to
+    /// their enum name, so new types still appear, only without a Turkish label.
+    /// </summary>
+    internal static string TypeName(TransactionType type) => type switch
+    {
+        TransactionType.Borc => "Borç",
+        TransactionType.Tahsilat => "Tahsilat",
+        TransactionType.BorcDuzeltme => "Borç Düzeltme",
+        TransactionType.AlacakDuzeltme => "Alacak Düzeltme",
+        _ => type.ToString()
+    };
+
+    /// <summary>
+    /// Whole days from the due date up to today; a future due date gives a negative number, and no
+    /// due date gives 0. Due 10 days ago gives 10 ("10 Gün Gecikti").
+    /// </summary>
+    internal static int DaysOverdue(AccountTransaction txn) =>
+        txn.DueDate.HasValue ? (DateTime.Today - txn.DueDate.Value.ToDateTime(TimeOnly.MinValue)).Days : 0;
+
+    /// <summary>Positive means the customer owes and negative means the shop owes.</summary>
+    internal static string BalanceKind(decimal balance) => balance > 0 ? "Borçlu" : (balance < 0 ? "Alacaklı" : "Dengede");
 
     public async Task ExportReceivablesExcelAsync(List<CustomerDebtDto> customers, string outputPath, CancellationToken cancellationToken = default)
     {
@@ -219,8 +259,7 @@ public class ExcelService : IExcelService
 
         worksheet.Range($"A4:D{row}").Style.Border.InsideBorder = XLBorderStyleValues.Thin;
         worksheet.Range($"A4:D{row}").Style.Border.OutsideBorder = XLBorderStyleValues.Medium;
-        if (await _settingsService.GetSettingAsync<bool>("ReportExcelEnableFilters")) worksheet.Range($"A4:D{lastRow}").SetAutoFilter();
-        if (await _settingsService.GetSettingAsync<bool>("ReportExcelFreezeHeader")) worksheet.SheetView.FreezeRows(4);
+        await ApplySheetViewAsync(worksheet, $"A4:D{lastRow}");
         worksheet.Columns().AdjustToContents();
 
         workbook.SaveAs(outputPath);
@@ -257,22 +296,11 @@ public class ExcelService : IExcelService
             // A transaction without a loaded customer is still exported, under a placeholder name
             // and code, so it is not skipped.
             var customer = txn.Customer ?? new Customer { FullName = "Bilinmeyen Müşteri", CustomerCode = "-" };
-            // Types not mapped here fall back to their enum name, so new types still appear, only
-            // without a Turkish label.
-            string typeStr = txn.TransactionType switch
-            {
-                TransactionType.Borc => "Borç",
-                TransactionType.Tahsilat => "Tahsilat",
-                TransactionType.BorcDuzeltme => "Borç Düzeltme",
-                TransactionType.AlacakDuzeltme => "Alacak Düzeltme",
-                _ => txn.TransactionType.ToString()
-            };
-
             worksheet.Cell(row, 1).Value = txn.TransactionDate.Date;
             worksheet.Cell(row, 2).Value = txn.TransactionNumber;
             worksheet.Cell(row, 3).Value = customer.CustomerCode;
             worksheet.Cell(row, 4).Value = customer.FullName;
-            worksheet.Cell(row, 5).Value = typeStr;
+            worksheet.Cell(row, 5).Value = TypeName(txn.TransactionType);
             worksheet.Cell(row, 6).Value = txn.Description;
             worksheet.Cell(row, 7).Value = txn.Amount;
             worksheet.Cell(row, 8).Value = txn.PaymentMethod != null ? txn.PaymentMethod.Name : "-";
@@ -301,8 +329,7 @@ public class ExcelService : IExcelService
 
         worksheet.Range($"A4:I{row}").Style.Border.InsideBorder = XLBorderStyleValues.Thin;
         worksheet.Range($"A4:I{row}").Style.Border.OutsideBorder = XLBorderStyleValues.Medium;
-        if (await _settingsService.GetSettingAsync<bool>("ReportExcelEnableFilters")) worksheet.Range($"A4:I{lastRow}").SetAutoFilter();
-        if (await _settingsService.GetSettingAsync<bool>("ReportExcelFreezeHeader")) worksheet.SheetView.FreezeRows(4);
+        await ApplySheetViewAsync(worksheet, $"A4:I{lastRow}");
         worksheet.Columns().AdjustToContents();
 
         workbook.SaveAs(outputPath);
@@ -337,17 +364,13 @@ public class ExcelService : IExcelService
         foreach (var txn in transactions)
         {
             var customer = txn.Customer ?? new Customer { FullName = "Bilinmeyen Müşteri", CustomerCode = "-" };
-            // Whole days from the due date up to today; a future due date gives a negative number,
-            // and no due date gives 0. Due 10 days ago gives "10 Gün Gecikti".
-            int daysOverdue = txn.DueDate.HasValue ? (DateTime.Today - txn.DueDate.Value.ToDateTime(TimeOnly.MinValue)).Days : 0;
-
             worksheet.Cell(row, 1).Value = customer.CustomerCode;
             worksheet.Cell(row, 2).Value = customer.FullName;
             worksheet.Cell(row, 3).Value = txn.TransactionNumber;
             worksheet.Cell(row, 4).Value = txn.TransactionDate.Date;
             // With no due date the cell is left empty and not set to a date.
             worksheet.Cell(row, 5).Value = txn.DueDate?.ToDateTime(TimeOnly.MinValue).Date;
-            worksheet.Cell(row, 6).Value = $"{daysOverdue} Gün Gecikti";
+            worksheet.Cell(row, 6).Value = $"{DaysOverdue(txn)} Gün Gecikti";
             worksheet.Cell(row, 7).Value = txn.Amount;
 
             worksheet.Cell(row, 4).Style.NumberFormat.Format = "dd.MM.yyyy";
@@ -365,8 +388,7 @@ public class ExcelService : IExcelService
 
         worksheet.Range($"A4:G{row}").Style.Border.InsideBorder = XLBorderStyleValues.Thin;
         worksheet.Range($"A4:G{row}").Style.Border.OutsideBorder = XLBorderStyleValues.Medium;
-        if (await _settingsService.GetSettingAsync<bool>("ReportExcelEnableFilters")) worksheet.Range($"A4:G{lastRow}").SetAutoFilter();
-        if (await _settingsService.GetSettingAsync<bool>("ReportExcelFreezeHeader")) worksheet.SheetView.FreezeRows(4);
+        await ApplySheetViewAsync(worksheet, $"A4:G{lastRow}");
         worksheet.Columns().AdjustToContents();
 
         workbook.SaveAs(outputPath);
@@ -406,7 +428,7 @@ public class ExcelService : IExcelService
             // Only the size of the balance is stored; its sign goes to the type column and the
             // font colour. Positive means the customer owes and negative means the shop owes.
             worksheet.Cell(row, 4).Value = Math.Abs(bal.Balance);
-            worksheet.Cell(row, 5).Value = bal.Balance > 0 ? "Borçlu" : (bal.Balance < 0 ? "Alacaklı" : "Dengede");
+            worksheet.Cell(row, 5).Value = BalanceKind(bal.Balance);
 
             worksheet.Cell(row, 4).Style.NumberFormat.Format = "#,##0.00 \"₺\"";
             if (bal.Balance > 0)
@@ -431,8 +453,7 @@ public class ExcelService : IExcelService
 
         worksheet.Range($"A4:E{row}").Style.Border.InsideBorder = XLBorderStyleValues.Thin;
         worksheet.Range($"A4:E{row}").Style.Border.OutsideBorder = XLBorderStyleValues.Medium;
-        if (await _settingsService.GetSettingAsync<bool>("ReportExcelEnableFilters")) worksheet.Range($"A4:E{lastRow}").SetAutoFilter();
-        if (await _settingsService.GetSettingAsync<bool>("ReportExcelFreezeHeader")) worksheet.SheetView.FreezeRows(4);
+        await ApplySheetViewAsync(worksheet, $"A4:E{lastRow}");
         worksheet.Columns().AdjustToContents();
 
         workbook.SaveAs(outputPath);

@@ -12,8 +12,9 @@ namespace GarmeVan.Infrastructure.Services;
 
 /// <summary>
 /// PDF belgeleri (PDFsharp): ekstre, makbuz/borç belgesi ve raporlar. İçerik ve bakiye kuralları
-/// <see cref="ExcelService"/> ile aynıdır; üst bilgi ve alt yazı rapor ayarlarından okunur
-/// (ReportShowLogo, ReportShowContactInfo, ReportFooterText, işletme bilgisi).
+/// <see cref="ExcelService"/> ile ortaktır (ekstre satırları, işlem türü adı, gecikme, bakiye tipi);
+/// üst bilgi ve alt yazı rapor ayarlarından okunur (ReportShowLogo, ReportShowContactInfo,
+/// ReportFooterText, işletme bilgisi).
 /// </summary>
 public class PdfService : IPdfService
 {
@@ -33,54 +34,19 @@ public class PdfService : IPdfService
     private static string Money(decimal value) => value.ToString("#,##0.00", Tr) + " ₺";
     private static string Day(DateTimeOffset value) => value.ToString("dd.MM.yyyy", Tr);
 
-    private static string TypeName(TransactionType type) => type switch
-    {
-        TransactionType.Borc => "Borç",
-        TransactionType.Tahsilat => "Tahsilat",
-        TransactionType.BorcDuzeltme => "Borç Düzeltme",
-        TransactionType.AlacakDuzeltme => "Alacak Düzeltme",
-        _ => type.ToString()
-    };
-
     public async Task GenerateCustomerStatementPdfAsync(Customer customer, List<AccountTransaction> transactions, string outputPath, CancellationToken cancellationToken = default)
     {
-        var rows = new List<string[]>();
-        decimal runningBalance = 0, debitTotal = 0, creditTotal = 0;
-
-        // Excel ekstresiyle aynı kurallar: açılış devri satırı, açılış hareketleri hariç, iptaller sıfır.
-        if (customer.OpeningBalance > 0 && customer.OpeningBalanceType != OpeningBalanceType.None)
-        {
-            bool isDebt = customer.OpeningBalanceType == OpeningBalanceType.Debt;
-            runningBalance = isDebt ? customer.OpeningBalance : -customer.OpeningBalance;
-            if (isDebt) debitTotal += customer.OpeningBalance; else creditTotal += customer.OpeningBalance;
-            rows.Add([Day(customer.CreatedAt), "DEVİR", "Açılış Devir Bakiyesi", Money(isDebt ? customer.OpeningBalance : 0),
-                Money(isDebt ? 0 : customer.OpeningBalance), Money(runningBalance), "Aktif"]);
-        }
-
-        foreach (var txn in transactions
-                     .Where(t => t.TransactionType != TransactionType.OpeningCredit && t.TransactionType != TransactionType.OpeningDebt)
-                     .OrderBy(t => t.TransactionDate).ThenBy(t => t.CreatedAt))
-        {
-            decimal debit = 0, credit = 0;
-            if (txn.Status == TransactionStatus.Active)
-            {
-                if (txn.TransactionType == TransactionType.Borc || txn.TransactionType == TransactionType.BorcDuzeltme)
-                    debit = txn.Amount;
-                else
-                    credit = txn.Amount;
-                runningBalance += debit - credit;
-                debitTotal += debit;
-                creditTotal += credit;
-            }
-            rows.Add([Day(txn.TransactionDate), txn.TransactionNumber, txn.Description, Money(debit), Money(credit),
-                Money(runningBalance), txn.Status == TransactionStatus.Active ? "Aktif" : "İptal Edildi"]);
-        }
-        rows.Add(["", "", "Toplamlar:", Money(debitTotal), Money(creditTotal), Money(runningBalance), ""]);
+        // Excel ekstresiyle aynı satırlar: açılış devri satırı, açılış hareketleri hariç, iptaller sıfır.
+        var lines = ExcelService.StatementLines(customer, transactions);
+        var runningBalance = lines.Count > 0 ? lines[^1].Balance : 0;
+        var rows = lines.Select(l => new[] { l.Date.ToString("dd.MM.yyyy", Tr), l.Number, l.Description, Money(l.Debit), Money(l.Credit),
+            Money(l.Balance), l.Status == TransactionStatus.Active ? "Aktif" : "İptal Edildi" }).ToList();
+        rows.Add(["", "", "Toplamlar:", Money(lines.Sum(l => l.Debit)), Money(lines.Sum(l => l.Credit)), Money(runningBalance), ""]);
 
         using var doc = await OpenAsync("HESAP EKSTRESİ", false,
             [$"Müşteri: {customer.FullName} ({customer.CustomerCode}) — Ekstre Tarihi: {DateTime.Now:dd.MM.yyyy}"]);
         doc.Table(["Tarih", "İşlem No", "Açıklama", "Borç", "Tahsilat", "Bakiye", "Durum"], [1.3, 2.8, 2.2, 1.4, 1.4, 1.4, 1.0], [3, 4, 5], rows);
-        doc.Line($"Güncel Bakiye: {Money(Math.Abs(runningBalance))} ({(runningBalance > 0 ? "Borçlu" : runningBalance < 0 ? "Alacaklı" : "Dengede")})", true);
+        doc.Line($"Güncel Bakiye: {Money(Math.Abs(runningBalance))} ({ExcelService.BalanceKind(runningBalance)})", true);
         doc.Save(outputPath);
     }
 
@@ -100,7 +66,7 @@ public class PdfService : IPdfService
             new[] { "Belge No", transaction.TransactionNumber },
             new[] { "Tarih", transaction.TransactionDate.ToString("dd.MM.yyyy HH:mm", Tr) },
             new[] { "Müşteri", $"{customer.FullName} ({customer.CustomerCode})" },
-            new[] { "İşlem Türü", TypeName(transaction.TransactionType) },
+            new[] { "İşlem Türü", ExcelService.TypeName(transaction.TransactionType) },
             new[] { "Tutar", Money(transaction.Amount) },
             new[] { "Ödeme Yöntemi", transaction.PaymentMethod?.Name ?? "-" },
             new[] { "Vade Tarihi", transaction.DueDate?.ToString("dd.MM.yyyy", Tr) ?? "-" },
@@ -130,9 +96,8 @@ public class PdfService : IPdfService
         var rows = transactions.Select(txn =>
         {
             var customer = txn.Customer ?? new Customer { FullName = "Bilinmeyen Müşteri", CustomerCode = "-" };
-            int daysOverdue = txn.DueDate.HasValue ? (DateTime.Today - txn.DueDate.Value.ToDateTime(TimeOnly.MinValue)).Days : 0;
             return new[] { customer.CustomerCode, customer.FullName, txn.TransactionNumber, Day(txn.TransactionDate),
-                txn.DueDate?.ToString("dd.MM.yyyy", Tr) ?? "", $"{daysOverdue} Gün Gecikti", Money(txn.Amount) };
+                txn.DueDate?.ToString("dd.MM.yyyy", Tr) ?? "", $"{ExcelService.DaysOverdue(txn)} Gün Gecikti", Money(txn.Amount) };
         }).ToList();
         rows.Add(["", "", "", "", "", "Toplam Geciken:", Money(transactions.Sum(t => t.Amount))]);
 
@@ -148,7 +113,7 @@ public class PdfService : IPdfService
         {
             var customer = txn.Customer ?? new Customer { FullName = "Bilinmeyen Müşteri", CustomerCode = "-" };
             return new[] { Day(txn.TransactionDate), txn.TransactionNumber, customer.CustomerCode, customer.FullName,
-                TypeName(txn.TransactionType), txn.Description, Money(txn.Amount), txn.PaymentMethod?.Name ?? "-",
+                ExcelService.TypeName(txn.TransactionType), txn.Description, Money(txn.Amount), txn.PaymentMethod?.Name ?? "-",
                 txn.Status == TransactionStatus.Active ? "Aktif" : "İptal" };
         }).ToList();
         // Excel ile aynı: tüm satırların tutarları toplanır (netleştirilmez).
@@ -163,7 +128,7 @@ public class PdfService : IPdfService
     public async Task GenerateCustomerBalancesReportPdfAsync(List<CustomerDebtDto> balances, string title, string outputPath, CancellationToken cancellationToken = default)
     {
         var rows = balances.Select(b => new[] { b.Code, b.Name, b.Phone ?? "-", Money(Math.Abs(b.Balance)),
-            b.Balance > 0 ? "Borçlu" : b.Balance < 0 ? "Alacaklı" : "Dengede" }).ToList();
+            ExcelService.BalanceKind(b.Balance) }).ToList();
         // Excel ile aynı: mutlak değerler toplanır.
         rows.Add(["", "", "Toplam Net Alacak:", Money(balances.Sum(b => Math.Abs(b.Balance))), ""]);
 

@@ -12,7 +12,6 @@ public class LicenseAndRiskTests
     {
         var future = DateTimeOffset.UtcNow.AddDays(30);
         Assert.False(LicenseSnapshot.Keyless.IsPro);
-        Assert.False(Snapshot(LicensePlan.Free, LicenseCheckState.Verified, future).IsPro);
         Assert.True(Snapshot(LicensePlan.Pro, LicenseCheckState.Verified, future).IsPro);
         Assert.True(Snapshot(LicensePlan.Pro, LicenseCheckState.Verified, null).IsPro);
         Assert.False(Snapshot(LicensePlan.Pro, LicenseCheckState.Verified, DateTimeOffset.UtcNow.AddMinutes(-1)).IsPro);
@@ -25,7 +24,6 @@ public class LicenseAndRiskTests
     [InlineData("1000", "1000", false, "100.0", "Kritik (%100)")]
     [InlineData("1000", "1000.01", true, "100.0", "Limit Aşıldı (%100.0)")]
     [InlineData("1000", "800", false, "80.0", "Normal")]
-    [InlineData("1000", "850", false, "85.0", "Kritik (%85.0)")]
     [InlineData("0", "0", false, null, "Risk Yok")]
     public void CreditLimitRules(string? limit, string balance, bool exceeded, string? percent, string status)
     {

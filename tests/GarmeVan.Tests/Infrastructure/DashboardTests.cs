@@ -1,6 +1,5 @@
 using GarmeVan.Application.Services;
 using GarmeVan.Domain.Enums;
-using GarmeVan.Infrastructure.Services;
 
 namespace GarmeVan.Tests.Infrastructure;
 
@@ -19,13 +18,13 @@ public class DashboardTests
         var near = await LedgerTests.AddCustomerAsync(db, "Sınırda", creditLimit: 100m);
         await LedgerTests.AddEntryAsync(db, near.Id, TransactionType.Borc, 90m);
 
-        var metrics = await new DashboardService(db.Context()).GetMetricsAsync();
+        var metrics = await db.Get<IDashboardService>().GetMetricsAsync();
         Assert.Equal((890m, 3, 1090m, 200m, 200m, 1),
             (metrics.TotalReceivable, metrics.ActiveCustomersCount, metrics.TodayDebt, metrics.TodayPayment, metrics.MonthPayment, metrics.OverdueCustomersCount));
         Assert.Equal([over.Id, near.Id], metrics.TopDebtors.Select(d => d.Id));
         Assert.Equal(4, metrics.RecentTransactions.Count);
 
-        var trend = await new DashboardService(db.Context()).GetTrendAsync(7);
+        var trend = await db.Get<IDashboardService>().GetTrendAsync(7);
         Assert.Equal(7, trend.Count);
         Assert.Equal(new DashboardTrendPoint(today, 1090m, 200m), trend[^1]);
 

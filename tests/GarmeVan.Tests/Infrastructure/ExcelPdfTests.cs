@@ -3,6 +3,7 @@ using ClosedXML.Excel;
 using Microsoft.EntityFrameworkCore;
 using GarmeVan.Application.DTOs;
 using GarmeVan.Application.Services;
+using GarmeVan.Domain.Constants;
 using GarmeVan.Domain.Entities;
 using GarmeVan.Domain.Enums;
 
@@ -90,24 +91,19 @@ public class ExcelPdfTests
     }
 
     [Fact]
-    public async Task EachPdfDocument_HoldsTheNameTheAmountsAndTheFooter_AndHonoursTheContactSetting()
+    public async Task StatementAndReceiptPdf_HoldTheNameTheAmountsAndTheFooter_AndHonourTheContactSetting()
     {
         using var db = await TestDb.CreateAsync();
         var settings = db.Get<ISettingsService>();
         await settings.SaveBusinessProfileAsync(new BusinessProfile { BusinessName = "Öz Çarşı Tekstil", Phone = "0212 555 00 11", CurrencyCode = "TRY" });
         await settings.SetSettingAsync("ReportFooterText", Footer);
         var pdf = db.Get<IPdfService>();
-        var debts = new List<CustomerDebtDto> { new() { Code = Customer.CustomerCode, Name = Customer.FullName, Balance = 1234.50m } };
         var entries = Entries();
 
         var documents = new Dictionary<string, (Func<string, Task> Write, string Amount)>
         {
             ["ekstre"] = (p => pdf.GenerateCustomerStatementPdfAsync(Customer, entries, p), "1.134,50 ₺"),
             ["makbuz"] = (p => pdf.GenerateReceiptPdfAsync(entries[1], p), "200,00 ₺"),
-            ["alacaklar"] = (p => pdf.GenerateReceivablesReportPdfAsync(debts, p), "1.234,50 ₺"),
-            ["vadesi"] = (p => pdf.GenerateOverdueReportPdfAsync(entries, p), "1.234,50 ₺"),
-            ["hareketler"] = (p => pdf.GenerateTransactionsReportPdfAsync(entries, "Günlük Hareket Raporu", "01.01.2026", p), "1.234,50 ₺"),
-            ["bakiyeler"] = (p => pdf.GenerateCustomerBalancesReportPdfAsync(debts, "Müşteri Cari Bakiye Özet Raporu", p), "1.234,50 ₺"),
         };
         foreach (var (name, (write, amount)) in documents)
         {
@@ -126,7 +122,69 @@ public class ExcelPdfTests
         Assert.Contains("BORÇ BELGESİ", PdfText(receipt));
     }
 
-    private static string PdfText(string path)
+    /// <summary>Job 20: each kind of ReportsViewModel, asked as it asks (the transaction lists' writers: job 10's test).</summary>
+    [Fact]
+    public async Task Reports_EachKindSelectsItsEntries_AndTheCustomerListsAreWrittenToPdfAndExcel()
+    {
+        using var db = await TestDb.CreateAsync();
+        var today = DateOnly.FromDateTime(DateTime.Today);
+        var ayse = await LedgerTests.AddCustomerAsync(db, "Ayşe Yılmaz", 100m, OpeningBalanceType.Debt);
+        var mehmet = await LedgerTests.AddCustomerAsync(db, "Mehmet Kaya");
+        await LedgerTests.AddCustomerAsync(db, "Zeki Dengede");
+        var late = await LedgerTests.AddEntryAsync(db, ayse.Id, TransactionType.Borc, 500m, today.AddDays(-3));
+        var cash = await LedgerTests.AddEntryAsync(db, ayse.Id, TransactionType.Tahsilat, 200m, paymentMethodId: PaymentMethodSeedIds.Cash);
+        var wrong = await LedgerTests.AddEntryAsync(db, ayse.Id, TransactionType.Borc, 50m);
+        await db.Get<ITransactionService>().CancelTransactionAsync(wrong.Id, "Hatalı", (await db.Get<IAuthenticationService>().GetCurrentUserAsync()).Id);
+        var transfer = await LedgerTests.AddEntryAsync(db, mehmet.Id, TransactionType.Tahsilat, 80m, paymentMethodId: PaymentMethodSeedIds.BankTransfer);
+        var opening = (await db.Get<ICustomerService>().GetByIdAsync(ayse.Id))!.Transactions.Single(t => t.TransactionType == TransactionType.OpeningDebt);
+
+        var reports = db.Get<IReportService>();
+        DateTimeOffset start = DateTime.Today, end = DateTime.Today.AddDays(1).AddTicks(-1), now = DateTimeOffset.Now;
+        async Task<Guid[]> Ids(Task<List<AccountTransaction>> report) => (await report).Select(t => t.Id).ToArray();
+        Assert.Equal([opening.Id, late.Id, cash.Id], await Ids(reports.GetCustomerStatementTransactionsAsync(ayse.Id, start, end, false)));
+        Assert.Equal([late.Id], await Ids(reports.GetOverdueReportAsync()));
+        Assert.Equal([opening.Id, late.Id, cash.Id, transfer.Id], await Ids(reports.GetTransactionsReportAsync(null, null, TransactionStatus.Active, start, now)));
+        Assert.Equal([late.Id, wrong.Id], await Ids(reports.GetTransactionsReportAsync(null, TransactionType.Borc, null, start, end)));
+        Assert.Equal([cash.Id, transfer.Id], await Ids(reports.GetPaymentsReportAsync(null, null, start, now)));
+        Assert.Equal([cash.Id], await Ids(reports.GetPaymentsReportAsync(null, PaymentMethodSeedIds.Cash, start, end)));
+        Assert.Equal([wrong.Id], await Ids(reports.GetTransactionsReportAsync(null, null, TransactionStatus.Cancelled)));
+
+        var receivables = await reports.GetReceivablesReportAsync();
+        var balances = await db.Get<ICustomerService>().GetCustomersWithBalancesAsync(null, false);
+        var overdue = await reports.GetOverdueReportAsync();
+        var pdf = db.Get<IPdfService>();
+        var excel = db.Get<IExcelService>();
+        var documents = new (string Name, Func<string, Task> Pdf, Func<string, Task> Excel, int AmountColumn, (string, decimal)[] Rows, string[] PdfText)[]
+        {
+            ("alacaklar", p => pdf.GenerateReceivablesReportPdfAsync(receivables, p), p => excel.ExportReceivablesExcelAsync(receivables, p), 4,
+                [("Ayşe Yılmaz", 400m), ("Toplam Alacak:", 400m)], ["Ayşe Yılmaz", "400,00 ₺"]),
+            ("vadesi", p => pdf.GenerateOverdueReportPdfAsync(overdue, p), p => excel.ExportOverdueExcelAsync(overdue, "Vadesi Geçmiş Borç Listesi", p), 7,
+                [("Ayşe Yılmaz", 500m), ("", 500m)], [late.TransactionNumber, "3 Gün Gecikti", "500,00 ₺"]),
+            ("bakiyeler", p => pdf.GenerateCustomerBalancesReportPdfAsync(balances, "Müşteri Cari Bakiye Özet Raporu", p),
+                p => excel.ExportBalancesExcelAsync(balances, "Müşteri Cari Bakiye Özet Raporu", p), 4,
+                [("Ayşe Yılmaz", 400m), ("Mehmet Kaya", 80m), ("Zeki Dengede", 0m), ("", 480m)], ["Alacaklı", "Dengede", "480,00 ₺"]),
+        };
+        foreach (var (name, writePdf, writeExcel, amountColumn, rows, pdfText) in documents)
+        {
+            var path = Path.Combine(db.Folder, name);
+            await writePdf(path + ".pdf");
+            var text = PdfText(path + ".pdf");
+            Assert.All(pdfText, expected => Assert.True(text.Contains(expected), $"{name}: '{expected}' yok.\n{text}"));
+            await writeExcel(path + ".xlsx");
+            Assert.Equal(rows, Sheet(path + ".xlsx", 2, amountColumn));
+        }
+    }
+
+    /// <summary>The rows under a report's header (row 4), total row included: the name and the amount column.</summary>
+    internal static List<(string, decimal)> Sheet(string path, int nameColumn, int amountColumn)
+    {
+        using var book = new XLWorkbook(path);
+        var sheet = book.Worksheet(1);
+        return Enumerable.Range(5, sheet.LastRowUsed()!.RowNumber() - 4)
+            .Select(r => (sheet.Cell(r, nameColumn).GetString(), sheet.Cell(r, amountColumn).GetValue<decimal>())).ToList();
+    }
+
+    internal static string PdfText(string path)
     {
         using var process = Process.Start(new ProcessStartInfo("pdftotext", ["-layout", path, "-"]) { RedirectStandardOutput = true })!;
         var text = process.StandardOutput.ReadToEnd();

@@ -1,9 +1,9 @@
 using Microsoft.EntityFrameworkCore;
 using GarmeVan.Application.Services;
+using GarmeVan.Application.Validation;
 using GarmeVan.Domain.Constants;
 using GarmeVan.Domain.Entities;
 using GarmeVan.Domain.Enums;
-using GarmeVan.Infrastructure.Services;
 
 namespace GarmeVan.Tests.Infrastructure;
 
@@ -14,7 +14,7 @@ public class LedgerTests
         OpeningBalanceType type = OpeningBalanceType.None, decimal? creditLimit = null, string? code = null)
     {
         // The local user exists from the first start on; opening entries name it as their author.
-        await new AuthenticationService(db.Context()).GetCurrentUserAsync();
+        await db.Get<IAuthenticationService>().GetCurrentUserAsync();
         return await db.Get<ICustomerService>().CreateAsync(new Customer
         {
             CustomerCode = code ?? string.Empty,
@@ -104,13 +104,13 @@ public class LedgerTests
         using var db = await TestDb.CreateAsync();
         var customer = await AddCustomerAsync(db, "Hesap Sahibi");
         await AddEntryAsync(db, customer.Id, TransactionType.Borc, 300m);
-        var planId = await new InstallmentService(db.Context()).CreatePlanAsync(
+        var planId = await db.Get<IInstallmentService>().CreatePlanAsync(
             new CreateInstallmentPlanInput(customer.Id, 600m, 3, Today, 1, "Buzdolabı", null!));
 
         var account = await db.Get<ICustomerService>().GetByIdAsync(customer.Id);
         Assert.Equal(2, account!.Transactions.Count);
         Assert.Equal(900m, await db.Get<ICustomerService>().CalculateBalanceAsync(customer.Id));
-        var plan = Assert.Single(await new InstallmentService(db.Context()).GetPlansAsync(customer.Id));
+        var plan = Assert.Single(await db.Get<IInstallmentService>().GetPlansAsync(customer.Id));
         Assert.Equal((planId, 600m, InstallmentPlanStatus.Active), (plan.Id, plan.TotalAmount, plan.Status));
     }
 
@@ -118,7 +118,7 @@ public class LedgerTests
     public async Task DebtAndPayment_WithAnActivePaymentMethod_SetTheBalance()
     {
         using var db = await TestDb.CreateAsync();
-        var methods = await new PaymentMethodService(db.Context()).GetActiveAsync();
+        var methods = await db.Get<IPaymentMethodService>().GetActiveAsync();
         Assert.Equal(["Nakit", "Havale/EFT", "Kredi Kartı", "Diğer"], methods.Select(m => m.Name));
 
         var customer = await AddCustomerAsync(db, "Veresiyeci");
@@ -126,6 +126,7 @@ public class LedgerTests
         var payment = await AddEntryAsync(db, customer.Id, TransactionType.Tahsilat, 200m, paymentMethodId: methods[0].Id);
 
         Assert.NotEqual(debt.TransactionNumber, payment.TransactionNumber);
+        await Assert.ThrowsAsync<RecordValidationException>(() => AddEntryAsync(db, customer.Id, TransactionType.Borc, 0m));
         Assert.Equal(TransactionStatus.Active, payment.Status);
         Assert.Equal(300m, await db.Get<ICustomerService>().CalculateBalanceAsync(customer.Id));
     }
@@ -137,7 +138,7 @@ public class LedgerTests
         var customer = await AddCustomerAsync(db, "Düzeltme");
         var debt = await AddEntryAsync(db, customer.Id, TransactionType.Borc, 400m);
         await AddEntryAsync(db, customer.Id, TransactionType.Borc, 100m);
-        var user = await new AuthenticationService(db.Context()).GetCurrentUserAsync();
+        var user = await db.Get<IAuthenticationService>().GetCurrentUserAsync();
         var transactions = db.Get<ITransactionService>();
 
         Assert.Equal(400m, (await transactions.GetByIdAsync(debt.Id))!.Amount);
@@ -151,6 +152,40 @@ public class LedgerTests
         Assert.Equal(100m, (await db.Get<ICustomerService>().GetCustomersWithBalancesAsync()).Single().Balance);
         await Assert.ThrowsAsync<InvalidOperationException>(() => db.Get<ITransactionService>().CancelTransactionAsync(debt.Id, "Tekrar", user.Id));
         await Assert.ThrowsAsync<InvalidOperationException>(() => db.Get<ITransactionService>().UpdateTransactionAsync(debt.Id, 10m, "İptalde düzeltme"));
+    }
+
+    [Fact]
+    public async Task BrowseEntries_FilterSearchAndPage_ThenExportTheFilteredSet()
+    {
+        using var db = await TestDb.CreateAsync();
+        var ayse = await AddCustomerAsync(db, "Ayşe Yılmaz");
+        var ali = await AddCustomerAsync(db, "Ali Kaya");
+        var debts = new List<AccountTransaction>();
+        foreach (var amount in new[] { 100m, 110m, 120m })
+            debts.Add(await AddEntryAsync(db, ayse.Id, TransactionType.Borc, amount));
+        await AddEntryAsync(db, ayse.Id, TransactionType.Tahsilat, 50m);
+        await AddEntryAsync(db, ali.Id, TransactionType.Borc, 70m);
+        await db.Get<ITransactionService>().CancelTransactionAsync(debts[0].Id, "Hatalı", (await db.Get<IAuthenticationService>().GetCurrentUserAsync()).Id);
+
+        // As TransactionsViewModel asks: debts, active, today (to its last tick), a search term; newest first.
+        var transactions = db.Get<ITransactionService>();
+        short debt = (short)TransactionType.Borc, active = (short)TransactionStatus.Active;
+        DateTimeOffset from = DateTime.Today, to = DateTime.Today.AddDays(1).AddTicks(-1);
+        Assert.Equal(2, await transactions.GetTransactionsCountAsync(null, debt, null, active, from, to, "Ayşe"));
+        Assert.Equal([debts[2].Id], (await transactions.GetPagedTransactionsAsync(0, 1, null, debt, null, active, from, to, "Ayşe")).Select(t => t.Id));
+        Assert.Equal([debts[1].Id], (await transactions.GetPagedTransactionsAsync(1, 1, null, debt, null, active, from, to, "Ayşe")).Select(t => t.Id));
+        Assert.Equal(5, await transactions.GetTransactionsCountAsync());
+        Assert.Equal(0, await transactions.GetTransactionsCountAsync(startDate: from.AddDays(-1), endDate: from.AddTicks(-1)));
+
+        var all = await transactions.GetPagedTransactionsAsync(0, 100000, null, debt, null, active, from, to, "Ayşe");
+        var excel = Path.Combine(db.Folder, "hareketler.xlsx");
+        await db.Get<IExcelService>().ExportTransactionsExcelAsync(all, "Filtreli Cari Hareket Raporu", "bugün", excel);
+        Assert.Equal([("Ayşe Yılmaz", 120m), ("Ayşe Yılmaz", 110m), ("", 230m)], ExcelPdfTests.Sheet(excel, 4, 7));
+        var pdf = Path.Combine(db.Folder, "hareketler.pdf");
+        await db.Get<IPdfService>().GenerateTransactionsReportPdfAsync(all, "Filtreli Cari Hareket Raporu", "bugün", pdf);
+        var text = ExcelPdfTests.PdfText(pdf);
+        Assert.All(new[] { debts[2].TransactionNumber, debts[1].TransactionNumber, "230,00 ₺" }, s => Assert.Contains(s, text));
+        Assert.DoesNotContain(debts[0].TransactionNumber, text);
     }
 
     [Fact]
@@ -168,6 +203,12 @@ public class LedgerTests
         Assert.Equal([-80m, 120m], (await customers.GetCustomersWithBalancesAsync()).Select(c => c.Balance));
         await using var ctx = db.Context();
         Assert.Equal(TransactionType.OpeningCredit, (await ctx.AccountTransactions.SingleAsync(t => t.CustomerId == creditor.Id)).TransactionType);
+
+        // The opening entry is changed on the customer's form only; cancelling it takes the opening balance away.
+        var opening = await ctx.AccountTransactions.SingleAsync(t => t.CustomerId == debtor.Id && t.TransactionType == TransactionType.OpeningDebt);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => db.Get<ITransactionService>().UpdateTransactionAsync(opening.Id, 50m, "Düzeltme"));
+        await db.Get<ITransactionService>().CancelTransactionAsync(opening.Id, "Yanlış açılış", (await db.Get<IAuthenticationService>().GetCurrentUserAsync()).Id);
+        Assert.Equal(20m, await customers.CalculateBalanceAsync(debtor.Id));
     }
 
     [Fact]
@@ -184,7 +225,7 @@ public class LedgerTests
         var cancelled = await AddCustomerAsync(db, "İptalli");
         var gone = await AddEntryAsync(db, cancelled.Id, TransactionType.Borc, 100m, Today.AddDays(-3));
         await AddEntryAsync(db, cancelled.Id, TransactionType.Borc, 100m);
-        await db.Get<ITransactionService>().CancelTransactionAsync(gone.Id, "Hatalı", (await new AuthenticationService(db.Context()).GetCurrentUserAsync()).Id);
+        await db.Get<ITransactionService>().CancelTransactionAsync(gone.Id, "Hatalı", (await db.Get<IAuthenticationService>().GetCurrentUserAsync()).Id);
 
         var list = await db.Get<ITransactionService>().GetOverdueTransactionsAsync();
         Assert.Equal(overdue.Id, Assert.Single(list).Id);
@@ -204,30 +245,30 @@ public class LedgerTests
     {
         using var db = await TestDb.CreateAsync();
         var customer = await AddCustomerAsync(db, "Taksitli");
-        var plans = new InstallmentService(db.Context());
+        var plans = db.Get<IInstallmentService>();
         var planId = await plans.CreatePlanAsync(new CreateInstallmentPlanInput(customer.Id, 100m, 3, Today, 1, "Çamaşır makinesi", "F-12"));
 
-        var detail = (await new InstallmentService(db.Context()).GetPlanDetailAsync(planId))!.Value;
+        var detail = (await db.Get<IInstallmentService>().GetPlanDetailAsync(planId))!.Value;
         Assert.Equal([33.33m, 33.33m, 33.34m], detail.Installments.Select(i => i.Amount));
         Assert.Equal(detail.Plan.TotalAmount, detail.Installments.Sum(i => i.Amount));
         Assert.Equal([Today, Today.AddMonths(1), Today.AddMonths(2)], detail.Installments.Select(i => i.DueDate));
         Assert.Equal(100m, await db.Get<ICustomerService>().CalculateBalanceAsync(customer.Id));
 
-        await new InstallmentService(db.Context()).PayAsync(new PayInstallmentInput(planId, 50m, null, PaymentMethodSeedIds.Cash, "Taksit Ödemesi"));
-        detail = (await new InstallmentService(db.Context()).GetPlanDetailAsync(planId))!.Value;
+        await db.Get<IInstallmentService>().PayAsync(new PayInstallmentInput(planId, 50m, null, PaymentMethodSeedIds.Cash, "Taksit Ödemesi"));
+        detail = (await db.Get<IInstallmentService>().GetPlanDetailAsync(planId))!.Value;
         Assert.Equal([InstallmentStatus.Paid, InstallmentStatus.PartiallyPaid, InstallmentStatus.Pending], detail.Installments.Select(i => i.Status));
         Assert.Equal((50m, 1, Today.AddMonths(1)), (detail.Plan.PaidAmount, detail.Plan.PaidInstallmentCount, detail.Plan.NextDueDate));
         Assert.Equal(50m, await db.Get<ICustomerService>().CalculateBalanceAsync(customer.Id));
-        await Assert.ThrowsAsync<InvalidOperationException>(() => new InstallmentService(db.Context()).PayAsync(
+        await Assert.ThrowsAsync<InvalidOperationException>(() => db.Get<IInstallmentService>().PayAsync(
             new PayInstallmentInput(planId, 50.01m, null, PaymentMethodSeedIds.Cash, "Fazla")));
-        await Assert.ThrowsAsync<InvalidOperationException>(() => new InstallmentService(db.Context()).CancelPlanAsync(planId));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => db.Get<IInstallmentService>().CancelPlanAsync(planId));
 
-        await new InstallmentService(db.Context()).PayAsync(new PayInstallmentInput(planId, 50m, null, PaymentMethodSeedIds.Cash, "Kalan"));
-        Assert.Equal(InstallmentPlanStatus.Completed, (await new InstallmentService(db.Context()).GetPlanDetailAsync(planId))!.Value.Plan.Status);
+        await db.Get<IInstallmentService>().PayAsync(new PayInstallmentInput(planId, 50m, null, PaymentMethodSeedIds.Cash, "Kalan"));
+        Assert.Equal(InstallmentPlanStatus.Completed, (await db.Get<IInstallmentService>().GetPlanDetailAsync(planId))!.Value.Plan.Status);
 
-        var second = await new InstallmentService(db.Context()).CreatePlanAsync(new CreateInstallmentPlanInput(customer.Id, 60m, 2, Today, 1, "Vazgeçilen", null!));
-        await new InstallmentService(db.Context()).CancelPlanAsync(second);
-        var cancelled = (await new InstallmentService(db.Context()).GetPlanDetailAsync(second))!.Value;
+        var second = await db.Get<IInstallmentService>().CreatePlanAsync(new CreateInstallmentPlanInput(customer.Id, 60m, 2, Today, 1, "Vazgeçilen", null!));
+        await db.Get<IInstallmentService>().CancelPlanAsync(second);
+        var cancelled = (await db.Get<IInstallmentService>().GetPlanDetailAsync(second))!.Value;
         Assert.Equal(InstallmentPlanStatus.Cancelled, cancelled.Plan.Status);
         Assert.All(cancelled.Installments, i => Assert.Equal(InstallmentStatus.Cancelled, i.Status));
     }

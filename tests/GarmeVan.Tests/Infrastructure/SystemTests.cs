@@ -9,7 +9,7 @@ namespace GarmeVan.Tests.Infrastructure;
 /// <summary>First-run wizard, settings and lock, database health, audit log and permissions (jobs 2, 26, 27, 31).</summary>
 public class SystemTests
 {
-    private static AuthenticationService Auth(TestDb db) => new(db.Context());
+    private static IAuthenticationService Auth(TestDb db) => db.Get<IAuthenticationService>();
 
     [Fact]
     public async Task Wizard_SavesReadBack_AndItsPasswordOpensTheLock()
@@ -84,10 +84,11 @@ public class SystemTests
         Assert.False(await Auth(db).IsPasswordEnabledAsync());
 
         var user = await Auth(db).GetCurrentUserAsync();
-        await db.Get<IAuditService>().LogActionAsync("Lockout", "AppUser", user.Id, "5 hatalı giriş", userId: user.Id);
+        // As LockWindow records a failed try (no user), and as a settings screen records a change.
+        await db.Get<IAuditService>().LogActionAsync("FailedLoginAttempt", "AppUser", Guid.Empty, "Hatalı kilit açma denemesi. Toplam başarısız deneme: 5");
         await db.Get<IAuditService>().LogActionAsync("Unlock", "AppUser", user.Id, "Kilit açıldı", new { Failed = 5 }, new { Failed = 0 }, user.Id);
         var logs = await db.Get<IAuditService>().GetLogsAsync(10);
-        Assert.Equal(["Unlock", "Lockout"], logs.Select(l => l.ActionType));
+        Assert.Equal(["Unlock", "FailedLoginAttempt"], logs.Select(l => l.ActionType));
         Assert.Equal(("{\"Failed\":5}", AuthenticationService.LocalUsername), (logs[0].OldValuesJson, logs[0].User!.Username));
     }
 
@@ -116,7 +117,7 @@ public class SystemTests
     {
         using var db = await TestDb.CreateAsync();
         var user = await Auth(db).GetCurrentUserAsync();
-        Assert.Same(EffectivePermissions.Local, await new UserPermissionService(db.Context()).GetCurrentUserPermissionsAsync());
+        Assert.Same(EffectivePermissions.Local, await db.Get<IUserPermissionService>().GetCurrentUserPermissionsAsync());
 
         var webUser = new WebUserSnapshot
         {
@@ -128,23 +129,23 @@ public class SystemTests
             ctx.WebUserSnapshots.Add(webUser);
             await ctx.SaveChangesAsync();
         }
-        Assert.Equal(1, await new WebUserLinkService(db.Context(), db.Get<ISettingsService>()).AutoLinkAsync());
+        Assert.Equal(1, await db.Get<IWebUserLinkService>().AutoLinkAsync());
 
-        var web = await new UserPermissionService(db.Context()).GetCurrentUserPermissionsAsync();
+        var web = await db.Get<IUserPermissionService>().GetCurrentUserPermissionsAsync();
         Assert.Equal((PermissionSource.Web, webUser.Id), (web.Source, web.WebUserId));
-        Assert.True(await new UserPermissionService(db.Context()).HasPermissionAsync("customers.view"));
-        Assert.False(await new UserPermissionService(db.Context()).HasPermissionAsync("reports.view"));
+        Assert.True(await db.Get<IUserPermissionService>().HasPermissionAsync("customers.view"));
+        Assert.False(await db.Get<IUserPermissionService>().HasPermissionAsync("reports.view"));
 
-        await new WebUserLinkService(db.Context(), db.Get<ISettingsService>()).UnlinkAsync(user.Id);
-        Assert.Equal(0, await new WebUserLinkService(db.Context(), db.Get<ISettingsService>()).AutoLinkAsync());
-        Assert.True(await new UserPermissionService(db.Context()).HasPermissionAsync("reports.view"));
+        await db.Get<IWebUserLinkService>().UnlinkAsync(user.Id);
+        Assert.Equal(0, await db.Get<IWebUserLinkService>().AutoLinkAsync());
+        Assert.True(await db.Get<IUserPermissionService>().HasPermissionAsync("reports.view"));
 
-        Assert.True(await new WebUserLinkService(db.Context(), db.Get<ISettingsService>()).LinkAsync(user.Id, webUser.Id));
+        Assert.True(await db.Get<IWebUserLinkService>().LinkAsync(user.Id, webUser.Id));
         await using (var ctx = db.Context())
         {
             (await ctx.WebUserSnapshots.SingleAsync()).IsActive = false;
             await ctx.SaveChangesAsync();
         }
-        Assert.Equal(PermissionSource.Local, (await new UserPermissionService(db.Context()).GetEffectivePermissionsAsync(user.Id)).Source);
+        Assert.Equal(PermissionSource.Local, (await db.Get<IUserPermissionService>().GetEffectivePermissionsAsync(user.Id)).Source);
     }
 }

@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using Microsoft.EntityFrameworkCore;
 using MySql.Data.MySqlClient;
 using Npgsql;
+using GarmeVan.Application.Common;
 using GarmeVan.Application.DTOs;
 using GarmeVan.Application.Services;
 using GarmeVan.Domain.Constants;
@@ -292,32 +293,26 @@ public sealed class StartupOnFreshDataRootTests
     [Fact]
     public async Task FreshDataRoot_SplashSteps_LeaveMigratedEmptyDatabase_NothingToImport_NoProfile()
     {
-        var provider = new DbConnectionStringProvider(Path.Combine(TestDb.RunRoot, "fresh-" + Guid.NewGuid().ToString("N"), "Data", "veresiye.db"));
-        var enc = new DpapiEncryptionService();
-        GarmeVanDbContext Context() => new(SqliteDb.Options(provider.GetConnectionString()));
+        using var db = await TestDb.CreateAsync(migrate: false);
+        var health = db.Get<IDatabaseHealthService>();
+        await health.ApplyPendingMigrationsAsync();
+        Assert.True(await health.IsDatabaseConnectedAsync());
+        Assert.False(await health.HasPendingMigrationsAsync());
+        await db.Get<TenantAdoptionService>().InitializeAsync();
+        var installation = db.Get<ICurrentTenantProvider>().AppInstallationId;
+        Assert.Equal(installation.ToString(), await db.Get<ISettingsService>().GetSettingAsync("AppInstallationId"));
 
-        await using (var ctx = Context())
-        {
-            var health = new DatabaseHealthService(ctx);
-            await health.ApplyPendingMigrationsAsync();
-            Assert.True(await health.IsDatabaseConnectedAsync());
-            Assert.False(await health.HasPendingMigrationsAsync());
-        }
-        var migration = await new MariaDbMigrationService(provider, new LegacyMariaDbConfigStore(enc)).RunIfNeededAsync();
+        var migration = await db.Get<IMariaDbMigrationService>().RunIfNeededAsync();
         Assert.Equal(MariaDbMigrationStatus.NotNeeded, migration.Status);
-        var detection = await new LegacyImportService(provider, enc, null).DetectAsync();
+        var detection = await db.Get<ILegacyImportService>().DetectAsync();
         Assert.True(detection.TargetIsEmpty);
         Assert.False(detection.ShouldOfferImport);
-        await using (var ctx = Context())
-        {
-            var upgrade = await new LegacyDataUpgradeService(ctx).RunAsync();
-            Assert.Null(upgrade.Notice);
-            Assert.Equal(0, upgrade.EmptyTextNormalized);
-        }
-        await using (var ctx = Context())
-        {
-            Assert.Null(await new SettingsService(ctx, enc).GetBusinessProfileAsync());
-            Assert.Empty(await LegacyPgImporter.NonEmptyTablesAsync(provider.GetConnectionString(), default));
-        }
+        var upgrade = await db.Get<ILegacyDataUpgradeService>().RunAsync();
+        Assert.Null(upgrade.Notice);
+        Assert.Equal(0, upgrade.EmptyTextNormalized);
+        Assert.Null(await db.Get<ISettingsService>().GetBusinessProfileAsync());
+        await db.Get<ILicenseService>().LoadCachedAsync();
+        Assert.Equal(LicenseSnapshot.Keyless, db.Get<ILicenseService>().Current);
+        Assert.Empty(await LegacyPgImporter.NonEmptyTablesAsync(db.Get<DbConnectionStringProvider>().GetConnectionString(), default));
     }
 }

@@ -1,5 +1,5 @@
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection;
+using GarmeVan.Application.Common;
 using GarmeVan.Application.Services;
 using GarmeVan.Domain.Entities;
 using GarmeVan.Domain.Enums;
@@ -7,12 +7,16 @@ using GarmeVan.Sync.Api;
 using GarmeVan.Sync.Api.V2;
 using GarmeVan.Sync.Connectivity;
 using GarmeVan.Sync.Dtos.V2;
-using GarmeVan.Sync.Licensing;
-using GarmeVan.Sync.Services;
+using GarmeVan.Infrastructure.Services;
+using GarmeVan.Tests.Infrastructure;
 
 namespace GarmeVan.Tests.Sync;
 
-/// <summary>Licence, connectivity, cloud backups, reminders and key checks against the stand-in server.</summary>
+/// <summary>
+/// Licence, connectivity, cloud backups, reminders and key checks against the stand-in server. The
+/// cloud upload takes a local backup (the process-wide backup lock), so these run apart from other backups.
+/// </summary>
+[Collection("BackupOrRestore")]
 public class SyncApiClientTests
 {
     private static readonly string[] LicenseKeys = ["License.TenantId", "License.Plan", "License.ExpiresAt", "License.LastCheckedAt"];
@@ -21,15 +25,13 @@ public class SyncApiClientTests
     public async Task LicenceRefresh_IsRefused_SnapshotIsFree_AndCachedLicenceIsCleared()
     {
         await using var server = await SyncServerFixture.StartAsync();
-        using var db = await TestDb.CreateAsync();
+        using var db = await TestDb.CreateAsync(server.Config);
         var settings = db.Get<ISettingsService>();
         // A Pro licence cached by an earlier check.
         await settings.SetSettingAsync("License.TenantId", Guid.NewGuid().ToString());
         await settings.SetSettingAsync("License.Plan", "Pro");
         await settings.SetSettingAsync("License.LastCheckedAt", DateTimeOffset.UtcNow.ToString("O"));
-        var config = new MemorySyncConfigProvider(server.Config);
-        using var api = new SyncApiClient(config);
-        using var licence = new LicenseService(api, config, db.Services, db.Get<IServiceScopeFactory>());
+        var licence = db.Get<ILicenseService>();
 
         await licence.RefreshAsync();
 
@@ -40,6 +42,35 @@ public class SyncApiClientTests
         var after = db.Get<ISettingsService>();
         foreach (var key in LicenseKeys)
             Assert.True(string.IsNullOrEmpty(await after.GetSettingAsync(key)), key);
+    }
+
+    /// <summary>Job 30 behind the refused licence: what an accepted one does with its tenant, called directly.</summary>
+    [Fact]
+    public async Task TenantAdoption_BindsRowsToTheLicencesTenant_UnlessSyncOrTheDataBelongToAnother()
+    {
+        using var db = await TestDb.CreateAsync();
+        var customer = await LedgerTests.AddCustomerAsync(db, "Eski Kayıt");
+        await LedgerTests.AddEntryAsync(db, customer.Id, TransactionType.Borc, 10m);
+        var settings = db.Get<ISettingsService>();
+        var tenants = db.Get<ICurrentTenantProvider>();
+        Guid tenant = Guid.NewGuid(), other = Guid.NewGuid();
+
+        await settings.SetSettingAsync("Sync.BoundTenantId", other.ToString());
+        await db.Get<TenantAdoptionService>().AdoptTenantAsync(tenant);
+        Assert.Null(tenants.CurrentTenantId);
+
+        await settings.SetSettingAsync("Sync.BoundTenantId", null);
+        await db.Get<TenantAdoptionService>().AdoptTenantAsync(tenant);
+        Assert.Equal(tenant, tenants.CurrentTenantId);
+        await using (var ctx = db.Context())
+        {
+            Assert.All(await ctx.Customers.IgnoreQueryFilters().ToListAsync(), c => Assert.Equal(tenant, c.TenantId));
+            Assert.All(await ctx.AccountTransactions.IgnoreQueryFilters().ToListAsync(), t => Assert.Equal(tenant, t.TenantId));
+        }
+
+        // The rows now belong to that tenant: another one is not adopted.
+        await db.Get<TenantAdoptionService>().AdoptTenantAsync(other);
+        Assert.Equal(tenant, tenants.CurrentTenantId);
     }
 
     [Fact]
@@ -62,10 +93,10 @@ public class SyncApiClientTests
     public async Task CloudBackup_IsUploaded_AndListedWithItsSizeAndHash()
     {
         await using var server = await SyncServerFixture.StartAsync();
-        using var db = await TestDb.CreateAsync();
+        using var db = await TestDb.CreateAsync(server.Config);
         await db.Get<IDatabaseHealthService>().SeedDevelopmentDataAsync();
-        using var api = new SyncApiClient(new MemorySyncConfigProvider(server.Config));
-        var cloud = new CloudBackupService(db.Get<IBackupService>(), api);
+        var api = db.Get<ISyncApiClient>();
+        var cloud = db.Get<ICloudBackupService>();
 
         var id = await cloud.UploadCloudBackupAsync();
 
@@ -87,25 +118,22 @@ public class SyncApiClientTests
     public async Task WhatsAppReminder_IsSent_AndItsLogIsPulledIntoNotificationLogs()
     {
         await using var server = await SyncServerFixture.StartAsync();
-        using var db = await TestDb.CreateAsync();
+        using var db = await TestDb.CreateAsync(server.Config);
         var customer = new Customer { Id = Guid.NewGuid(), CustomerCode = "M-101", FullName = "Zeynep Arslan", Phone = "05321234567", IsActive = true };
         await using (var ctx = db.Context())
         {
             ctx.Customers.Add(customer);
             await ctx.SaveChangesAsync();
         }
-        var config = new MemorySyncConfigProvider(server.Config);
         // The server only reminds customers it holds: the customer goes up as sync would send it.
-        using var v2 = new SyncV2ApiClient(config);
+        var v2 = db.Get<ISyncV2ApiClient>();
         var token = await v2.AuthenticateAsync();
         var push = await v2.PushAsync("customers", token.TenantId!.Value, [new CustomerV2Dto
         {
             Id = customer.Id, CustomerCode = customer.CustomerCode, FullName = customer.FullName, Phone = customer.Phone, IsActive = true,
         }]);
         Assert.Single(push.Accepted);
-        using var api = new SyncApiClient(config);
-        await using var context = db.Context();
-        var reminders = new ReminderService(context, api);
+        var reminders = db.Get<IReminderService>();
 
         var sent = await reminders.SendWhatsAppAsync(customer.Id, NotificationMessageType.DebtReminder, 1250m, new DateOnly(2026, 3, 1));
 
@@ -117,9 +145,11 @@ public class SyncApiClientTests
         Assert.Equal(NotificationMessageType.DebtReminder, log.MessageType);
         Assert.Equal("05321234567", log.PhoneNumber);
         Assert.Contains("Zeynep Arslan", log.Message);
+        Assert.Equal(customer.FullName, Assert.Single(await reminders.GetAllLogsAsync()).Customer!.FullName);
         Assert.True((await reminders.GetCapabilitiesAsync())!.WhatsAppEnabled);
         // A customer the server does not hold: not sent, nothing new stored.
         Assert.Null(await reminders.SendSmsAsync(Guid.NewGuid(), NotificationMessageType.DebtReminder, null, null));
+        await using var context = db.Context();
         Assert.Equal(1, await context.NotificationLogs.CountAsync());
     }
 
@@ -128,7 +158,8 @@ public class SyncApiClientTests
     {
         await using var server = await SyncServerFixture.StartAsync();
         var config = new MemorySyncConfigProvider(server.Config);
-        using var api = new SyncApiClient(config);
+        using var v2 = new SyncV2ApiClient(config);
+        using var api = new SyncApiClient(config, v2);
         Assert.Equal(SyncAuthOutcome.Success, await api.ValidateCredentialsAsync());
         Assert.NotNull(api.InstallationId);
 

@@ -5,35 +5,33 @@ using GarmeVan.Application.Services;
 using GarmeVan.Domain.Entities;
 using GarmeVan.Domain.Enums;
 using GarmeVan.Infrastructure.Persistence;
-using GarmeVan.Infrastructure.Services;
+using GarmeVan.Infrastructure.Security;
 using GarmeVan.Sync.Api.V2;
 using GarmeVan.Sync.Orchestration;
 using GarmeVan.Sync.Orchestration.V2;
+using GarmeVan.Sync.Security;
 
 namespace GarmeVan.Tests.Sync;
 
-/// <summary>The v2 sync engine between two local databases and the stand-in server.</summary>
+/// <summary>
+/// The v2 sync engine between two local databases and the stand-in server. Recovery takes a backup
+/// first (the process-wide backup lock), so these run apart from the other backups.
+/// </summary>
+[Collection("BackupOrRestore")]
 public class SyncEngineTests
 {
-    /// <summary>One installation: its own database, key and status tracker.</summary>
-    private sealed class Device : IDisposable
+    /// <summary>One installation: its own database and key, the sync services as the program registers them.</summary>
+    private sealed class Device(TestDb db) : IDisposable
     {
-        public required TestDb Db { get; init; }
-        public required MemorySyncConfigProvider Config { get; init; }
-        public required SyncV2ApiClient Api { get; init; }
-        public SyncStatusTracker Status { get; } = new();
+        public TestDb Db { get; } = db;
+        public ISyncV2ApiClient Api => Db.Get<ISyncV2ApiClient>();
+        public SyncStatusTracker Status => Db.Get<SyncStatusTracker>();
 
-        public static async Task<Device> CreateAsync(SyncServerFixture server)
-        {
-            var config = new MemorySyncConfigProvider(server.Config);
-            return new Device { Db = await TestDb.CreateAsync(), Config = config, Api = new SyncV2ApiClient(config) };
-        }
+        public static async Task<Device> CreateAsync(SyncServerFixture server) => new(await TestDb.CreateAsync(server.Config));
 
         public async Task<SyncOutcome> SyncAsync(bool expectSuccess = true)
         {
-            using var db = Db.Context();
-            var orchestrator = new SyncV2Orchestrator(Api, db, Config, Status, new WebUserLinkService(Db.Context(), Db.Get<ISettingsService>()));
-            var outcome = await orchestrator.RunAsync(waitIfRunning: true);
+            var outcome = await Db.Get<ISyncOrchestrator>().RunAsync(waitIfRunning: true);
             if (expectSuccess) Assert.True(outcome.IsSuccess, $"{outcome.Kind}: {outcome.Message}");
             return outcome;
         }
@@ -44,23 +42,17 @@ public class SyncEngineTests
             return await query(db);
         }
 
-        public void Dispose()
-        {
-            Api.Dispose();
-            Db.Dispose();
-        }
+        public void Dispose() => Db.Dispose();
     }
 
     private static async Task<Guid> MakeCustomerAsync(Device device, string name)
     {
-        using var db = device.Db.Context();
-        return (await new CustomerService(db).CreateAsync(new Customer { FullName = name, Phone = "05321234567" })).Id;
+        return (await device.Db.Get<ICustomerService>().CreateAsync(new Customer { FullName = name, Phone = "05321234567" })).Id;
     }
 
     private static async Task<Guid> MakeDebtAsync(Device device, Guid customerId, decimal amount)
     {
-        using var db = device.Db.Context();
-        return (await new TransactionService(db).CreateTransactionAsync(new AccountTransaction
+        return (await device.Db.Get<ITransactionService>().CreateTransactionAsync(new AccountTransaction
         {
             CustomerId = customerId, TransactionType = TransactionType.Borc, TransactionDate = DateTimeOffset.UtcNow,
             Amount = amount, Description = "Veresiye",
@@ -83,15 +75,12 @@ public class SyncEngineTests
         var customerId = await MakeCustomerAsync(a, "Ayşe Yılmaz");
         await MakeDebtAsync(a, customerId, 150m);
         Guid tagId, productId, planId;
-        using (var db = a.Db.Context())
-        {
-            tagId = await new CustomerTagService(db).CreateAsync("Sadık", "#FF0000");
-            await new CustomerTagService(db).AssignAsync(customerId, [tagId]);
-            planId = await new InstallmentService(db).CreatePlanAsync(new CreateInstallmentPlanInput(
-                customerId, 300m, 3, DateOnly.FromDateTime(DateTime.Today), 1, "Buzdolabı", "F-1"));
-            productId = (await new ProductService(db).CreateAsync(new Product { Name = "Çay", Unit = "Adet", SalePrice = 12.5m })).Id;
-            await new ProductService(db).AddMovementAsync(productId, StockMovementType.In, 40, "Açılış", null);
-        }
+        tagId = await a.Db.Get<ICustomerTagService>().CreateAsync("Sadık", "#FF0000");
+        await a.Db.Get<ICustomerTagService>().AssignAsync(customerId, [tagId]);
+        planId = await a.Db.Get<IInstallmentService>().CreatePlanAsync(new CreateInstallmentPlanInput(
+            customerId, 300m, 3, DateOnly.FromDateTime(DateTime.Today), 1, "Buzdolabı", "F-1"));
+        productId = (await a.Db.Get<IProductService>().CreateAsync(new Product { Name = "Çay", Unit = "Adet", SalePrice = 12.5m })).Id;
+        await a.Db.Get<IProductService>().AddMovementAsync(productId, StockMovementType.In, 40, "Açılış", null);
 
         var first = await a.SyncAsync();
         Assert.Equal(11, first.Counters.Pushed);
@@ -135,16 +124,13 @@ public class SyncEngineTests
         // The server's copy won on B; B's value waits in the conflict list.
         Assert.Equal(1, outcome.Counters.Conflicts);
         Assert.Equal("05001112233", await b.QueryAsync(db => db.Customers.Where(c => c.Id == customerId).Select(c => c.Phone).SingleAsync()));
-        using (var db = b.Db.Context())
-        {
-            var issues = new SyncIssuesService(db);
-            var conflict = Assert.Single(await issues.GetConflictsAsync());
-            Assert.Equal(SyncConflictKind.RemoteWins, conflict.Kind);
-            Assert.True(conflict.CanReapply);
-            var difference = Assert.Single(conflict.Differences);
-            Assert.Equal(("phone", "05004445566", "05001112233"), (difference.Field, difference.LocalValue, difference.ServerValue));
-            Assert.True(await issues.ReapplyLocalAsync(conflict.Id));
-        }
+        var issues = b.Db.Get<SyncIssuesService>();
+        var conflict = Assert.Single(await issues.GetConflictsAsync());
+        Assert.Equal(SyncConflictKind.RemoteWins, conflict.Kind);
+        Assert.True(conflict.CanReapply);
+        var difference = Assert.Single(conflict.Differences);
+        Assert.Equal(("phone", "05004445566", "05001112233"), (difference.Field, difference.LocalValue, difference.ServerValue));
+        Assert.True(await issues.ReapplyLocalAsync(conflict.Id));
         Assert.Equal(1, (await b.SyncAsync()).Counters.Pushed);
         await a.SyncAsync();
         Assert.Equal("05004445566", await a.QueryAsync(db => db.Customers.Where(c => c.Id == customerId).Select(c => c.Phone).SingleAsync()));
@@ -157,18 +143,12 @@ public class SyncEngineTests
         using var a = await Device.CreateAsync(server);
         using var b = await Device.CreateAsync(server);
         Guid serverTag, localTag, localCustomer;
-        using (var db = a.Db.Context())
-        {
-            await new CustomerService(db).CreateAsync(new Customer { CustomerCode = "K-100", FullName = "Ali Can" });
-            serverTag = await new CustomerTagService(db).CreateAsync("VIP", null);
-        }
+        await a.Db.Get<ICustomerService>().CreateAsync(new Customer { CustomerCode = "K-100", FullName = "Ali Can" });
+        serverTag = await a.Db.Get<ICustomerTagService>().CreateAsync("VIP", null!);
         await a.SyncAsync();
-        using (var db = b.Db.Context())
-        {
-            localCustomer = (await new CustomerService(db).CreateAsync(new Customer { CustomerCode = "K-100", FullName = "Veli Su" })).Id;
-            localTag = await new CustomerTagService(db).CreateAsync("vip", null);
-            await new CustomerTagService(db).AssignAsync(localCustomer, [localTag]);
-        }
+        localCustomer = (await b.Db.Get<ICustomerService>().CreateAsync(new Customer { CustomerCode = "K-100", FullName = "Veli Su" })).Id;
+        localTag = await b.Db.Get<ICustomerTagService>().CreateAsync("vip", null!);
+        await b.Db.Get<ICustomerTagService>().AssignAsync(localCustomer, [localTag]);
 
         var outcome = await b.SyncAsync();
 
@@ -179,7 +159,7 @@ public class SyncEngineTests
             Assert.NotEqual("K-100", code);
             Assert.True(await db.CustomerTagLinks.AnyAsync(l => l.CustomerId == localCustomer && l.CustomerTagId == serverTag));
             Assert.False(await db.CustomerTags.AnyAsync(t => t.Id == localTag));
-            var kinds = (await new SyncIssuesService(db).GetConflictsAsync()).Select(c => c.Kind).Order();
+            var kinds = (await b.Db.Get<SyncIssuesService>().GetConflictsAsync()).Select(c => c.Kind).Order();
             Assert.Equal([SyncConflictKind.NumberRegenerated, SyncConflictKind.TagMerged], kinds);
         }
         await a.SyncAsync();
@@ -203,14 +183,17 @@ public class SyncEngineTests
 
         await a.SyncAsync();
         await a.SyncAsync();
-        using (var db = a.Db.Context())
-        {
-            var issues = await new SyncIssuesService(db).GetOpenIssuesAsync();
-            var customer = Assert.Single(issues, i => i.Entity == "customers");
-            Assert.Equal(("Validation", "fullName", 1), (customer.Code, customer.Field, customer.Attempts));
-            var debt = Assert.Single(issues, i => i.Entity == "transactions");
-            Assert.Equal((debtId, SyncIssuesService.ParentPendingCode), (debt.EntityId, debt.Code));
-        }
+        var service = a.Db.Get<SyncIssuesService>();
+        var issues = await service.GetOpenIssuesAsync();
+        var customer = Assert.Single(issues, i => i.Entity == "customers");
+        Assert.Equal(("Validation", "fullName", 1), (customer.Code, customer.Field, customer.Attempts));
+        var debt = Assert.Single(issues, i => i.Entity == "transactions");
+        Assert.Equal((debtId, SyncIssuesService.ParentPendingCode), (debt.EntityId, debt.Code));
+        // Both are fixed on the customer's form; Retry starts the customer's count again.
+        Assert.Equal(new SyncFixTarget("customers", customerId, customerId), await service.GetFixTargetAsync(customer));
+        Assert.Equal(new SyncFixTarget("customers", customerId, customerId), await service.GetFixTargetAsync(debt));
+        Assert.True(await service.RetryAsync(customer.Id));
+        Assert.Equal(0, (await service.GetOpenIssuesAsync()).Single(i => i.Entity == "customers").Attempts);
         await b.SyncAsync();
         Assert.False(await b.QueryAsync(db => db.AccountTransactions.AnyAsync()));
 
@@ -242,28 +225,26 @@ public class SyncEngineTests
         Assert.Equal(SyncOutcomeKind.TenantMismatch, (await a.SyncAsync(expectSuccess: false)).Kind);
         Assert.Equal(SyncOutcomeKind.TenantMismatch, (await b.SyncAsync(expectSuccess: false)).Kind);
 
-        using (var db = a.Db.Context())
-        {
-            var recovery = new LocalDataRecoveryService(a.Api, db);
-            var analysis = await recovery.AnalyzeAsync();
-            Assert.Equal(RecoverySituation.UploadToEmptyServer, analysis.Situation);
-            Assert.Equal(SyncOutcomeKind.RecoveryDecisionPending, (await a.SyncAsync(expectSuccess: false)).Kind);
-            Assert.True((await recovery.AdoptLocalDataAsync(analysis.TokenTenantId)).IsSuccess);
-        }
+        var recovery = a.Db.Get<LocalDataRecoveryService>();
+        var analysis = await recovery.AnalyzeAsync();
+        Assert.Equal(RecoverySituation.UploadToEmptyServer, analysis.Situation);
+        Assert.Equal(SyncOutcomeKind.RecoveryDecisionPending, (await a.SyncAsync(expectSuccess: false)).Kind);
+        var adopted = await recovery.AdoptLocalDataAsync(analysis.TokenTenantId);
+        Assert.True(adopted.IsSuccess && File.Exists(adopted.BackupPath), adopted.Message);
         Assert.Equal(2, (await a.SyncAsync()).Counters.Pushed);
         await a.QueryAsync(async db =>
         {
             Assert.Equal(1, await db.Customers.CountAsync());
             Assert.Equal(1, await db.AccountTransactions.CountAsync());
             Assert.False(await db.Customers.AnyAsync(c => c.TenantId == oldTenant || c.ServerVersion == null));
-            var check = await new LocalDataRecoveryService(a.Api, db).VerifyAsync();
+            var check = await a.Db.Get<LocalDataRecoveryService>().VerifyAsync();
             Assert.Equal((0, 1, 1, 0), (check.MissingOnServer, check.CustomersCompared, check.CustomersMatching, check.PendingRows));
             return 0;
         });
 
         var token = await b.Api.AuthenticateAsync();
-        using (var db = b.Db.Context())
-            Assert.True((await new TenantResetService(db).WipeAndBindAsync(token.TenantId!.Value)).IsSuccess);
+        var wiped = await b.Db.Get<TenantResetService>().WipeAndBindAsync(token.TenantId!.Value);
+        Assert.True(wiped.IsSuccess && File.Exists(wiped.BackupPath), wiped.Message);
         await b.SyncAsync();
         await b.QueryAsync(async db =>
         {
@@ -272,6 +253,32 @@ public class SyncEngineTests
             Assert.Equal(1, await db.AccountTransactions.CountAsync());
             return 0;
         });
+    }
+
+    [Fact]
+    public async Task ResetSync_PullsEverythingAgain_AndTheClearedKeyCanBeRestored()
+    {
+        await using var server = await SyncServerFixture.StartAsync();
+        using var a = await Device.CreateAsync(server);
+        var customerId = await MakeCustomerAsync(a, "Kalıcı Müşteri");
+        await a.SyncAsync();
+        await a.SyncAsync(); // the echo of the push is read: the cursors are past the row
+        // A row lost here (e.g. an older backup restored) is not pulled again while the cursors stand.
+        await a.QueryAsync(db => db.Customers.Where(c => c.Id == customerId).ExecuteDeleteAsync());
+        Assert.Equal(0, (await a.SyncAsync()).Counters.Pulled);
+
+        await a.Db.Get<TenantResetService>().ResetCursorsAsync();
+        Assert.Equal(1, (await a.SyncAsync()).Counters.Pulled);
+        Assert.True(await a.QueryAsync(db => db.Customers.AnyAsync(c => c.Id == customerId)));
+
+        // As SyncSettingsViewModel resets and restores the key, on the key file under ZV_APP_DATA_ROOT.
+        var keys = new SyncConfigProvider(new DpapiEncryptionService());
+        keys.SetSyncConfig(server.Config);
+        keys.ClearSyncConfig(keepAsPrevious: true);
+        Assert.False(keys.HasConfiguredSync());
+        Assert.True(keys.RestorePreviousSyncConfig());
+        var restored = new SyncConfigProvider(new DpapiEncryptionService()).GetSyncConfig();
+        Assert.Equal((server.BaseUrl, server.KeyId, server.Secret), (restored!.ServerBaseUrl, restored.KeyId, restored.Secret));
     }
 
     [Fact]
@@ -300,7 +307,7 @@ public class SyncEngineTests
         using var ctx = a.Db.Context();
         var webUserId = (await ctx.AppUsers.SingleAsync(u => u.Id == localUser.Id)).WebUserId;
         Assert.Equal((await ctx.WebUserSnapshots.SingleAsync()).Id, webUserId);
-        var permissions = await new UserPermissionService(ctx).GetEffectivePermissionsAsync(localUser.Id);
+        var permissions = await a.Db.Get<IUserPermissionService>().GetEffectivePermissionsAsync(localUser.Id);
         Assert.Equal(PermissionSource.Web, permissions.Source);
         Assert.Equal(["customers.view", "payments.create"], permissions.Permissions.Order());
     }

@@ -152,7 +152,7 @@ public sealed class SyncV2ApiClient : ISyncV2ApiClient, IDisposable
                     payload.InstallationId is { } i && i != Guid.Empty ? i : null,
                     string.IsNullOrWhiteSpace(payload.InstallationCode) ? null : payload.InstallationCode,
                     payload.SyncProtocol ?? 1,
-                    payload.ServerTimeUtc);
+                    payload.ServerTimeUtc) { AccessToken = payload.AccessToken };
                 return _token;
             }
         }

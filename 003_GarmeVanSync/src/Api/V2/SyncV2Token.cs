@@ -1,3 +1,5 @@
+using System.Diagnostics;
+
 namespace GarmeVan.Sync.Api.V2;
 
 /// <summary>
@@ -9,4 +11,14 @@ public sealed record SyncV2Token(
     Guid? InstallationId,
     string? InstallationCode,
     int Protocol,
-    DateTimeOffset? ServerTimeUtc);
+    DateTimeOffset? ServerTimeUtc)
+{
+    /// <summary>İsteklerin <c>Authorization: Bearer</c> değeri.</summary>
+    public string AccessToken { get; init; } = string.Empty;
+
+    // Token'ın alındığı an (monoton saat).
+    private readonly long _receivedAt = Stopwatch.GetTimestamp();
+
+    /// <summary>Sunucu saati: token anında okunan, o andan beri yerel monoton saatle ilerletilen; bilinmiyorsa null.</summary>
+    public DateTimeOffset? ServerNowUtc() => ServerTimeUtc is { } at ? at + Stopwatch.GetElapsedTime(_receivedAt) : null;
+}

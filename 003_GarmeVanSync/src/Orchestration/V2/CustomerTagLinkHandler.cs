@@ -103,7 +103,7 @@ internal sealed class CustomerTagLinkHandler : SyncEntityHandler<CustomerTagLink
         SyncV2Orchestrator orchestrator, CancellationToken ct)
     {
         var db = orchestrator.Db;
-        // Only links with pending changes and RowStatus None are candidates; other rows are left
+        // Only links with pending changes and RowStatus Deleted are candidates; other rows are left
         // out of the set.
         var links = await All(db).AsNoTracking()
             .Where(l => l.SyncDirty && l.RowStatus == RowStatus.Deleted)

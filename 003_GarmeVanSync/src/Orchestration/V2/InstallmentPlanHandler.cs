@@ -80,7 +80,7 @@ internal sealed class InstallmentPlanHandler : GuidSyncEntityHandler<Installment
         }
 
         // Only a live DTO marked Cancelled over a stored plan that is Active and has a RowStatus
-        // other than None takes the service path; everything else goes to the base behaviour.
+        // other than Deleted takes the service path; everything else goes to the base behaviour.
         if (dto is not { IsDeleted: false, Status: InstallmentPlanStatus.Cancelled } ||
             existing.Status != InstallmentPlanStatus.Active || existing.RowStatus == RowStatus.Deleted)
         {

@@ -123,7 +123,7 @@ internal static class RecoveryQueries
         var customers = await db.Customers.IgnoreQueryFilters().AsNoTracking()
             .Select(c => new { c.Id, c.OpeningBalance, c.OpeningBalanceType })
             .ToListAsync(ct);
-        // Query filters are off, so the RowStatus check here is what leaves out non-Available
+        // Query filters are off, so the RowStatus check here is what leaves out non-Active
         // rows. Customers are not filtered this way, so every customer row gets an entry.
         var transactions = await db.AccountTransactions.IgnoreQueryFilters().AsNoTracking()
             .Where(t => t.RowStatus == RowStatus.Active)

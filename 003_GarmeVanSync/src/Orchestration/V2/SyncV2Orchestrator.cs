@@ -40,7 +40,7 @@ public sealed class SyncV2Orchestrator : ISyncOrchestrator
     private readonly ISyncStatusTracker? _status;
     private readonly IWebUserLinkService? _webUsers;
     private readonly TenantAdoptionService? _adoption;
-    private SyncSettingsStore _store;
+    private readonly SyncSettingsStore _store;
     private CapabilitiesV2Dto _cap = new();
     private HashSet<Guid> _paymentMethodIds = [];
     private DateTimeOffset _runStartedAt;
@@ -121,7 +121,6 @@ public sealed class SyncV2Orchestrator : ISyncOrchestrator
         // Every write of the run comes from the server or is sync bookkeeping: it must not stamp
         // rows as locally changed.
         using var apply = Db.BeginSyncApply();
-        _store = new SyncSettingsStore(Db);
         _runStartedAt = DateTimeOffset.UtcNow;
 
         if (!string.IsNullOrEmpty(await _store.GetAsync(ApplicationSettingKeys.SyncRecoveryPending, ct)))
@@ -454,7 +453,6 @@ public sealed class SyncV2Orchestrator : ISyncOrchestrator
             }
         }
         if (rows.Count == 0) return results;
-        using var apply = Db.BeginSyncApply();
 
         // Parents: those neither stored locally nor arriving in the same batch are missing.
         var missing = new Dictionary<Guid, List<ParentRef>>();
