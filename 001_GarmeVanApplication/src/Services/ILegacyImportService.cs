@@ -12,4 +12,6 @@ public interface ILegacyImportService
     Task<LegacyImportResult> ImportAsync(LegacyImportRequest request, CancellationToken cancellationToken = default);
     /// <summary>Dosyanın eski sürüm yedek dosyası olup olmadığını denetler.</summary>
     bool IsLegacyBackupFile(string path);
+    /// <summary>Önceki sürümün (MariaDB hizmeti) kurulumu bu bilgisayarda var mı.</summary>
+    bool HasMariaDbInstallation();
 }

@@ -471,16 +471,20 @@ public partial class BackupViewModel : ViewModelBase
     private async Task ImportLegacyDataAsync()
     {
         var detection = await _legacyImportService.DetectAsync();
-        if (detection.ConfigFound)
+        // The installation found on this machine: the MariaDB-era one (the later version, as at startup),
+        // else the 1.0.x PostgreSQL one.
+        var installed = _legacyImportService.HasMariaDbInstallation() ? LegacySourceKind.MariaDbDatabase
+            : detection.ConfigFound ? LegacySourceKind.RunningDatabase : (LegacySourceKind?)null;
+        if (installed is { } source)
         {
             var fromInstall = _dialogService.ShowConfirmation(
                 "Eski Sürüm Verisini İçe Aktar",
-                "Bu bilgisayarda eski Veresiye Pro sürümünün (1.0.x, PostgreSQL) veritabanı bulundu.\n\n" +
+                $"Bu bilgisayarda eski Veresiye Pro sürümünün ({(source == LegacySourceKind.MariaDbDatabase ? "MariaDB" : "1.0.x, PostgreSQL")}) veritabanı bulundu.\n\n" +
                 "Veriler oradan aktarılsın mı? (Hayır derseniz bir .backup yedek dosyası seçebilirsiniz.) " +
                 "Eski veri silinmez.");
             if (fromInstall)
             {
-                await ImportLegacyAsync(LegacySourceKind.RunningDatabase, null);
+                await ImportLegacyAsync(source, null);
                 return;
             }
         }

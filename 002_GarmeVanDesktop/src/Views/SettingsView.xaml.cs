@@ -12,14 +12,18 @@ public partial class SettingsView : UserControl
     {
         InitializeComponent();
         this.Loaded += SettingsView_Loaded;
+        // Settings shown again keeps this view (same DataTemplate) with a new view model, and Loaded does not fire.
+        this.DataContextChanged += (_, _) => { if (IsLoaded) SettingsView_Loaded(this, new RoutedEventArgs()); };
     }
+
+    private SettingsViewModel? _initializedViewModel;
 
     private async void SettingsView_Loaded(object sender, RoutedEventArgs e)
     {
-        if (this.DataContext is SettingsViewModel vm)
+        // Each SettingsViewModel shown is initialised once.
+        if (this.DataContext is SettingsViewModel vm && vm != _initializedViewModel)
         {
-            // InitializeAsync runs only when the DataContext is already a SettingsViewModel by the
-            // time Loaded fires; otherwise nothing is loaded.
+            _initializedViewModel = vm;
             await vm.InitializeAsync();
         }
     }
