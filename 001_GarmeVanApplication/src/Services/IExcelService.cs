@@ -8,11 +8,13 @@ public interface IExcelService
 {
     /// <summary>
     /// Writes the customer's given transactions to an .xlsx file at outputPath.
+    /// With a startDate the statement opens with the balance carried from before it.
     /// </summary>
     Task ExportCustomerStatementExcelAsync(
         Customer customer,
         List<AccountTransaction> transactions,
         string outputPath,
+        DateTimeOffset? startDate = null,
         CancellationToken cancellationToken = default);
 
     /// <summary>

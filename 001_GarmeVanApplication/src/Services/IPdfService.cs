@@ -7,11 +7,13 @@ public interface IPdfService
 {
     /// <summary>
     /// Writes the customer's given transactions as a PDF at outputPath.
+    /// With a startDate the statement opens with the balance carried from before it.
     /// </summary>
     Task GenerateCustomerStatementPdfAsync(
         Customer customer,
         List<AccountTransaction> transactions,
         string outputPath,
+        DateTimeOffset? startDate = null,
         CancellationToken cancellationToken = default);
 
     /// <summary>

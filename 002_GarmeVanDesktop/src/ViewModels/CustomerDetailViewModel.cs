@@ -871,6 +871,9 @@ public partial class CustomerDetailViewModel : ViewModelBase
         _navigationService.NavigateTo(vm);
     }
 
+    /// <summary>The start date filter as the list takes it; a statement exported with it opens with the carried balance.</summary>
+    private DateTimeOffset? StatementStart => StartDate.HasValue ? new DateTimeOffset(StartDate.Value, DateTimeOffset.Now.Offset) : null;
+
     [RelayCommand]
     private async Task ExportPdfAsync()
     {
@@ -896,7 +899,7 @@ public partial class CustomerDetailViewModel : ViewModelBase
                 .ThenBy(t => t.CreatedAt)
                 .ToList();
 
-            await _pdfService.GenerateCustomerStatementPdfAsync(Customer, transactions, targetPath);
+            await _pdfService.GenerateCustomerStatementPdfAsync(Customer, transactions, targetPath, StatementStart);
             _notificationService.ShowSuccess("Hesap ekstresi PDF olarak kaydedildi.");
             await _printService.OpenPdfAsync(targetPath);
         }
@@ -933,7 +936,7 @@ public partial class CustomerDetailViewModel : ViewModelBase
                 .ThenBy(t => t.CreatedAt)
                 .ToList();
 
-            await _excelService.ExportCustomerStatementExcelAsync(Customer, transactions, targetPath);
+            await _excelService.ExportCustomerStatementExcelAsync(Customer, transactions, targetPath, StatementStart);
             _notificationService.ShowSuccess("Hesap ekstresi Excel olarak başarıyla kaydedildi.");
         }
         catch (Exception ex)
@@ -971,7 +974,7 @@ public partial class CustomerDetailViewModel : ViewModelBase
                 .ThenBy(t => t.CreatedAt)
                 .ToList();
 
-            await _pdfService.GenerateCustomerStatementPdfAsync(Customer, transactions, tempFile);
+            await _pdfService.GenerateCustomerStatementPdfAsync(Customer, transactions, tempFile, StatementStart);
 
             var success = await _printService.PrintPdfAsync(tempFile);
             if (success)

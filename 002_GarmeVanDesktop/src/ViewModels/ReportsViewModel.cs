@@ -320,7 +320,7 @@ public partial class ReportsViewModel : ViewModelBase
             case 0: // Customer Statement
                 if (SelectedCustomer == null) throw new InvalidOperationException("Müşteri seçilmesi zorunludur.");
                 var txs = await _reportService.GetCustomerStatementTransactionsAsync(SelectedCustomer.Id, startOffset, endOffset, false);
-                await _pdfService.GenerateCustomerStatementPdfAsync(SelectedCustomer, txs, path);
+                await _pdfService.GenerateCustomerStatementPdfAsync(SelectedCustomer, txs, path, startOffset);
                 break;
             case 1: // Receivables
                 var debtors = await _reportService.GetReceivablesReportAsync();
@@ -393,7 +393,7 @@ public partial class ReportsViewModel : ViewModelBase
             case 0: // Customer Statement
                 if (SelectedCustomer == null) throw new InvalidOperationException("Müşteri seçilmesi zorunludur.");
                 var txs = await _reportService.GetCustomerStatementTransactionsAsync(SelectedCustomer.Id, startOffset, endOffset, false);
-                await _excelService.ExportCustomerStatementExcelAsync(SelectedCustomer, txs, path);
+                await _excelService.ExportCustomerStatementExcelAsync(SelectedCustomer, txs, path, startOffset);
                 break;
             case 1: // Receivables
                 var debtors = await _reportService.GetReceivablesReportAsync();

@@ -253,8 +253,8 @@ public class GarmeVanDbContext : DbContext
         }
     }
 
-    /// <summary>DateTimeOffset ↔ UTC ticks; the offset is not kept (values are read back as UTC).</summary>
+    /// <summary>DateTimeOffset ↔ UTC ticks; values are read back in the machine's local offset, so screens and exports show the local day.</summary>
     private sealed class UtcTicksConverter() : ValueConverter<DateTimeOffset, long>(
         v => v.UtcTicks,
-        v => new DateTimeOffset(v, TimeSpan.Zero));
+        v => new DateTimeOffset(v, TimeSpan.Zero).ToLocalTime());
 }

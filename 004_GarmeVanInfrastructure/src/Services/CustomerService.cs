@@ -24,7 +24,7 @@ public class CustomerService : ICustomerService
     {
         return await _context.Customers
             .AsNoTrackingWithIdentityResolution()
-            .Include(c => c.Transactions)
+            .Include(c => c.Transactions).ThenInclude(t => t.PaymentMethod)
             .FirstOrDefaultAsync(c => c.Id == id, cancellationToken);
     }
 

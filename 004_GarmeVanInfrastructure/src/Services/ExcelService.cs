@@ -9,10 +9,12 @@ namespace GarmeVan.Infrastructure.Services;
 public class ExcelService : IExcelService
 {
     private readonly ISettingsService _settingsService;
+    private readonly IReportService _reportService;
 
-    public ExcelService(ISettingsService settingsService)
+    public ExcelService(ISettingsService settingsService, IReportService reportService)
     {
         _settingsService = settingsService;
+        _reportService = reportService;
     }
 
     private async Task<string> GetBusinessNameAsync()
@@ -32,7 +34,7 @@ public class ExcelService : IExcelService
         if (await _settingsService.GetSettingAsync<bool>("ReportExcelFreezeHeader")) worksheet.SheetView.FreezeRows(4);
     }
 
-    public async Task ExportCustomerStatementExcelAsync(Customer customer, List<AccountTransaction> transactions, string outputPath, CancellationToken cancellationToken = default)
+    public async Task ExportCustomerStatementExcelAsync(Customer customer, List<AccountTransaction> transactions, string outputPath, DateTimeOffset? startDate = null, CancellationToken cancellationToken = default)
     {
         string businessName = await GetBusinessNameAsync();
 
@@ -66,7 +68,7 @@ public class ExcelService : IExcelService
         int row = 5;
         decimal runningBalance = 0;
 
-        foreach (var line in StatementLines(customer, transactions))
+        foreach (var line in await StatementLinesAsync(_reportService, customer, transactions, startDate, cancellationToken))
         {
             runningBalance = line.Balance;
 
@@ -132,15 +134,24 @@ public class ExcelService : IExcelService
         decimal Balance, TransactionStatus Status);
 
     /// <summary>The rows of a customer statement and their running balance; PdfService prints the same rows.</summary>
-    internal static List<StatementLine> StatementLines(Customer customer, List<AccountTransaction> transactions)
+    internal static async Task<List<StatementLine>> StatementLinesAsync(IReportService reportService, Customer customer,
+        List<AccountTransaction> transactions, DateTimeOffset? startDate, CancellationToken cancellationToken)
     {
         var lines = new List<StatementLine>();
         decimal runningBalance = 0;
 
-        // Only a positive opening balance with a type of Debt or Credit gets a row and seeds the
+        // A statement with a start date opens with the balance carried from before it, so it closes at
+        // the customer's balance at its end date.
+        if (startDate is { } start)
+        {
+            runningBalance = await reportService.GetCustomerDevirBakiyesiAsync(customer.Id, start, cancellationToken);
+            lines.Add(new StatementLine(start.Date, "DEVİR", $"{start:dd.MM.yyyy} Öncesi Devreden Bakiye",
+                Math.Max(runningBalance, 0), Math.Max(-runningBalance, 0), runningBalance, TransactionStatus.Active));
+        }
+        // Else only a positive opening balance with a type of Debt or Credit gets a row and seeds the
         // running balance; a zero amount or type None starts at 0. Debt adds to the balance, any
         // other type subtracts, so a 1200 credit opening gives -1200.
-        if (customer.OpeningBalance > 0 && customer.OpeningBalanceType != OpeningBalanceType.None)
+        else if (customer.OpeningBalance > 0 && customer.OpeningBalanceType != OpeningBalanceType.None)
         {
             bool isDebt = customer.OpeningBalanceType == OpeningBalanceType.Debt;
             runningBalance = isDebt ? customer.OpeningBalance : -customer.OpeningBalance;

@@ -20,24 +20,26 @@ public class PdfService : IPdfService
 {
     private static readonly CultureInfo Tr = CultureInfo.GetCultureInfo("tr-TR");
     private readonly ISettingsService _settingsService;
+    private readonly IReportService _reportService;
 
     static PdfService()
     {
         GlobalFontSettings.FontResolver ??= new ReportFontResolver();
     }
 
-    public PdfService(ISettingsService settingsService)
+    public PdfService(ISettingsService settingsService, IReportService reportService)
     {
         _settingsService = settingsService;
+        _reportService = reportService;
     }
 
     private static string Money(decimal value) => value.ToString("#,##0.00", Tr) + " ₺";
     private static string Day(DateTimeOffset value) => value.ToString("dd.MM.yyyy", Tr);
 
-    public async Task GenerateCustomerStatementPdfAsync(Customer customer, List<AccountTransaction> transactions, string outputPath, CancellationToken cancellationToken = default)
+    public async Task GenerateCustomerStatementPdfAsync(Customer customer, List<AccountTransaction> transactions, string outputPath, DateTimeOffset? startDate = null, CancellationToken cancellationToken = default)
     {
-        // Excel ekstresiyle aynı satırlar: açılış devri satırı, açılış hareketleri hariç, iptaller sıfır.
-        var lines = ExcelService.StatementLines(customer, transactions);
+        // Excel ekstresiyle aynı satırlar: açılış ya da dönem devri satırı, açılış hareketleri hariç, iptaller sıfır.
+        var lines = await ExcelService.StatementLinesAsync(_reportService, customer, transactions, startDate, cancellationToken);
         var runningBalance = lines.Count > 0 ? lines[^1].Balance : 0;
         var rows = lines.Select(l => new[] { l.Date.ToString("dd.MM.yyyy", Tr), l.Number, l.Description, Money(l.Debit), Money(l.Credit),
             Money(l.Balance), l.Status == TransactionStatus.Active ? "Aktif" : "İptal Edildi" }).ToList();

@@ -48,7 +48,7 @@ public class ReportService : IReportService
 
     public async Task<List<AccountTransaction>> GetTransactionsReportAsync(Guid? customerId, TransactionType? type, TransactionStatus? status, DateTimeOffset? startDate, DateTimeOffset? endDate, CancellationToken ct = default)
     {
-        var query = _context.AccountTransactions.AsNoTracking().Include(t => t.Customer).AsQueryable();
+        var query = _context.AccountTransactions.AsNoTracking().Include(t => t.Customer).Include(t => t.PaymentMethod).AsQueryable();
 
         if (customerId.HasValue)
             query = query.Where(t => t.CustomerId == customerId.Value);

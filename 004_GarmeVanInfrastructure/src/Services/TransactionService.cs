@@ -22,6 +22,7 @@ public class TransactionService : ITransactionService
             .Include(t => t.Customer)
             .Include(t => t.CreatedByUser)
             .Include(t => t.CancelledByUser)
+            .Include(t => t.PaymentMethod)
             .FirstOrDefaultAsync(t => t.Id == id, cancellationToken);
     }
 
@@ -215,6 +216,10 @@ public class TransactionService : ITransactionService
             .AsNoTracking()
             .Include(t => t.Customer)
             .Include(t => t.CreatedByUser)
+            .Include(t => t.PaymentMethod)
+            // The list drops the entries of a deleted customer with the customer (its soft-delete
+            // filter on the Include); the count drops them too.
+            .Where(t => t.Customer != null)
             .AsQueryable();
 
         if (customerId.HasValue)

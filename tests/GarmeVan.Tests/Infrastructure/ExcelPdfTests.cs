@@ -122,6 +122,50 @@ public class ExcelPdfTests
         Assert.Contains("BORÇ BELGESİ", PdfText(receipt));
     }
 
+    /// <summary>An entry dated on screen (local midnight) keeps its local day and time when read back for the exports.</summary>
+    [Fact]
+    public async Task EntryDatedOnScreen_KeepsItsLocalDay_InTheStatementAndTheReceipt()
+    {
+        using var db = await TestDb.CreateAsync();
+        var customer = await LedgerTests.AddCustomerAsync(db, "Yerel Gün");
+        var entry = await db.Get<ITransactionService>().CreateTransactionAsync(new AccountTransaction
+        {
+            CustomerId = customer.Id, TransactionType = TransactionType.Tahsilat, Amount = 75m, Description = "Tahsilat",
+            TransactionDate = new DateTimeOffset(DateTime.Today, DateTimeOffset.Now.Offset),
+        });
+
+        var path = Path.Combine(db.Folder, "ekstre.xlsx");
+        var entries = await db.Get<IReportService>().GetCustomerStatementTransactionsAsync(customer.Id, null, null, false);
+        await db.Get<IExcelService>().ExportCustomerStatementExcelAsync(customer, entries, path);
+        using (var book = new XLWorkbook(path))
+            Assert.Equal(DateTime.Today, book.Worksheet(1).Cell("A5").GetDateTime());
+        var receipt = Path.Combine(db.Folder, "makbuz.pdf");
+        await db.Get<IPdfService>().GenerateReceiptPdfAsync((await db.Get<ITransactionService>().GetByIdAsync(entry.Id))!, receipt);
+        Assert.Contains($"{DateTime.Today:dd.MM.yyyy} 00:00", PdfText(receipt));
+    }
+
+    /// <summary>Report 0 with a start date opens with the balance carried from before it and closes at the customer's balance.</summary>
+    [Fact]
+    public async Task StatementWithAStartDate_OpensWithTheCarriedBalance()
+    {
+        using var db = await TestDb.CreateAsync();
+        var customer = await LedgerTests.AddCustomerAsync(db, "Devirli Müşteri", 100m, OpeningBalanceType.Debt);
+        await db.Get<ITransactionService>().CreateTransactionAsync(new AccountTransaction
+        {
+            CustomerId = customer.Id, TransactionType = TransactionType.Borc, Amount = 1150.50m, Description = "Eski borç",
+            TransactionDate = DateTimeOffset.Now.AddDays(-40),
+        });
+        var recent = await LedgerTests.AddEntryAsync(db, customer.Id, TransactionType.Borc, 750m);
+
+        DateTimeOffset start = DateTime.Today.AddDays(-30), end = DateTime.Today.AddDays(1).AddTicks(-1);
+        var entries = await db.Get<IReportService>().GetCustomerStatementTransactionsAsync(customer.Id, start, end, false);
+        var path = Path.Combine(db.Folder, "ekstre");
+        await db.Get<IExcelService>().ExportCustomerStatementExcelAsync(customer, entries, path + ".xlsx", start);
+        Assert.Equal([("DEVİR", 1250.50m), (recent.TransactionNumber, 2000.50m), ("", 2000.50m)], Sheet(path + ".xlsx", 2, 6));
+        await db.Get<IPdfService>().GenerateCustomerStatementPdfAsync(customer, entries, path + ".pdf", start);
+        Assert.Contains("Güncel Bakiye: 2.000,50 ₺", PdfText(path + ".pdf"));
+    }
+
     /// <summary>Job 20: each kind of ReportsViewModel, asked as it asks (the transaction lists' writers: job 10's test).</summary>
     [Fact]
     public async Task Reports_EachKindSelectsItsEntries_AndTheCustomerListsAreWrittenToPdfAndExcel()

@@ -96,6 +96,10 @@ public class LedgerTests
         var entries = await ctx.AccountTransactions.Where(t => t.CustomerId == customer.Id).ToListAsync();
         Assert.Equal(2, entries.Count);
         Assert.All(entries, t => Assert.Equal(TransactionStatus.Cancelled, t.Status));
+
+        // The Transactions screen's pager and its pages agree once the customer is gone.
+        var transactions = db.Get<ITransactionService>();
+        Assert.Equal((await transactions.GetPagedTransactionsAsync(0, 100)).Count, await transactions.GetTransactionsCountAsync());
     }
 
     [Fact]
@@ -129,6 +133,24 @@ public class LedgerTests
         await Assert.ThrowsAsync<RecordValidationException>(() => AddEntryAsync(db, customer.Id, TransactionType.Borc, 0m));
         Assert.Equal(TransactionStatus.Active, payment.Status);
         Assert.Equal(300m, await db.Get<ICustomerService>().CalculateBalanceAsync(customer.Id));
+    }
+
+    /// <summary>The queries behind the receipt, the exports and reports 3, 4 and 8 load the payment method they print.</summary>
+    [Fact]
+    public async Task Payment_ReadBackForReceiptAndExports_CarriesItsPaymentMethod()
+    {
+        using var db = await TestDb.CreateAsync();
+        var customer = await AddCustomerAsync(db, "Nakit Ödeyen");
+        var payment = await AddEntryAsync(db, customer.Id, TransactionType.Tahsilat, 40m, paymentMethodId: PaymentMethodSeedIds.Cash);
+
+        AccountTransaction[] read =
+        [
+            (await db.Get<ITransactionService>().GetByIdAsync(payment.Id))!,
+            (await db.Get<ITransactionService>().GetPagedTransactionsAsync(0, 10)).Single(),
+            (await db.Get<ICustomerService>().GetByIdAsync(customer.Id))!.Transactions.Single(),
+            (await db.Get<IReportService>().GetTransactionsReportAsync(null, null, null, null, null)).Single(),
+        ];
+        Assert.All(read, t => Assert.Equal("Nakit", t.PaymentMethod?.Name));
     }
 
     [Fact]
