@@ -160,8 +160,10 @@ public class ReminderService : IReminderService
                 Log.Information("{SkippedCount} bildirim geçmişi satırı, henüz yerelde olmayan müşterilere ait olduğu için atlandı.", skipped);
             }
 
-            // One save for the whole batch: if it fails, none of the new rows are kept.
-            await _context.SaveChangesAsync(cancellationToken);
+            // One save for the whole batch: if it fails, none of the new rows are kept. The rows come
+            // from the server, so they are saved as sync-applied, not as local changes.
+            using (_context.BeginSyncApply())
+                await _context.SaveChangesAsync(cancellationToken);
         }
         catch (Exception ex)
         {

@@ -48,6 +48,9 @@ public sealed class LegacyPgImporter
         }
 
         var srcSchema = await ReadSourceSchemaAsync(src, srcTx, ct);
+        // The balance check reads these two; without them the database is not the 1.0.x one.
+        if (!srcSchema.ContainsKey("Customers") || !srcSchema.ContainsKey("AccountTransactions"))
+            return Fail(result, "Failed", "Eski sürümün veritabanında müşteri ve cari hareket tabloları bulunamadı; hiçbir şey aktarılmadı.");
         await using var dst = await SqliteImportTarget.OpenAsync(targetConnectionString, ct);
         await dst.BeginAsync(ct);
         var nonEmpty = await dst.NonEmptyTablesAsync(ct);

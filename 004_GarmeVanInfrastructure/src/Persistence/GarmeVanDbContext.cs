@@ -115,7 +115,7 @@ public class GarmeVanDbContext : DbContext
     protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
     {
         // SQLite cannot compare, order or aggregate DateTimeOffset values, so they are stored as
-        // UTC ticks (INTEGER) and read back with offset zero.
+        // UTC ticks (INTEGER) and read back in the machine's local offset.
         configurationBuilder.Properties<DateTimeOffset>().HaveConversion<UtcTicksConverter>();
         configurationBuilder.Properties<decimal>().HavePrecision(18, 2);
     }

@@ -152,25 +152,43 @@ public static class SqliteDb
     {
         public static readonly SessionInterceptor Instance = new();
 
+        // A failed setup (a damaged file) closes the connection again, so a later open is not
+        // taken as already open and healthy.
         public override void ConnectionOpened(DbConnection connection, ConnectionEndEventData eventData)
         {
-            if (Prepare(connection) is { } cmd)
+            try
             {
-                using (cmd)
+                if (Prepare(connection) is { } cmd)
                 {
-                    cmd.ExecuteNonQuery();
+                    using (cmd)
+                    {
+                        cmd.ExecuteNonQuery();
+                    }
                 }
+            }
+            catch
+            {
+                connection.Close();
+                throw;
             }
         }
 
         public override async Task ConnectionOpenedAsync(DbConnection connection, ConnectionEndEventData eventData, CancellationToken cancellationToken = default)
         {
-            if (Prepare(connection) is { } cmd)
+            try
             {
-                await using (cmd)
+                if (Prepare(connection) is { } cmd)
                 {
-                    await cmd.ExecuteNonQueryAsync(cancellationToken);
+                    await using (cmd)
+                    {
+                        await cmd.ExecuteNonQueryAsync(cancellationToken);
+                    }
                 }
+            }
+            catch
+            {
+                await connection.CloseAsync();
+                throw;
             }
         }
 

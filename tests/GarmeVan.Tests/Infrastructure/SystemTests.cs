@@ -112,6 +112,20 @@ public class SystemTests
         Assert.Equal(new FileInfo(db.DatabasePath).Length, await maintenance.GetDatabaseSizeAsync());
     }
 
+    /// <summary>A file that is not SQLite stays Critical on every check, not only the first.</summary>
+    [Fact]
+    public async Task DatabaseHealth_DamagedFile_StaysCritical()
+    {
+        using var db = await TestDb.CreateAsync(migrate: false);
+        Directory.CreateDirectory(Path.GetDirectoryName(db.DatabasePath)!);
+        await File.WriteAllTextAsync(db.DatabasePath, new string('x', 4096));
+        var health = db.Get<IDatabaseHealthService>();
+
+        Assert.Equal(HealthStatus.Critical, (await health.GetDatabaseHealthSnapshotAsync()).OverallStatus);
+        Assert.False(await health.IsDatabaseConnectedAsync());
+        Assert.Equal(HealthStatus.Critical, (await health.GetDatabaseHealthSnapshotAsync()).OverallStatus);
+    }
+
     [Fact]
     public async Task Permissions_LocalUserIsUnrestricted_UntilLinkedToAnActiveWebUser()
     {

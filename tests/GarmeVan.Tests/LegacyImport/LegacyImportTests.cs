@@ -250,6 +250,16 @@ public sealed class LegacyImportTests(LegacyServers servers)
     }
 
     [Fact]
+    public async Task PostgresDatabaseWithoutTheLegacyTables_FailsWithATurkishMessage_WritingNothing()
+    {
+        var config = ConfigFolder($$"""{"Host":"127.0.0.1","Port":{{servers.PgPort}},"Database":"postgres","RuntimeUsername":"postgres","RuntimePassword":"x","PostgreSqlServiceName":"GarmeVanPostgreSQL"}""");
+        var target = NewTarget();
+        var result = await Service(target, config).ImportAsync(new LegacyImportRequest { Source = LegacySourceKind.RunningDatabase });
+        Assert.Equal(("Failed", "Eski sürümün veritabanında müşteri ve cari hareket tabloları bulunamadı; hiçbir şey aktarılmadı."), (result.ErrorCode, result.ErrorMessage));
+        Assert.Empty(await LegacyPgImporter.NonEmptyTablesAsync(target.GetConnectionString(), default));
+    }
+
+    [Fact]
     public async Task MariaDbData_ImportsFromServerAndFromDumpFiles()
     {
         var config = ConfigFolder(MariaConfig(servers.MariaPort));

@@ -6,7 +6,7 @@ using GarmeVan.Domain.Enums;
 using GarmeVan.Sync.Api;
 using GarmeVan.Sync.Api.V2;
 using GarmeVan.Sync.Connectivity;
-using GarmeVan.Sync.Dtos.V2;
+using GarmeVan.Sync.Orchestration;
 using GarmeVan.Infrastructure.Services;
 using GarmeVan.Tests.Infrastructure;
 
@@ -125,14 +125,9 @@ public class SyncApiClientTests
             ctx.Customers.Add(customer);
             await ctx.SaveChangesAsync();
         }
-        // The server only reminds customers it holds: the customer goes up as sync would send it.
-        var v2 = db.Get<ISyncV2ApiClient>();
-        var token = await v2.AuthenticateAsync();
-        var push = await v2.PushAsync("customers", token.TenantId!.Value, [new CustomerV2Dto
-        {
-            Id = customer.Id, CustomerCode = customer.CustomerCode, FullName = customer.FullName, Phone = customer.Phone, IsActive = true,
-        }]);
-        Assert.Single(push.Accepted);
+        // The server only reminds customers it holds: the customer goes up with a sync.
+        var sync = db.Get<ISyncOrchestrator>();
+        Assert.True((await sync.RunAsync(waitIfRunning: true)).IsSuccess);
         var reminders = db.Get<IReminderService>();
 
         var sent = await reminders.SendWhatsAppAsync(customer.Id, NotificationMessageType.DebtReminder, 1250m, new DateOnly(2026, 3, 1));
@@ -151,6 +146,11 @@ public class SyncApiClientTests
         Assert.Null(await reminders.SendSmsAsync(Guid.NewGuid(), NotificationMessageType.DebtReminder, null, null));
         await using var context = db.Context();
         Assert.Equal(1, await context.NotificationLogs.CountAsync());
+
+        // The pulled row is the server's, not a local change: the next sync gives it the server's version.
+        Assert.True((await sync.RunAsync(waitIfRunning: true)).IsSuccess);
+        var synced = await context.NotificationLogs.AsNoTracking().SingleAsync();
+        Assert.Equal((false, true), (synced.SyncDirty, synced.ServerVersion is not null));
     }
 
     [Fact]
