@@ -283,9 +283,7 @@ public partial class CustomerDetailViewModel : ViewModelBase
 
         // Start is taken at midnight of the chosen day in the machine's current UTC offset, so the
         // filter compares instants against TransactionDate.
-        DateTimeOffset? startOffset = StartDate.HasValue
-            ? new DateTimeOffset(StartDate.Value, DateTimeOffset.Now.Offset)
-            : null;
+        DateTimeOffset? startOffset = StatementStart;
 
         // End is pushed to the last tick of the chosen day, so a transaction at 23:59 on the end
         // date is still included. Example: end 05.03 gives 05.03 23:59:59.9999999.

@@ -128,11 +128,8 @@ public class ExcelPdfTests
     {
         using var db = await TestDb.CreateAsync();
         var customer = await LedgerTests.AddCustomerAsync(db, "Yerel Gün");
-        var entry = await db.Get<ITransactionService>().CreateTransactionAsync(new AccountTransaction
-        {
-            CustomerId = customer.Id, TransactionType = TransactionType.Tahsilat, Amount = 75m, Description = "Tahsilat",
-            TransactionDate = new DateTimeOffset(DateTime.Today, DateTimeOffset.Now.Offset),
-        });
+        var entry = await LedgerTests.AddEntryAsync(db, customer.Id, TransactionType.Tahsilat, 75m,
+            date: new DateTimeOffset(DateTime.Today, DateTimeOffset.Now.Offset));
 
         var path = Path.Combine(db.Folder, "ekstre.xlsx");
         var entries = await db.Get<IReportService>().GetCustomerStatementTransactionsAsync(customer.Id, null, null, false);
@@ -150,11 +147,7 @@ public class ExcelPdfTests
     {
         using var db = await TestDb.CreateAsync();
         var customer = await LedgerTests.AddCustomerAsync(db, "Devirli Müşteri", 100m, OpeningBalanceType.Debt);
-        await db.Get<ITransactionService>().CreateTransactionAsync(new AccountTransaction
-        {
-            CustomerId = customer.Id, TransactionType = TransactionType.Borc, Amount = 1150.50m, Description = "Eski borç",
-            TransactionDate = DateTimeOffset.Now.AddDays(-40),
-        });
+        await LedgerTests.AddEntryAsync(db, customer.Id, TransactionType.Borc, 1150.50m, date: DateTimeOffset.Now.AddDays(-40));
         var recent = await LedgerTests.AddEntryAsync(db, customer.Id, TransactionType.Borc, 750m);
 
         DateTimeOffset start = DateTime.Today.AddDays(-30), end = DateTime.Today.AddDays(1).AddTicks(-1);

@@ -26,12 +26,12 @@ public class LedgerTests
     }
 
     internal static Task<AccountTransaction> AddEntryAsync(TestDb db, Guid customerId, TransactionType type, decimal amount,
-        DateOnly? due = null, Guid? paymentMethodId = null) =>
+        DateOnly? due = null, Guid? paymentMethodId = null, DateTimeOffset? date = null) =>
         db.Get<ITransactionService>().CreateTransactionAsync(new AccountTransaction
         {
             CustomerId = customerId,
             TransactionType = type,
-            TransactionDate = DateTimeOffset.UtcNow,
+            TransactionDate = date ?? DateTimeOffset.UtcNow,
             DueDate = due,
             Amount = amount,
             Description = type == TransactionType.Borc ? "Veresiye satış" : "Tahsilat",
