@@ -128,7 +128,6 @@ public partial class App : System.Windows.Application
         TaskScheduler.UnobservedTaskException += (s, ev) =>
         {
             Log.Fatal(ev.Exception, "Arka plan görevinde (Task) yakalanamayan hata oluştu.");
-            Log.CloseAndFlush();
         };
 
         Log.Information("Veresiye Pro uygulaması başlatılıyor...");
