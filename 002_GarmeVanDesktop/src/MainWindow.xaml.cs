@@ -189,7 +189,7 @@ public partial class MainWindow : Window
 
     private void BtnExitApp_Click(object sender, RoutedEventArgs e)
     {
-        System.Windows.Application.Current.Shutdown();
+        Close();
     }
 
     /// <summary>
