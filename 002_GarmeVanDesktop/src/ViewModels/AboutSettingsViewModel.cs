@@ -190,7 +190,16 @@ public partial class AboutSettingsViewModel : ObservableObject
 
         // The "runas" verb asks for elevation and only takes effect with UseShellExecute. The app
         // shuts down right after the launch so the installer can replace its files.
-        Process.Start(new ProcessStartInfo(_downloadedInstallerPath) { UseShellExecute = true, Verb = "runas" });
+        try
+        {
+            Process.Start(new ProcessStartInfo(_downloadedInstallerPath) { UseShellExecute = true, Verb = "runas" });
+        }
+        catch (Exception ex)
+        {
+            Serilog.Log.Error(ex, "Kurulum başlatılamadı.");
+            MessageBox.Show("Kurulum başlatılamadı: " + ex.Message, "Güncelleme Hatası", MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
         System.Windows.Application.Current.Shutdown();
     }
 
