@@ -100,9 +100,9 @@ public partial class CreateExpenseViewModel : ViewModelBase
             var expense = await _expenseService.GetByIdAsync(expenseId);
             if (expense != null)
             {
-                // The stored offset is converted to local time before taking the date, so the date
-                // shown is the local calendar day rather than the UTC one.
-                ExpenseDate = expense.ExpenseDate.LocalDateTime.Date;
+                // The day is taken in Istanbul time, where it was saved, so the saved calendar day
+                // is shown whatever the machine's time zone.
+                ExpenseDate = IstanbulTime.DayOf(expense.ExpenseDate).ToDateTime(TimeOnly.MinValue);
                 Category = expense.Category;
                 Amount = expense.Amount;
                 Description = expense.Description;
