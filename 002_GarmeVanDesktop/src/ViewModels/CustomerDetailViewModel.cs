@@ -605,10 +605,12 @@ public partial class CustomerDetailViewModel : ViewModelBase
             return;
         }
 
-        // Tried first in the current culture, then with commas turned into dots under the
-        // invariant culture, so both "12,50" and "12.50" are accepted.
-        if (!decimal.TryParse(input, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out var amount) &&
-            !decimal.TryParse(input.Replace(',', '.'), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out amount))
+        // Tried first in the current culture without group separators, then with commas turned
+        // into dots under the invariant culture, and last in the current culture with group
+        // separators, so both "12,50" and "12.50" are accepted.
+        if (!decimal.TryParse(input, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out var amount) &&
+            !decimal.TryParse(input.Replace(',', '.'), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out amount) &&
+            !decimal.TryParse(input, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out amount))
         {
             _notificationService.ShowWarning("Geçerli bir tutar girin.");
             return;
@@ -741,8 +743,9 @@ public partial class CustomerDetailViewModel : ViewModelBase
             return;
         }
 
-        if (!decimal.TryParse(amountInput, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out var newAmount) &&
-            !decimal.TryParse(amountInput.Replace(',', '.'), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out newAmount))
+        if (!decimal.TryParse(amountInput, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out var newAmount) &&
+            !decimal.TryParse(amountInput.Replace(',', '.'), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out newAmount) &&
+            !decimal.TryParse(amountInput, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out newAmount))
         {
             _notificationService.ShowWarning("Geçerli bir tutar girin.");
             return;
