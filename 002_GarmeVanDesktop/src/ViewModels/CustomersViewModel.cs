@@ -42,6 +42,12 @@ public partial class CustomersViewModel : ViewModelBase
     /// </summary>
     private bool _isUpdatingTagFilters;
 
+    /// <summary>
+    /// Incremented at the start of each load; a load whose number is no longer current drops its
+    /// results so that only the latest search and filter are shown.
+    /// </summary>
+    private int _loadVersion;
+
     [ObservableProperty]
     private CustomerTagSummary? _selectedTagFilter = AllTagsOption;
 
@@ -120,12 +126,14 @@ public partial class CustomersViewModel : ViewModelBase
     [RelayCommand]
     public async Task LoadCustomersAsync()
     {
+        var version = ++_loadVersion;
         IsBusy = true;
         ErrorMessage = null;
 
         try
         {
             var allCustomers = await _customerService.GetCustomersWithBalancesAsync(SearchTerm, ShowInactive);
+            if (version != _loadVersion) return;
             
             // Balance sign picks the group: positive for index 1, exactly zero for 2, negative for
             // 3. Any other index, including 0, keeps every customer.
@@ -146,6 +154,7 @@ public partial class CustomersViewModel : ViewModelBase
                 // One batched lookup for all listed customers; a customer missing from the result
                 // gets an empty list, so the tag filter below never meets null Tags.
                 var tagsByCustomer = await _customerTagService.GetTagsByCustomerAsync(filteredList.Select(c => c.Id).ToList());
+                if (version != _loadVersion) return;
                 foreach (var customer in filteredList)
                 {
                     customer.Tags = tagsByCustomer.TryGetValue(customer.Id, out var tags)
@@ -156,6 +165,7 @@ public partial class CustomersViewModel : ViewModelBase
                 // Options are rebuilt on each load so tags created or deleted elsewhere appear,
                 // and a selection whose tag is gone falls back to "all tags".
                 await RefreshTagFilterOptionsAsync();
+                if (version != _loadVersion) return;
 
                 // The tag filter applies only with the tags feature; without it SelectedTagFilter
                 // is ignored and every status-filtered customer is listed.
@@ -177,12 +187,14 @@ public partial class CustomersViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            ErrorMessage = "Müşteriler listelenirken bir hata oluştu.";
+            if (version == _loadVersion)
+                ErrorMessage = "Müşteriler listelenirken bir hata oluştu.";
             Log.Error(ex, "Müşteri listesi çekilirken hata.");
         }
         finally
         {
-            IsBusy = false;
+            if (version == _loadVersion)
+                IsBusy = false;
         }
     }
 
