@@ -80,11 +80,18 @@ public partial class NotificationsSettingsViewModel : ObservableObject
     [RelayCommand]
     private async Task RefreshLogsAsync()
     {
-        var logs = await _reminderService.GetAllLogsAsync();
-        // Cleared and refilled in place so bindings to the same collection instance see the new
-        // history.
-        Logs.Clear();
-        foreach (var log in logs)
-            Logs.Add(log);
+        try
+        {
+            var logs = await _reminderService.GetAllLogsAsync();
+            // Cleared and refilled in place so bindings to the same collection instance see the new
+            // history.
+            Logs.Clear();
+            foreach (var log in logs)
+                Logs.Add(log);
+        }
+        catch (Exception ex)
+        {
+            Log.Warning(ex, "Bildirim geçmişi yüklenemedi.");
+        }
     }
 }
