@@ -18,6 +18,7 @@ public partial class ProductsViewModel : ViewModelBase
     private readonly INavigationService _navigationService;
     private readonly IDialogService _dialogService;
     private readonly INotificationService _notificationService;
+    private int _loadVersion;
 
     [ObservableProperty]
     private string _searchTerm = string.Empty;
@@ -65,12 +66,14 @@ public partial class ProductsViewModel : ViewModelBase
     [RelayCommand]
     public async Task LoadProductsAsync()
     {
+        var version = ++_loadVersion;
         IsBusy = true;
         ErrorMessage = null;
 
         try
         {
             var items = await _productService.GetAllAsync(SearchTerm, ShowInactive);
+            if (version != _loadVersion) return;
             // The list is cleared only after the service call returns, so a failed load leaves the
             // earlier products on screen.
             Products.Clear();
@@ -81,12 +84,12 @@ public partial class ProductsViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            ErrorMessage = "Ürünler listelenirken bir hata oluştu.";
+            if (version == _loadVersion) ErrorMessage = "Ürünler listelenirken bir hata oluştu.";
             Log.Error(ex, "Ürün listesi çekilirken hata.");
         }
         finally
         {
-            IsBusy = false;
+            if (version == _loadVersion) IsBusy = false;
         }
     }
 
