@@ -337,9 +337,9 @@ public partial class ReportsViewModel : ViewModelBase
                 await _pdfService.GenerateTransactionsReportPdfAsync(daily, "Günlük Hareket Raporu", DateTime.Today.ToString("dd.MM.yyyy"), path);
                 break;
             case 4: // Date Range Transactions
-                // The status filter is passed as null here, so the status picker shown for this
-                // report has no effect on the result.
-                var txList = await _reportService.GetTransactionsReportAsync(null, SelectedTransactionType, null, startOffset, endOffset);
+                // The chosen status filter is passed here, so the status picker shown for this
+                // report narrows the result.
+                var txList = await _reportService.GetTransactionsReportAsync(null, SelectedTransactionType, SelectedTransactionStatus, startOffset, endOffset);
                 await _pdfService.GenerateTransactionsReportPdfAsync(txList, "Tarih Aralığı Cari Hareket Raporu", $"{StartDate:dd.MM.yyyy} - {EndDate:dd.MM.yyyy}", path);
                 break;
             case 5: // Daily Collections
@@ -408,7 +408,7 @@ public partial class ReportsViewModel : ViewModelBase
                 await _excelService.ExportTransactionsExcelAsync(daily, "Günlük Cari Hareket Raporu", DateTime.Today.ToString("dd.MM.yyyy"), path);
                 break;
             case 4: // Date Range Transactions
-                var txList = await _reportService.GetTransactionsReportAsync(null, SelectedTransactionType, null, startOffset, endOffset);
+                var txList = await _reportService.GetTransactionsReportAsync(null, SelectedTransactionType, SelectedTransactionStatus, startOffset, endOffset);
                 await _excelService.ExportTransactionsExcelAsync(txList, "Tarih Aralığı Cari Hareket Raporu", $"{StartDate:dd.MM.yyyy} - {EndDate:dd.MM.yyyy}", path);
                 break;
             case 5: // Daily Collections
