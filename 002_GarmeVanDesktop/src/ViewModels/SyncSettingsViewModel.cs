@@ -273,7 +273,7 @@ public partial class SyncSettingsViewModel : ObservableObject
                 _recoveryPanel.UploadLabel,
                 MessageBoxButton.YesNo,
                 MessageBoxImage.Question,
-                MessageBoxResult.Yes) != MessageBoxResult.Yes)
+                MessageBoxResult.No) != MessageBoxResult.Yes)
         {
             return;
         }
