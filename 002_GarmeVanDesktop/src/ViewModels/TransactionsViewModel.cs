@@ -40,6 +40,8 @@ public partial class TransactionsViewModel : ViewModelBase
     [ObservableProperty] private bool _hasNextPage = false;
     [ObservableProperty] private bool _hasPreviousPage = false;
 
+    private int _loadVersion;
+
     /// <summary>
     /// One-based page number for display. It is raised whenever PageIndex changes.
     /// </summary>
@@ -90,6 +92,7 @@ public partial class TransactionsViewModel : ViewModelBase
     [RelayCommand]
     public async Task LoadTransactionsAsync()
     {
+        var version = ++_loadVersion;
         IsBusy = true;
         ErrorMessage = null;
         try
@@ -125,7 +128,7 @@ public partial class TransactionsViewModel : ViewModelBase
             // The count and the page are fetched with identical filter arguments, so TotalPages
             // matches the rows being paged. The null arguments leave the customer and the third
             // filter unset.
-            TotalCount = await _transactionService.GetTransactionsCountAsync(
+            var totalCount = await _transactionService.GetTransactionsCountAsync(
                 null, // Global liste, belirli müşteri yok
                 type,
                 null,
@@ -144,6 +147,9 @@ public partial class TransactionsViewModel : ViewModelBase
                 startDateOffsetFixed,
                 endDateOffsetFixed,
                 SearchTerm);
+
+            if (version != _loadVersion) return;
+            TotalCount = totalCount;
 
             // The same collection instance is refilled rather than replaced, because the view
             // binds to this getter-only property.
@@ -165,12 +171,12 @@ public partial class TransactionsViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            ErrorMessage = "Hareketler listelenirken hata oluştu.";
+            if (version == _loadVersion) ErrorMessage = "Hareketler listelenirken hata oluştu.";
             Log.Error(ex, "Genel hareket listesi yüklenemedi.");
         }
         finally
         {
-            IsBusy = false;
+            if (version == _loadVersion) IsBusy = false;
         }
     }
 
@@ -219,11 +225,13 @@ public partial class TransactionsViewModel : ViewModelBase
         if (newAmountStr == null)
             return;
 
-        // First tries the user's culture, then falls back to invariant parsing with commas turned
-        // into dots. For example, "12,50" is read as 12.50 even when the current culture uses '.'
+        // First tries the user's culture without group separators, then falls back to invariant
+        // parsing with commas turned into dots, and last to the user's culture with group
+        // separators. For example, "12,50" is read as 12.50 even when the current culture uses '.'
         // as the decimal separator.
-        if (!decimal.TryParse(newAmountStr, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out decimal parsedAmount)
-            && !decimal.TryParse(newAmountStr.Replace(',', '.'), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out parsedAmount))
+        if (!decimal.TryParse(newAmountStr, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out decimal parsedAmount)
+            && !decimal.TryParse(newAmountStr.Replace(',', '.'), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out parsedAmount)
+            && !decimal.TryParse(newAmountStr, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out parsedAmount))
         {
             _notificationService.ShowWarning("Geçerli bir tutar girin.");
             return;
