@@ -64,6 +64,7 @@ namespace GarmeVan.Desktop.Views
 
                 // Rows are rebuilt from the service each time, so the form and checkboxes reflect
                 // stored data after any change.
+                TagsGrid.ItemsSource = null;
                 _rows.Clear();
                 foreach (var t in tags)
                 {
