@@ -129,9 +129,9 @@ public partial class LockWindow : Window
         var lockedUntil = await _authService.GetLockedUntilAsync();
         if (lockedUntil.HasValue && lockedUntil.Value > DateTimeOffset.UtcNow)
         {
-            // Truncates to whole seconds, e.g. 29.8 s left gives 29; a value under one second
-            // leaves input as it was.
-            _remainingLockoutSeconds = (int)(lockedUntil.Value - DateTimeOffset.UtcNow).TotalSeconds;
+            // Rounds up to whole seconds, e.g. 29.8 s left gives 30, so any remaining fraction
+            // keeps the countdown running.
+            _remainingLockoutSeconds = (int)Math.Ceiling((lockedUntil.Value - DateTimeOffset.UtcNow).TotalSeconds);
             if (_remainingLockoutSeconds > 0)
             {
                 EnableInput(false);
