@@ -112,8 +112,9 @@ public sealed record LegacyMariaDbConfig
             // Bazı sürümlerde çözülmüş içerik ADO.NET dizgesi olarak da yazıldı.
             if (!text.Contains("Server=", StringComparison.OrdinalIgnoreCase)) return null;
             var b = new MySql.Data.MySqlClient.MySqlConnectionStringBuilder(text);
+            var hasPort = new System.Data.Common.DbConnectionStringBuilder { ConnectionString = text }.ContainsKey("Port");
             return new LegacyMariaDbConfig(b.Server ?? "127.0.0.1",
-                b.Port == 0 ? 3307 : (int)b.Port, b.Database ?? "garmevan", b.UserID, b.Password,
+                b.Port == 0 || !hasPort ? 3307 : (int)b.Port, b.Database ?? "garmevan", b.UserID, b.Password,
                 null, null, DefaultServiceName);
         }
         catch (Exception ex) when (ex is System.Text.Json.JsonException or ArgumentException or FormatException)

@@ -265,6 +265,8 @@ public sealed class LegacyImportTests(LegacyServers servers)
         var config = ConfigFolder(MariaConfig(servers.MariaPort));
         var fromServer = NewTarget();
         await AssertImportedAsync(await Service(fromServer, config).ImportAsync(new LegacyImportRequest { Source = LegacySourceKind.MariaDbDatabase }), fromServer);
+        // A config written as a connection string without a port takes the MariaDB-era default port.
+        Assert.Equal(LegacyMariaDbConfig.DefaultPort, LegacyMariaDbConfig.Parse("Server=127.0.0.1;Database=garmevan;Uid=zv;Pwd=zv-pass")!.Port);
 
         var sql = Path.Combine(servers.Root, "garmevan.sql");
         LegacyServers.Run("mysqldump", "--no-defaults", "--socket=" + servers.MariaSocket, "-u", "root", "--result-file=" + sql, "garmevan");
