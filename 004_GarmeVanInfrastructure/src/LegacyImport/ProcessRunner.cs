@@ -66,8 +66,8 @@ internal static class ProcessRunner
 
         try
         {
-            // Caller cancellation also lands here and is reported as a TimeoutException, not as
-            // OperationCanceledException.
+            // Caller cancellation also lands here and is reported as OperationCanceledException,
+            // not as a TimeoutException.
             await process.WaitForExitAsync(cts.Token);
         }
         catch (OperationCanceledException)
@@ -81,6 +81,7 @@ internal static class ProcessRunner
                 // Zaten bitmiş veya yetki yok.
             }
 
+            ct.ThrowIfCancellationRequested();
             throw new TimeoutException($"{Path.GetFileName(exe)} {timeout.TotalSeconds:N0} saniyede bitmedi.");
         }
 
