@@ -21,9 +21,9 @@ public class DashboardService : IDashboardService
         // without catching the next day.
         var endOfToday = startOfToday.AddDays(1).AddTicks(-1);
         var startOfMonth = new DateTimeOffset(new DateTime(today.Year, today.Month, 1), DateTimeOffset.Now.Offset).ToUniversalTime();
-        // AddMonths on the UTC value keeps the UTC time of day, so the month end follows the month
+        // AddMonths on the local value keeps day 1 at local midnight, so the month end follows the month
         // length, e.g. 1 Feb to one tick before 1 Mar.
-        var endOfMonth = startOfMonth.AddMonths(1).AddTicks(-1);
+        var endOfMonth = startOfMonth.ToOffset(DateTimeOffset.Now.Offset).AddMonths(1).ToUniversalTime().AddTicks(-1);
 
         // Per-customer balance server-side. Net-zero criterion is "balance > 0"
         // (i.e. customers owing money) — credits don't count toward receivable.
