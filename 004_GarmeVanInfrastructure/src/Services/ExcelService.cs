@@ -457,8 +457,8 @@ public class ExcelService : IExcelService
         int lastRow = row - 1;
         worksheet.Cell(row, 3).Value = "Toplam Net Alacak:";
         worksheet.Cell(row, 3).Style.Font.Bold = true;
-        // The total adds absolute values, so 300 owed plus 100 owed back gives 400, not a net 200.
-        worksheet.Cell(row, 4).FormulaA1 = $"=SUM(D5:D{lastRow})";
+        // The total nets the signed balances, so 300 owed plus 100 owed back gives a net 200.
+        worksheet.Cell(row, 4).Value = balances.Sum(b => b.Balance);
         worksheet.Cell(row, 4).Style.Font.Bold = true;
         worksheet.Cell(row, 4).Style.NumberFormat.Format = "#,##0.00 \"₺\"";
 

@@ -131,8 +131,8 @@ public class PdfService : IPdfService
     {
         var rows = balances.Select(b => new[] { b.Code, b.Name, b.Phone ?? "-", Money(Math.Abs(b.Balance)),
             ExcelService.BalanceKind(b.Balance) }).ToList();
-        // Excel ile aynı: mutlak değerler toplanır.
-        rows.Add(["", "", "Toplam Net Alacak:", Money(balances.Sum(b => Math.Abs(b.Balance))), ""]);
+        // Excel ile aynı: işaretli bakiyeler netleştirilerek toplanır.
+        rows.Add(["", "", "Toplam Net Alacak:", Money(balances.Sum(b => b.Balance)), ""]);
 
         using var doc = await OpenAsync(title, false, [$"Tarih: {DateTime.Now:dd.MM.yyyy HH:mm}"]);
         doc.Table(["Müşteri Kodu", "Ad Soyad / Firma", "Telefon No", "Net Bakiye", "Bakiye Tipi"], [1.4, 2.8, 1.5, 1.5, 1.1], [3], rows);

@@ -199,7 +199,7 @@ public class ExcelPdfTests
                 [("Ayşe Yılmaz", 500m), ("", 500m)], [late.TransactionNumber, "3 Gün Gecikti", "500,00 ₺"]),
             ("bakiyeler", p => pdf.GenerateCustomerBalancesReportPdfAsync(balances, "Müşteri Cari Bakiye Özet Raporu", p),
                 p => excel.ExportBalancesExcelAsync(balances, "Müşteri Cari Bakiye Özet Raporu", p), 4,
-                [("Ayşe Yılmaz", 400m), ("Mehmet Kaya", 80m), ("Zeki Dengede", 0m), ("", 480m)], ["Alacaklı", "Dengede", "480,00 ₺"]),
+                [("Ayşe Yılmaz", 400m), ("Mehmet Kaya", 80m), ("Zeki Dengede", 0m), ("", 320m)], ["Alacaklı", "Dengede", "320,00 ₺"]),
         };
         foreach (var (name, writePdf, writeExcel, amountColumn, rows, pdfText) in documents)
         {
