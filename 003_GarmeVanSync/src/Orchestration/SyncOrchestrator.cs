@@ -291,7 +291,7 @@ public partial class SyncOrchestrator : ISyncOrchestrator
         foreach (var dto in remote)
         {
             // IgnoreQueryFilters so we can re-activate soft-deleted records and
-            // preserve their original identity (§10 — no duplicates on re-run)
+            // preserve their original identity (no duplicates on re-run)
             var entity = await _dbContext.PaymentMethods
                 .IgnoreQueryFilters()
                 .FirstOrDefaultAsync(x => x.Id == dto.Id, cancellationToken);

@@ -5,7 +5,7 @@ using GarmeVan.Infrastructure.Persistence;
 
 namespace GarmeVan.Sync.Orchestration.V2;
 
-// Fresh-install recovery inspection + materialization queries (PLAN-v3 §a.6).
+// Fresh-install recovery inspection + materialization queries.
 // All aggregation runs in the Infrastructure/EF layer; the orchestration layer
 // consumes only the typed result records. The whole class is EF-dependent and
 // so is exercised by the article-7 on-device test, not unit tests (mirrors
@@ -81,7 +81,7 @@ internal static class RecoveryQueries
         var expenses = await db.Expenses.IgnoreQueryFilters()
             .CountAsync(x => x.SyncDirty || x.ServerVersion == null, ct);
         // ContractSeriesDefaults/Settings are FS (server-materialized), no dirty
-        // local rows to recover — excluded from the §a.6 recovery decision.
+        // local rows to recover — excluded from the recovery decision.
         return customers + tags + products + txns + links + movements
             + plans + installments + expenses;
     }
@@ -179,7 +179,7 @@ internal static class RecoveryQueries
         return balance;
     }
 
-    // Case-insensitively-unique code/name collisions BETWEEN tenants (the §a.3
+    // Case-insensitively-unique code/name collisions BETWEEN tenants (the
     // unique-collision precheck; in-workspace tag-name collisions are impossible,
     // the precheck is a general safety net). Query filters OFF. Counts the number
     // of distinct colliding values.
