@@ -24,11 +24,9 @@ public static class SensitiveDataMasker
     {
         if (string.IsNullOrEmpty(input)) return string.Empty;
 
-        var result = input;
-
         // Connection-string passwords are masked up to the next semicolon first, so passwords with
         // spaces are fully hidden.
-        result = ConnStrPasswordRegex.Replace(result, "$1********");
+        var result = ConnStrPasswordRegex.Replace(input, "$1********");
 
         foreach (var key in SensitiveKeys)
         {

@@ -376,9 +376,9 @@ public static class SyncFieldRules
         // The limit is counted in Istanbul calendar days. The expense instant is turned into an
         // Istanbul day before it is passed in, so both sides use the same calendar. If today in
         // Istanbul is 10.03, then 12.03 passes and 13.03 fails.
-        var today = IstanbulTime.Today().AddDays(2);
-        return day < MinDate || day > today
-            ? new("expenseDate", "Masraf tarihi", $"Masraf tarihi 01.01.2000 ile {today.ToString("dd.MM.yyyy", Tr)} arasında olmalı.")
+        var latestDay = IstanbulTime.Today().AddDays(2);
+        return day < MinDate || day > latestDay
+            ? new("expenseDate", "Masraf tarihi", $"Masraf tarihi 01.01.2000 ile {latestDay.ToString("dd.MM.yyyy", Tr)} arasında olmalı.")
             : null;
     }
 
