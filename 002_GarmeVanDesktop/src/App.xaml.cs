@@ -37,7 +37,7 @@ public partial class App : System.Windows.Application
     /// Yalnızca tek bir Veresiye Pro örneği çalışsın diye named mutex alır.
     /// Önce makine genelindeki "Global\" adı denenir; sistem yöneticisi olmayan
     /// bir kullanıcı için o ad kısıtlıysa oturum-yerel ("Local\") aynı ada
-    /// geri döner (ABE-038).
+    /// geri döner.
     /// </summary>
     private static Mutex? AcquireSingleInstance()
     {
@@ -249,7 +249,7 @@ public partial class App : System.Windows.Application
         // ReleaseMutex throws ApplicationException when the calling thread does not own the mutex;
         // that case is ignored so Dispose still runs.
         try { _singleInstance?.ReleaseMutex(); }
-        catch (ApplicationException) { /* kapatılırken yalnızca başlatanın yeniden alması engellensin (ABE-012). */ }
+        catch (ApplicationException) { /* kapatılırken yalnızca başlatanın yeniden alması engellensin. */ }
         _singleInstance?.Dispose();
         base.OnExit(e);
     }

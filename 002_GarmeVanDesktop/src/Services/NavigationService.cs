@@ -48,8 +48,7 @@ public class NavigationService : INavigationService
             if (result == MessageBoxResult.No) return;
         }
 
-        var viewModel = _serviceProvider.GetRequiredService(viewModelType);
-        CurrentView = viewModel;
+        CurrentView = _serviceProvider.GetRequiredService(viewModelType);
     }
 
     /// <summary>

@@ -264,19 +264,19 @@ public partial class AboutSettingsViewModel : ObservableObject
             var health = await _healthService.GetDatabaseHealthSnapshotAsync();
             var logsPath = AppPaths.Logs;
 
-            var sb = $"Veresiye Pro Version: {AppVersion}\n" +
-                     $"Windows Version: {OsVersion}\n" +
-                     $".NET Runtime Version: {DotNetVersion}\n" +
-                     $"Database File: {health.Host}\n" +
-                     $"Database Connection: {health.ConnectionStatus}\n" +
-                     $"Database Size: {health.DatabaseSize}\n" +
-                     $"Pending Migrations: {health.MigrationStatus.PendingCount}\n" +
-                     $"Log Folder: {logsPath}\n" +
-                     $"Checked At: {DateTime.Now:dd.MM.yyyy HH:mm:ss}";
+            var details = $"Veresiye Pro Version: {AppVersion}\n" +
+                          $"Windows Version: {OsVersion}\n" +
+                          $".NET Runtime Version: {DotNetVersion}\n" +
+                          $"Database File: {health.Host}\n" +
+                          $"Database Connection: {health.ConnectionStatus}\n" +
+                          $"Database Size: {health.DatabaseSize}\n" +
+                          $"Pending Migrations: {health.MigrationStatus.PendingCount}\n" +
+                          $"Log Folder: {logsPath}\n" +
+                          $"Checked At: {DateTime.Now:dd.MM.yyyy HH:mm:ss}";
 
             // The report is copied and confirmed to the user before the audit entry is written.
             // Guid.Empty is passed because the action has no related entity.
-            System.Windows.Clipboard.SetText(sb);
+            System.Windows.Clipboard.SetText(details);
             System.Windows.MessageBox.Show("Teknik durum raporu panoya kopyalandı!", "Başarılı", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
 
             // Audit log

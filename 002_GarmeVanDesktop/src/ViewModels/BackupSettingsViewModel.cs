@@ -42,8 +42,7 @@ public partial class BackupSettingsViewModel : ObservableObject
             AutoBackupEnabled = await _settingsService.GetSettingAsync<bool>("AutoBackupEnabled");
             AutoBackupOnExit = await _settingsService.GetSettingAsync<bool>("AutoBackupOnExit");
             BackupRetentionCount = await _settingsService.GetSettingAsync<int>("BackupRetentionCount");
-            var defaultFolder = AppPaths.DefaultBackupFolder;
-            BackupFolder = await _settingsService.GetSettingAsync("BackupFolder") ?? defaultFolder;
+            BackupFolder = await _settingsService.GetSettingAsync("BackupFolder") ?? AppPaths.DefaultBackupFolder;
             // A stored folder containing "GarmeVan" in any letter case is rewritten to
             // "VeresiyePro" and saved straight away. This happens during loading, not on Save.
             if (BackupFolder.Contains("GarmeVan", StringComparison.OrdinalIgnoreCase))

@@ -64,8 +64,7 @@ namespace GarmeVan.Desktop.ViewModels
             IsBusy = true;
             try
             {
-                var profile = await _settingsService.GetBusinessProfileAsync();
-                _originalProfile = profile;
+                _originalProfile = await _settingsService.GetBusinessProfileAsync();
 
                 if (_originalProfile != null)
                 {

@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.Input;
 using Serilog;
 using GarmeVan.Application.Common;
 using GarmeVan.Application.Services;
+using GarmeVan.Application.Validation;
 using GarmeVan.Domain.Entities;
 using GarmeVan.Domain.Enums;
 
@@ -170,7 +171,7 @@ public partial class CreateExpenseViewModel : ViewModelBase
 
         // Length is checked before trimming, so 501 characters with trailing spaces is rejected
         // even though the trimmed text would fit.
-        if (Description?.Length > 500)
+        if (Description?.Length > SyncFieldRules.ExpenseDescriptionMax)
         {
             _notificationService.ShowWarning("Açıklama en fazla 500 karakter olabilir.");
             return;

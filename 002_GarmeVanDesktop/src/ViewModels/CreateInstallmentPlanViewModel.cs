@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
 using GarmeVan.Application.Services;
+using GarmeVan.Application.Validation;
 using GarmeVan.Domain.Entities;
 
 namespace GarmeVan.Desktop.ViewModels;
@@ -35,7 +36,7 @@ public partial class CreateInstallmentPlanViewModel : ViewModelBase
     /// 2 is the smallest count SaveAsync accepts, so the default passes validation.
     /// </summary>
     [ObservableProperty]
-    private int _installmentCount = 2;
+    private int _installmentCount = SyncFieldRules.MinInstallmentCount;
 
     [ObservableProperty]
     private DateTime _startDate = DateTime.Today;
@@ -75,7 +76,7 @@ public partial class CreateInstallmentPlanViewModel : ViewModelBase
         // Varsayılan değerleri sıfırla
         TotalAmount = 0;
         // Defaults are reset here because the same instance may be reused for another customer.
-        InstallmentCount = 2;
+        InstallmentCount = SyncFieldRules.MinInstallmentCount;
         StartDate = DateTime.Today;
         IntervalMonths = 1;
         Description = "Taksitli Borç";
@@ -92,20 +93,20 @@ public partial class CreateInstallmentPlanViewModel : ViewModelBase
     private async Task SaveAsync()
     {
         // Validasyon
-        if (TotalAmount < 0.01m || TotalAmount > 100_000_000m)
+        if (TotalAmount < 0.01m || TotalAmount > SyncFieldRules.MaxMoney)
         {
             _notificationService.ShowWarning("Toplam tutar 0.01 ile 100.000.000 arasında olmalıdır.");
             return;
         }
 
         // Allowed range is 2 to 36 installments; a single installment is rejected.
-        if (InstallmentCount < 2 || InstallmentCount > 36)
+        if (InstallmentCount < SyncFieldRules.MinInstallmentCount || InstallmentCount > SyncFieldRules.MaxInstallmentCount)
         {
             _notificationService.ShowWarning("Taksit sayısı 2 ile 36 arasında olmalıdır.");
             return;
         }
 
-        if (IntervalMonths < 1 || IntervalMonths > 12)
+        if (IntervalMonths < SyncFieldRules.MinIntervalMonths || IntervalMonths > SyncFieldRules.MaxIntervalMonths)
         {
             _notificationService.ShowWarning("Taksit aralığı 1 ile 12 ay arasında olmalıdır.");
             return;

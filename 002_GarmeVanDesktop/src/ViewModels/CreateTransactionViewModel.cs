@@ -123,8 +123,7 @@ namespace GarmeVan.Desktop.ViewModels
             try
             {
                 // Fetch Payment Methods
-                var methods = await _paymentMethodService.GetActiveAsync();
-                PaymentMethods = methods;
+                PaymentMethods = await _paymentMethodService.GetActiveAsync();
                 // Prefers the seeded cash method; if it is not among the active methods, falls
                 // back to the first one, or null when the list is empty.
                 SelectedPaymentMethod = PaymentMethods.FirstOrDefault(p => p.Id == PaymentMethodSeedIds.Cash) ?? PaymentMethods.FirstOrDefault();

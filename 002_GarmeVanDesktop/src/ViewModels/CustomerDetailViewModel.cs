@@ -447,11 +447,11 @@ public partial class CustomerDetailViewModel : ViewModelBase
         }
 
         // Hareket gridi en son islem ustte olacak sekilde (tarih yeni olan ustte) gosterilsin
-        var reversed = TransactionRows.ToList();
+        var oldestFirst = TransactionRows.ToList();
         // The list is reversed only after the running balances are computed, so the newest row is
         // on top but each row still shows the balance as of that row.
         TransactionRows.Clear();
-        foreach (var row in reversed.AsEnumerable().Reverse())
+        foreach (var row in oldestFirst.AsEnumerable().Reverse())
         {
             TransactionRows.Add(row);
         }
@@ -639,14 +639,14 @@ public partial class CustomerDetailViewModel : ViewModelBase
                 return;
             }
 
-            var input2 = new PayInstallmentInput(
+            var payInput = new PayInstallmentInput(
                 SelectedInstallmentPlan.Id,
                 amount,
                 null,
                 paymentMethod.Id,
                 "Taksit Ödemesi");
 
-            await _installmentService.PayAsync(input2);
+            await _installmentService.PayAsync(payInput);
             _notificationService.ShowSuccess("Taksit ödemesi kaydedildi.");
 
             // Bakiye ve listeleri yenile
@@ -818,7 +818,7 @@ public partial class CustomerDetailViewModel : ViewModelBase
         try
         {
             // The user who cancels is passed on with the reason.
-            var user = await _contextUser();
+            var user = await GetCurrentUserAsync();
             await _transactionService.CancelTransactionAsync(transactionId, reason, user.Id);
             _notificationService.ShowSuccess("Finansal hareket başarıyla iptal edildi.");
 
@@ -839,11 +839,10 @@ public partial class CustomerDetailViewModel : ViewModelBase
         }
     }
 
-    private async Task<AppUser> _contextUser()
+    private async Task<AppUser> GetCurrentUserAsync()
     {
         var auth = App.Services.GetRequiredService<IAuthenticationService>();
-        var user = await auth.GetCurrentUserAsync();
-        return user;
+        return await auth.GetCurrentUserAsync();
     }
 
     [RelayCommand]

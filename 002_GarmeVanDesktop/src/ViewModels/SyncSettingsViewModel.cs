@@ -103,10 +103,10 @@ public partial class SyncSettingsViewModel : ObservableObject
     private RecoveryPanel _recoveryPanel = RecoveryPanel.Hidden;
     private bool _needsDecision;
 
-    /// <summary>Senkron sorun listesi (Bölüm 8): sebep, kayıt, bu kaydı ne durduruyor, seçenek.</summary>
+    /// <summary>Senkron sorun listesi: sebep, kayıt, bu kaydı ne durduruyor, seçenek.</summary>
     public ObservableCollection<SyncIssueRow> Issues { get; } = new();
 
-    /// <summary>Alan bazlı çakışma listesi (Bölüm 6): yerel değer kaybolmaz, geri uygulanabilir.</summary>
+    /// <summary>Alan bazlı çakışma listesi: yerel değer kaybolmaz, geri uygulanabilir.</summary>
     public ObservableCollection<SyncConflictRow> Conflicts { get; } = new();
 
     [ObservableProperty]
@@ -546,7 +546,7 @@ public partial class SyncSettingsViewModel : ObservableObject
         await RefreshIssuesAsync();
     }
 
-    /// <summary>Bağlantı yenilemeden, bekleyen işleri göndermeyi dener (Bölüm 9).</summary>
+    /// <summary>Bağlantı yenilemeden, bekleyen işleri göndermeyi dener.</summary>
     [RelayCommand]
     private async Task SyncNowAsync()
     {

@@ -298,7 +298,7 @@ public partial class TransactionsViewModel : ViewModelBase
         }
     }
 
-    // G-08: Genel Filtreli Hareket Raporlaması (PDF)
+    // Genel Filtreli Hareket Raporlaması (PDF)
     [RelayCommand]
     private async Task ExportFilteredPdfAsync()
     {
@@ -330,7 +330,7 @@ public partial class TransactionsViewModel : ViewModelBase
         }
     }
 
-    // G-09: Genel Filtreli Hareket Raporlaması (Excel)
+    // Genel Filtreli Hareket Raporlaması (Excel)
     [RelayCommand]
     private async Task ExportFilteredExcelAsync()
     {
@@ -356,7 +356,7 @@ public partial class TransactionsViewModel : ViewModelBase
         }
     }
 
-    // G-11: Genel Filtreli Hareket Yazdır
+    // Genel Filtreli Hareket Yazdır
     [RelayCommand]
     private async Task PrintFilteredAsync()
     {
@@ -382,7 +382,7 @@ public partial class TransactionsViewModel : ViewModelBase
         }
     }
 
-    // G-10: Tek Hareket Makbuzu / Faturası Aç
+    // Tek Hareket Makbuzu / Faturası Aç
     [RelayCommand]
     private async Task OpenTransactionDocumentAsync(Guid transactionId)
     {

@@ -44,8 +44,7 @@ public partial class CreateCustomerView : UserControl
 
         // The check runs on the text as it would read after the edit, not on the typed characters
         // alone.
-        string candidateText = BuildCandidateText(textBox, e.Text);
-        e.Handled = !IsValidMoneyText(candidateText);
+        e.Handled = !IsValidMoneyText(BuildCandidateText(textBox, e.Text));
     }
 
     private void Money_Pasting(object sender, DataObjectPastingEventArgs e)

@@ -129,8 +129,8 @@ public partial class SyncSetupWindow : Window
             ShowStatus("Sunucudaki işletme denetleniyor...", isError: false);
             // Runs before the first sync so that adopting local data, when chosen, happens before
             // anything is pulled or pushed.
-            var locationChecked = await OfferUploadIfServerEmptyAsync();
-            if (!locationChecked)
+            var canContinue = await OfferUploadIfServerEmptyAsync();
+            if (!canContinue)
             {
                 return; // declined, or adopting the local data failed
             }
@@ -141,8 +141,7 @@ public partial class SyncSetupWindow : Window
             var outcome = await _syncOrchestrator.RunAsync(CancellationToken.None);
 
             // A blocked cycle shows the error and does not open the main window.
-            bool syncBlocked = outcome.IsBlocked;
-            if (syncBlocked)
+            if (outcome.IsBlocked)
             {
                 Serilog.Log.Warning("İlk senkronizasyon engellendi: {Kind} (KeyId: {KeyId}).", outcome.Kind, keyId);
                 ShowStatus(outcome.Message, isError: true);

@@ -40,9 +40,8 @@ public partial class WizardWindow : Window
         _filePickerService = App.Services.GetRequiredService<IFilePickerService>();
 
         // Varsayılan yedekleme dizini
-        var defaultBackupPath = AppPaths.DefaultBackupFolder;
         // Prefilled so a user who never presses Browse still has a backup folder saved.
-        TxtBackupFolder.Text = defaultBackupPath;
+        TxtBackupFolder.Text = AppPaths.DefaultBackupFolder;
 
         RadioUseLock.Checked += (s, e) => PanelPasswordSetup.Visibility = Visibility.Visible;
         RadioNoLock.Checked += (s, e) => PanelPasswordSetup.Visibility = Visibility.Collapsed;
