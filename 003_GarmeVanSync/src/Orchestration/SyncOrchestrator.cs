@@ -144,7 +144,7 @@ public partial class SyncOrchestrator : ISyncOrchestrator
             var (customersPulled, customersPushed)       = await SyncCustomersAsync(since, cancellationToken);
             var (transactionsPulled, transactionsPushed) = await SyncTransactionsAsync(since, cancellationToken);
 
-            // 3G: new entities. Their server-side support may not exist yet
+            // new entities. Their server-side support may not exist yet
             // (404) — treated as unsupported without blocking the cycle
             var (productsPulled, productsPushed) = await SyncOptionalAsync("Ürün",
                 () => SyncProductsAsync(since, cancellationToken), unsupported);
@@ -686,7 +686,7 @@ public partial class SyncOrchestrator : ISyncOrchestrator
     }
 
     // ------------------------------------------------------------------
-    // 3G: ürün / stok hareketi / etiket / taksit / masraf — ortak kalıp:
+    // ürün / stok hareketi / etiket / taksit / masraf — ortak kalıp:
     // pull; last-write-wins ile uygula; yerel değişiklikleri gönder.
     // ------------------------------------------------------------------
 

@@ -287,10 +287,9 @@ public sealed class SyncV2ApiClient : ISyncV2ApiClient, IDisposable
                 {
                     // A success status with no data in the envelope is treated as Bug, since
                     // retrying would not change it.
-                    var data = await ReadDataAsync<T>(response, cancellationToken)
+                    return await ReadDataAsync<T>(response, cancellationToken)
                                ?? throw new SyncV2Exception(SyncFailureKind.Bug,
                                    $"{relativePath}: yanıtta veri yok.", errorCode: null, statusCode: status);
-                    return data;
                 }
 
                 // The body is read for errorCode before the switch because several cases branch on

@@ -43,10 +43,8 @@ internal sealed class CustomerTagHandler
         FindUniqueConflictAsync(GarmeVanDbContext db, CustomerTagV2Dto dto,
             CancellationToken ct)
     {
-        var wanted = dto.Name;
-
         var local = await All(db).FirstOrDefaultAsync(
-            t => t.Name == wanted && t.Id != dto.Id, ct);
+            t => t.Name == dto.Name && t.Id != dto.Id, ct);
 
         return local is null
             ? null

@@ -8,7 +8,7 @@ namespace GarmeVan.Sync.Orchestration.V2;
 // Fresh-install recovery inspection + materialization queries.
 // All aggregation runs in the Infrastructure/EF layer; the orchestration layer
 // consumes only the typed result records. The whole class is EF-dependent and
-// so is exercised by the article-7 on-device test, not unit tests (mirrors
+// so is exercised by an on-device test, not unit tests (mirrors
 // LastSyncRepository's split).
 internal static class RecoveryQueries
 {
@@ -57,7 +57,7 @@ internal static class RecoveryQueries
     }
 
     // Rows with SyncDirty == 1 or ServerVersion == null (version filter OFF) — the
-    // Step-4 recovery-decision input (fresh upload would shadow them as duplicates).
+    // recovery-decision input (fresh upload would shadow them as duplicates).
     public static async Task<int> PendingRowsAsync(GarmeVanDbContext db, CancellationToken ct)
     {
         // A row counts once even if it is both dirty and unversioned. The total is a sum of rows

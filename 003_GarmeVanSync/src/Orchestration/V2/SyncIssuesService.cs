@@ -355,15 +355,15 @@ public sealed partial class SyncIssuesService
         var tagIds = Ids("customerTags");
         if (tagIds.Length > 0)
         {
-            // RowStatus 0 together with SyncDirty limits both the tags and their links. Query
+            // Deleted together with SyncDirty limits both the tags and their links. Query
             // filters are ignored so hidden rows are still found.
-            var pendingIds = await db.CustomerTags.IgnoreQueryFilters().AsNoTracking()
-                .Where(t => tagIds.Contains(t.Id) && t.SyncDirty && t.RowStatus == 0)
+            var pendingTags = await db.CustomerTags.IgnoreQueryFilters().AsNoTracking()
+                .Where(t => tagIds.Contains(t.Id) && t.SyncDirty && t.RowStatus == RowStatus.Deleted)
                 .Select(t => new { t.Id, t.Name })
                 .ToListAsync(ct);
-            var pending = pendingIds.Select(t => t.Id).ToList();
+            var pending = pendingTags.Select(t => t.Id).ToList();
             var links = await db.CustomerTagLinks.IgnoreQueryFilters().AsNoTracking()
-                .Where(l => pending.Contains(l.CustomerTagId) && l.SyncDirty && l.RowStatus == 0)
+                .Where(l => pending.Contains(l.CustomerTagId) && l.SyncDirty && l.RowStatus == RowStatus.Deleted)
                 .Select(l => new { l.CustomerId, l.CustomerTagId, Customer = l.Customer == null ? null : l.Customer.FullName })
                 .ToListAsync(ct);
             foreach (var l in links)
@@ -372,8 +372,8 @@ public sealed partial class SyncIssuesService
                 // quarantine keys.
                 var id = LinkId.For(l.CustomerId, l.CustomerTagId);
                 if (listed.Contains(("customerTagLinks", id))) continue;
-                // Each link's tag id came from pendingIds, so First always finds a match.
-                var tag = pendingIds.First(t => t.Id == l.CustomerTagId).Name;
+                // Each link's tag id came from pendingTags, so First always finds a match.
+                var tag = pendingTags.First(t => t.Id == l.CustomerTagId).Name;
                 rows.Add(HeldRow("customerTagLinks", id, pushParents[("customerTags", l.CustomerTagId)],
                     string.Join(" · ", new[] { l.Customer, tag }.Where(s => !string.IsNullOrWhiteSpace(s)))));
             }

@@ -139,8 +139,8 @@ internal sealed class TransactionHandler :
                 }
                 if (group.Any(CascadeRules.IsOpening))
                 {
-                    // marksDirty is false so this realignment is not itself queued as a new local
-                    // change.
+                    // reusePendingCancelled also lets an unsent cancelled opening be reactivated;
+                    // allowCreate is false, so no new opening is added when there is none to reuse.
                     await CascadeRules.DeriveOpeningAsync(db, customer, reusePendingCancelled: true, allowCreate: false, ct);
                 }
             }
