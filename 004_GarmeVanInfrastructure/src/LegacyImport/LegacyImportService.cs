@@ -81,8 +81,8 @@ public sealed class LegacyImportService : ILegacyImportService
             // The target is opened only to read from it; emptiness is judged by
             // NonEmptyTablesAsync returning zero tables.
             await using var dst = await SqliteImportTarget.OpenAsync(_targetConnectionString(), cancellationToken);
-            var non = await dst.NonEmptyTablesAsync(cancellationToken);
-            empty = non.Count == 0;
+            var nonEmpty = await dst.NonEmptyTablesAsync(cancellationToken);
+            empty = nonEmpty.Count == 0;
             imported = await dst.HasSettingAsync("LegacyImport.CompletedAt", cancellationToken);
         }
         catch (Exception ex)

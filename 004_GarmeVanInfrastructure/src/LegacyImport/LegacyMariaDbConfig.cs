@@ -114,7 +114,7 @@ public sealed record LegacyMariaDbConfig
             var b = new MySql.Data.MySqlClient.MySqlConnectionStringBuilder(text);
             var hasPort = new System.Data.Common.DbConnectionStringBuilder { ConnectionString = text }.ContainsKey("Port");
             return new LegacyMariaDbConfig(b.Server ?? "127.0.0.1",
-                b.Port == 0 || !hasPort ? 3307 : (int)b.Port, b.Database ?? "garmevan", b.UserID, b.Password,
+                b.Port == 0 || !hasPort ? DefaultPort : (int)b.Port, b.Database ?? "garmevan", b.UserID, b.Password,
                 null, null, DefaultServiceName);
         }
         catch (Exception ex) when (ex is System.Text.Json.JsonException or ArgumentException or FormatException)

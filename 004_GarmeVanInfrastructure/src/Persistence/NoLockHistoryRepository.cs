@@ -7,7 +7,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace GarmeVan.Infrastructure.Persistence;
 
 /// <summary>
-/// MySqlDataProvider 9.0.0 kurulumlarında MySQLHistoryRepository.AcquireDatabaseLock
+/// MySql.EntityFrameworkCore 9.0.0 kurulumlarında MySQLHistoryRepository.AcquireDatabaseLock
 /// sürümü CREATE/ALTER PROCEDURE ile çalışıyor; patron'un SSH kullanıcısında
 /// PROCEDURE YETKİSİ YOK. Bu sınıf lock işlemlerini no-op yapar, diğer çalışmaları
 /// inner (gerçek) repository'ye devreder.

@@ -300,14 +300,14 @@ public class BackupService : IBackupService
         try
         {
             // Retrieve configuration for retention count
-            var settingReq = await _context.ApplicationSettings.AsNoTracking()
+            var retentionSetting = await _context.ApplicationSettings.AsNoTracking()
                 .FirstOrDefaultAsync(s => s.Key == "BackupRetentionCount", cancellationToken);
 
             int retentionCount = 30; // Default setting
             // A missing or non-numeric setting keeps the default of 30. A parsed value is used as
             // is, so 0 removes every matching file, and a negative value makes Skip return every
             // item.
-            if (settingReq != null && int.TryParse(settingReq.Value, out var parsedCount))
+            if (retentionSetting != null && int.TryParse(retentionSetting.Value, out var parsedCount))
             {
                 retentionCount = parsedCount;
             }

@@ -37,7 +37,7 @@ public static class CustomerImportParser
 
         if (string.IsNullOrWhiteSpace(name))
             return (null, "Ad Soyad zorunludur.");
-        if (name.Length > 200)
+        if (name.Length > SyncFieldRules.FullNameMax)
             return (null, "Ad Soyad 200 karakterden uzun olamaz.");
 
         if (string.IsNullOrWhiteSpace(code))
@@ -47,7 +47,7 @@ public static class CustomerImportParser
             code = autoCodeFactory is not null ? autoCodeFactory() : $"MST-{nextAutoCodeNumber:D4}";
             nextAutoCodeNumber++;
         }
-        else if (code.Length > 30)
+        else if (code.Length > SyncFieldRules.CustomerCodeMax)
             return (null, "Müşteri Kodu 30 karakterden uzun olamaz.");
 
         if (codesInUse.Contains(code))

@@ -349,15 +349,15 @@ public class CustomerService : ICustomerService
                 var columns = new string[9];
                 for (var i = 0; i < 9; i++) columns[i] = row.Cell(i + 1).GetString().Trim();
 
-                var balanceCell = row.Cell(7);
+                var creditLimitCell = row.Cell(7);
                 // Columns 7 and 8 are only used when the cell holds a real number. Text such as
                 // "1.000" gives null, and the parser then decides what to do with it.
-                decimal? openingBalance = balanceCell.DataType == XLDataType.Number ? balanceCell.GetValue<decimal>() : null;
-
-                var creditLimitCell = row.Cell(8);
                 decimal? creditLimit = creditLimitCell.DataType == XLDataType.Number ? creditLimitCell.GetValue<decimal>() : null;
 
-                var (customer, rowError) = CustomerImportParser.TryParseRow(columns, codesInUse, ref nextAutoCodeNumber, openingBalance, creditLimit, nextCustomerCode);
+                var openingBalanceCell = row.Cell(8);
+                decimal? openingBalance = openingBalanceCell.DataType == XLDataType.Number ? openingBalanceCell.GetValue<decimal>() : null;
+
+                var (customer, rowError) = CustomerImportParser.TryParseRow(columns, codesInUse, ref nextAutoCodeNumber, creditLimit, openingBalance, nextCustomerCode);
 
                 if (rowError != null)
                 {

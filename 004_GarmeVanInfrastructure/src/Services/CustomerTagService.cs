@@ -95,7 +95,7 @@ public class CustomerTagService : ICustomerTagService
     private static void EnsureTagFields(string name, string? color)
     {
         // The name is limited to 60 characters and is required.
-        SyncFieldRules.EnsureText("name", "Etiket adı", name, 60, required: true);
+        SyncFieldRules.EnsureText("name", "Etiket adı", name, SyncFieldRules.TagNameMax, required: true);
 
         var violation = SyncFieldRules.Color(color);
         if (violation is not null)

@@ -59,8 +59,7 @@ public class DashboardService : IDashboardService
         // the total.
         var totalReceivable = balances.Where(b => b > 0m).Sum();
 
-        var customerList = customers;
-        var activeCustomersCount = customerList.Count(x => x.IsActive);
+        var activeCustomersCount = customers.Count(x => x.IsActive);
 
         var todayDebt = await _context.AccountTransactions
             .AsNoTracking()
@@ -102,7 +101,7 @@ public class DashboardService : IDashboardService
 
         // Only customers who still owe money count; an overdue debt already covered by collections
         // or credits leaves the balance at or below zero and is not counted.
-        var overdueCustomersCount = customerList
+        var overdueCustomersCount = customers
             .Count(x => overdueCustomerIds.Contains(x.Id) && (x.Opening + x.TxSum) > 0m);
 
         // Unlike the other queries this has no status filter, so every status can appear in the
@@ -117,7 +116,7 @@ public class DashboardService : IDashboardService
 
         // Top 10 debtors — ranked by current balance, which means we need to do
         // this client-side after the per-customer sum is available.
-        var topDebtors = customerList
+        var topDebtors = customers
             .Select(x => new CustomerDebtDto
             {
                 Id = x.Id,

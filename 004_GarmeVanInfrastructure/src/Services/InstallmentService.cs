@@ -38,12 +38,12 @@ public class InstallmentService : IInstallmentService
 
     public async Task<Guid> CreatePlanAsync(CreateInstallmentPlanInput input, CancellationToken cancellationToken = default)
     {
-        if (input.TotalAmount < 0.01m || input.TotalAmount > 100000000) throw new ArgumentOutOfRangeException(nameof(input), "Toplam tutar 0.01 ile 100.000.000 arasında olmalıdır.");
-        if (input.InstallmentCount < 2 || input.InstallmentCount > 36) throw new ArgumentOutOfRangeException(nameof(input), "Taksit sayısı 2 ile 36 arasında olmalıdır.");
-        if (input.IntervalMonths < 1 || input.IntervalMonths > 12) throw new ArgumentOutOfRangeException(nameof(input), "Taksit aralığı 1 ile 12 ay arasında olmalıdır.");
+        if (input.TotalAmount < 0.01m || input.TotalAmount > SyncFieldRules.MaxMoney) throw new ArgumentOutOfRangeException(nameof(input), "Toplam tutar 0.01 ile 100.000.000 arasında olmalıdır.");
+        if (input.InstallmentCount < SyncFieldRules.MinInstallmentCount || input.InstallmentCount > SyncFieldRules.MaxInstallmentCount) throw new ArgumentOutOfRangeException(nameof(input), "Taksit sayısı 2 ile 36 arasında olmalıdır.");
+        if (input.IntervalMonths < SyncFieldRules.MinIntervalMonths || input.IntervalMonths > SyncFieldRules.MaxIntervalMonths) throw new ArgumentOutOfRangeException(nameof(input), "Taksit aralığı 1 ile 12 ay arasında olmalıdır.");
         if (string.IsNullOrWhiteSpace(input.Description)) throw new ArgumentException("Açıklama zorunludur.", nameof(input));
-        SyncFieldRules.EnsureText("description", "Açıklama", input.Description.Trim(), 500, false);
-        SyncFieldRules.EnsureText("referenceNumber", "Belge/Referans No", input.ReferenceNumber?.Trim(), 100);
+        SyncFieldRules.EnsureText("description", "Açıklama", input.Description.Trim(), SyncFieldRules.PlanDescriptionMax, false);
+        SyncFieldRules.EnsureText("referenceNumber", "Belge/Referans No", input.ReferenceNumber?.Trim(), SyncFieldRules.ReferenceNumberMax);
         SyncFieldRules.EnsureMoney("totalAmount", "Toplam tutar", input.TotalAmount, 0.01m);
         // Each installment must get at least 0.01 after truncation. Example: 0.05 over 6
         // installments gives a base of 0.00, so the earlier installments would be zero.
@@ -128,13 +128,13 @@ public class InstallmentService : IInstallmentService
 
     public async Task<Guid> PayAsync(PayInstallmentInput input, CancellationToken cancellationToken = default)
     {
-        if (input.Amount < 0.01m || input.Amount > 100000000) throw new ArgumentOutOfRangeException(nameof(input), "Ödeme tutarı 0,01 ile 100.000.000 arasında olmalıdır.");
+        if (input.Amount < 0.01m || input.Amount > SyncFieldRules.MaxMoney) throw new ArgumentOutOfRangeException(nameof(input), "Ödeme tutarı 0,01 ile 100.000.000 arasında olmalıdır.");
         SyncFieldRules.EnsureMoney("amount", "Ödeme tutarı", input.Amount, 0.01m);
         // When no payment date is given, the current UTC time is validated, and the same fallback
         // is used for TransactionDate below.
         SyncFieldRules.EnsureInstant("transactionDate", "Ödeme tarihi", input.TransactionDate ?? DateTimeOffset.UtcNow);
-        SyncFieldRules.EnsureText("description", "Açıklama", input.Description.Trim(), 1000, true);
-        SyncFieldRules.EnsureText("referenceNumber", "Belge/Referans No", input.ReferenceNumber?.Trim(), 100);
+        SyncFieldRules.EnsureText("description", "Açıklama", input.Description.Trim(), SyncFieldRules.TransactionDescriptionMax, true);
+        SyncFieldRules.EnsureText("referenceNumber", "Belge/Referans No", input.ReferenceNumber?.Trim(), SyncFieldRules.ReferenceNumberMax);
 
         var plan = await _context.InstallmentPlans.Include(p => p.Installments).FirstOrDefaultAsync(p => p.Id == input.InstallmentPlanId, cancellationToken)
             ?? throw new InvalidOperationException("Taksit planı bulunamadı.");

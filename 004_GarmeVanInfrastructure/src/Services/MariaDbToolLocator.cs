@@ -27,8 +27,8 @@ namespace GarmeVan.Infrastructure.Services
         public async Task<string?> FindToolPathAsync(string toolName)
         {
             // 1. Uygulama Klasörü (MariaDB/bin/)
-            string appDataPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MariaDB", "bin", toolName);
-            if (ValidateTool(appDataPath)) return appDataPath;
+            string appFolderToolPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MariaDB", "bin", toolName);
+            if (ValidateTool(appFolderToolPath)) return appFolderToolPath;
 
             // 2. Settings'teki Kayıtlı ÖzelFolder
             try

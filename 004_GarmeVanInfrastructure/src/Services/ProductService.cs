@@ -181,13 +181,13 @@ public class ProductService : IProductService
     {
         // Quantity must be between 1 and 1,000,000; the direction comes from the movement type,
         // never from the sign.
-        Application.Validation.SyncFieldRules.EnsureRange("quantity", "Miktar", quantity, 1, 1000000);
+        Application.Validation.SyncFieldRules.EnsureRange("quantity", "Miktar", quantity, 1, Application.Validation.SyncFieldRules.MaxQuantity);
         // Blank text is stored as null and other text is trimmed before the length limits are
         // checked.
         description = string.IsNullOrWhiteSpace(description) ? null : description.Trim();
         referenceNumber = string.IsNullOrWhiteSpace(referenceNumber) ? null : referenceNumber.Trim();
-        Application.Validation.SyncFieldRules.EnsureText("description", "Açıklama", description, 500, false, false);
-        Application.Validation.SyncFieldRules.EnsureText("referenceNumber", "Belge/Referans No", referenceNumber, 100, false, false);
+        Application.Validation.SyncFieldRules.EnsureText("description", "Açıklama", description, Application.Validation.SyncFieldRules.StockDescriptionMax, false, false);
+        Application.Validation.SyncFieldRules.EnsureText("referenceNumber", "Belge/Referans No", referenceNumber, Application.Validation.SyncFieldRules.ReferenceNumberMax, false, false);
 
         // The first AppUser row found is recorded as the creator; with no users the value stays
         // Guid.Empty and is stored as null.

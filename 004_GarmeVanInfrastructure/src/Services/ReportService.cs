@@ -184,7 +184,7 @@ public class ReportService : IReportService
         return new CustomerRiskRow(customer.Id, customer.CustomerCode, customer.FullName, customer.CreditLimit, balance);
     }
 
-    // Faz 4.7 — düşük sayıda DB round-trip ile tüm müşterilerin risk satırları
+    // düşük sayıda DB round-trip ile tüm müşterilerin risk satırları
     public async Task<List<CustomerRiskRow>> GetCustomerBalancesAsync(bool onlyOverLimit = false, CancellationToken ct = default)
     {
         var customers = await _context.Customers

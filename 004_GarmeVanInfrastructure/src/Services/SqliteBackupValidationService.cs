@@ -27,7 +27,7 @@ public class SqliteBackupValidationService : IBackupValidationService
         "__EFMigrationsHistory"
     ];
 
-    private static string AppPathsName => "veresiye.db";
+    private static string DatabaseFileName => "veresiye.db";
 
     public async Task<BackupValidationResult> ValidateBackupAsync(
         string filePath, CancellationToken cancellationToken = default)
@@ -133,7 +133,7 @@ public class SqliteBackupValidationService : IBackupValidationService
                 if (missing.Count == 0)
                 {
                     result.Status = "Valid";
-                    result.DatabaseName = AppPathsName;
+                    result.DatabaseName = DatabaseFileName;
                     result.BackupDate = info.LastWriteTime.ToString("dd.MM.yyyy HH:mm");
                     result.Logs.Add("Yedek dosyası yapısı ve tüm ana tablolar doğrulandı.");
                 }

@@ -87,10 +87,10 @@ public class TenantAdoptionService
         }
 
         // 2) Senkron bağı yoksa, yerel müşteriler başka bir işletmeye aitse benimseme yapılmaz.
-        bool hasAnyData = !Guid.TryParse(boundSetting, out _)
+        bool ownedByOtherTenant = !Guid.TryParse(boundSetting, out _)
             && await _context.Customers.IgnoreQueryFilters()
                 .AnyAsync(c => c.TenantId != null && c.TenantId != tenantId, cancellationToken);
-        if (hasAnyData)
+        if (ownedByOtherTenant)
         {
             Log.Warning("Yerel veriler başka bir işletmeye ait; yeni işletme benimsenmedi.");
             return;

@@ -109,7 +109,7 @@ public class TransactionService : ITransactionService
         {
             throw new ArgumentException("İptal gerekçesi zorunludur.", nameof(reason));
         }
-        SyncFieldRules.EnsureText("cancellationReason", "İptal gerekçesi", reason.Trim(), 500);
+        SyncFieldRules.EnsureText("cancellationReason", "İptal gerekçesi", reason.Trim(), SyncFieldRules.CancellationReasonMax);
         reason = reason.Trim();
 
         using var dbTransaction = await _context.Database.BeginTransactionAsync(cancellationToken);
@@ -171,8 +171,8 @@ public class TransactionService : ITransactionService
             throw new ArgumentException("Açıklama alanı zorunludur.", nameof(description));
         }
 
-        SyncFieldRules.EnsureText("description", "Açıklama", description.Trim(), 1000);
-        SyncFieldRules.EnsureText("referenceNumber", "Belge/Referans No", referenceNumber?.Trim(), 100);
+        SyncFieldRules.EnsureText("description", "Açıklama", description.Trim(), SyncFieldRules.TransactionDescriptionMax);
+        SyncFieldRules.EnsureText("referenceNumber", "Belge/Referans No", referenceNumber?.Trim(), SyncFieldRules.ReferenceNumberMax);
     }
 
     public async Task<List<AccountTransaction>> GetPagedTransactionsAsync(int pageIndex, int pageSize,
