@@ -605,12 +605,8 @@ public partial class CustomerDetailViewModel : ViewModelBase
             return;
         }
 
-        // Tried first in the current culture without group separators, then with commas turned
-        // into dots under the invariant culture, and last in the current culture with group
-        // separators, so both "12,50" and "12.50" are accepted.
-        if (!decimal.TryParse(input, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out var amount) &&
-            !decimal.TryParse(input.Replace(',', '.'), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out amount) &&
-            !decimal.TryParse(input, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out amount))
+        // Both "12,50" and "12.50" are accepted.
+        if (!Services.AmountInput.TryParse(input, out var amount))
         {
             _notificationService.ShowWarning("Geçerli bir tutar girin.");
             return;
@@ -743,9 +739,7 @@ public partial class CustomerDetailViewModel : ViewModelBase
             return;
         }
 
-        if (!decimal.TryParse(amountInput, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out var newAmount) &&
-            !decimal.TryParse(amountInput.Replace(',', '.'), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out newAmount) &&
-            !decimal.TryParse(amountInput, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out newAmount))
+        if (!Services.AmountInput.TryParse(amountInput, out var newAmount))
         {
             _notificationService.ShowWarning("Geçerli bir tutar girin.");
             return;

@@ -225,13 +225,9 @@ public partial class TransactionsViewModel : ViewModelBase
         if (newAmountStr == null)
             return;
 
-        // First tries the user's culture without group separators, then falls back to invariant
-        // parsing with commas turned into dots, and last to the user's culture with group
-        // separators. For example, "12,50" is read as 12.50 even when the current culture uses '.'
-        // as the decimal separator.
-        if (!decimal.TryParse(newAmountStr, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out decimal parsedAmount)
-            && !decimal.TryParse(newAmountStr.Replace(',', '.'), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out parsedAmount)
-            && !decimal.TryParse(newAmountStr, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out parsedAmount))
+        // For example, "12,50" is read as 12.50 even when the current culture uses '.' as the
+        // decimal separator.
+        if (!Services.AmountInput.TryParse(newAmountStr, out decimal parsedAmount))
         {
             _notificationService.ShowWarning("Geçerli bir tutar girin.");
             return;

@@ -115,7 +115,7 @@ public partial class SendReminderDialog : Window
             _ => "Borç Hatırlatma"
         };
 
-        var amountText = ParseAmount() is { } amt
+        var amountText = Services.AmountInput.TryParse(TxtAmount.Text, out var amt)
             ? amt.ToString("C2", CultureInfo.CurrentCulture)
             : "-";
         // The preview date uses a fixed dd.MM.yyyy pattern, not the current culture.
@@ -130,7 +130,7 @@ public partial class SendReminderDialog : Window
     private async void BtnSend_Click(object sender, RoutedEventArgs e)
     {
         // Amount and due date that are empty or fail to parse go out as null, not zero.
-        var amount = ParseAmount();
+        var amount = Services.AmountInput.TryParse(TxtAmount.Text, out var amt) ? amt : (decimal?)null;
         var dueDate = DpDueDate.SelectedDate.HasValue ? DateOnly.FromDateTime(DpDueDate.SelectedDate.Value) : (DateOnly?)null;
         var messageType = SelectedMessageType();
 
@@ -168,14 +168,4 @@ public partial class SendReminderDialog : Window
     }
 
     private void BtnCancel_Click(object sender, RoutedEventArgs e) => Close();
-
-    /// <summary>
-    /// Tried first in the current culture without group separators, then with commas turned into
-    /// dots under the invariant culture, and last in the current culture with group separators, so
-    /// both "12,50" and "12.50" are read as 12.50.
-    /// </summary>
-    private decimal? ParseAmount() =>
-        decimal.TryParse(TxtAmount.Text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var amount)
-        || decimal.TryParse(TxtAmount.Text.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out amount)
-        || decimal.TryParse(TxtAmount.Text, NumberStyles.Number, CultureInfo.CurrentCulture, out amount) ? amount : null;
 }
