@@ -134,16 +134,23 @@ public partial class CreateInstallmentPlanViewModel : ViewModelBase
             );
 
             // The audit entry needs the new plan's id, so it is written only after creation
-            // succeeds.
+            // succeeds; a failed audit write is only logged, since the plan is already saved.
             var planId = await _installmentService.CreatePlanAsync(input);
 
             // Audit log kaydı
-            await _auditService.LogActionAsync(
-                actionType: "CREATE_INSTALLMENT_PLAN",
-                entityName: "InstallmentPlan",
-                entityId: planId,
-                description: $"{CustomerName} müşterisi için {TotalAmount:C2} tutarında, {InstallmentCount} taksitli plan oluşturuldu."
-            );
+            try
+            {
+                await _auditService.LogActionAsync(
+                    actionType: "CREATE_INSTALLMENT_PLAN",
+                    entityName: "InstallmentPlan",
+                    entityId: planId,
+                    description: $"{CustomerName} müşterisi için {TotalAmount:C2} tutarında, {InstallmentCount} taksitli plan oluşturuldu."
+                );
+            }
+            catch (Exception ex)
+            {
+                Log.Warning(ex, "Taksit planı oluşturuldu ancak denetim kaydı yazılamadı.");
+            }
 
             _notificationService.ShowSuccess("Taksit planı başarıyla oluşturuldu.");
 

@@ -233,17 +233,23 @@ namespace GarmeVan.Desktop.ViewModels
                 };
 
                 // The audit entry is written only after the transaction is saved. If auditing
-                // throws, the transaction stays saved, but an error is shown and the screen does
-                // not navigate away.
+                // throws, the transaction stays saved and the failure is only logged.
                 await _transactionService.CreateTransactionAsync(transaction);
 
                 string actionDesc = IsDebtType
                     ? $"{CustomerName} müşterisine {Amount:C2} tutarında borç eklendi."
                     : $"{CustomerName} müşterisinden {Amount:C2} tutarında tahsilat alındı.";
 
-                await _auditService.LogActionAsync(
-                    "CREATE_TX", "AccountTransaction", transaction.Id,
-                    actionDesc, null, transaction, currentUser.Id);
+                try
+                {
+                    await _auditService.LogActionAsync(
+                        "CREATE_TX", "AccountTransaction", transaction.Id,
+                        actionDesc, null, transaction, currentUser.Id);
+                }
+                catch (Exception ex)
+                {
+                    Log.Warning(ex, "İşlem kaydedildi ancak denetim kaydı yazılamadı.");
+                }
 
                 _notificationService.ShowSuccess("Finansal hareket başarıyla kaydedildi.");
 

@@ -221,8 +221,9 @@ public partial class SyncSetupWindow : Window
             return true;
         }
 
-        // A fresh reset is left to the normal first sync.
-        if (analysis.Situation == RecoverySituation.MergeAfterServerReset)
+        // Only a situation that needs no recovery is left to the normal first sync; any other
+        // leaves a pending decision that would block it.
+        if (analysis.Situation == RecoverySituation.None)
         {
             return true;
         }

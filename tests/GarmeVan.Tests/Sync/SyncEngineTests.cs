@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using System.Reflection;
 using Microsoft.EntityFrameworkCore;
+using GarmeVan.Application.Common;
 using GarmeVan.Application.Services;
 using GarmeVan.Domain.Entities;
 using GarmeVan.Domain.Enums;
@@ -243,6 +244,12 @@ public class SyncEngineTests
         });
 
         var token = await b.Api.AuthenticateAsync();
+        // A wipe stopped by a failed backup leaves the device on the tenant it had.
+        var tenants = b.Db.Get<ICurrentTenantProvider>();
+        tenants.SetTenant(oldTenant);
+        using (ApplicationLockState.TryEnterBackupOrRestore())
+            Assert.False((await b.Db.Get<TenantResetService>().WipeAndBindAsync(token.TenantId!.Value)).IsSuccess);
+        Assert.Equal(oldTenant, tenants.CurrentTenantId);
         var wiped = await b.Db.Get<TenantResetService>().WipeAndBindAsync(token.TenantId!.Value);
         Assert.True(wiped.IsSuccess && File.Exists(wiped.BackupPath), wiped.Message);
         await b.SyncAsync();

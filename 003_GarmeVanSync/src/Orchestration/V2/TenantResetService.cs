@@ -72,6 +72,7 @@ public sealed class TenantResetService
                 null);
         }
         await using var syncLock = acquired;
+        var previousTenant = _tenantProvider?.CurrentTenantId;
 
         try
         {
@@ -85,6 +86,8 @@ public sealed class TenantResetService
             // Leaves no half-applied deletions tracked, so later saves on this context cannot
             // replay them.
             _db.ChangeTracker.Clear();
+            // WipeCoreAsync switched the provider first; the old data keeps its own tenant.
+            _tenantProvider?.SetTenant(previousTenant);
             return new TenantResetResult(
                 false,
                 "Veriler silinemedi (veritabanı hatası); yarım kalan adım geri alındı, bu bilgisayardaki veriler yerinde. Ayrıntı günlükte.",
